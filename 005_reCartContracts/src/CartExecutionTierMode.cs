@@ -1,6 +1,7 @@
 namespace reCart.Contracts;
 
 /// <summary>
+/// Cart execution tier posture used by host configuration.
 /// Values are explicit so stored or serialized tier choices stay stable.
 /// </summary>
 public enum CartExecutionTierMode

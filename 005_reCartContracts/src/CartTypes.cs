@@ -1,17 +1,5 @@
 namespace reCart.Contracts;
 
-/// <summary>
-/// Cart execution tier posture used by host configuration.
-/// </summary>
-public enum CartExecutionTierMode
-{
-    StaticAotOnly,
-    AotWithJitFallback,
-    AotWithThreadedIr,
-    JitBringup,
-    InterpreterOracle
-}
-
 public static class CartExecutionTierModeCodec
 {
     /// <summary>

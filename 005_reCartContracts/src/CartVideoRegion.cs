@@ -1,22 +1,6 @@
 namespace reCart.Contracts;
 
 /// <summary>
-/// Hardware video standards used to select cart timing instead of
-/// hard-coding 60Hz assumptions.
-/// </summary>
-public enum CartVideoRegionStandard
-{
-    /// <summary>Detect from ROM timing signatures.</summary>
-    Auto,
-    /// <summary>Force NTSC (60.0988 Hz).</summary>
-    Ntsc,
-    /// <summary>Force PAL (50.0070 Hz).</summary>
-    Pal,
-    /// <summary>Force Dendy timing.</summary>
-    Dendy
-}
-
-/// <summary>
 /// Converts between manifest region strings and the enum; unrecognized input maps to Auto.
 /// </summary>
 public static class CartVideoRegionCodec

@@ -31,8 +31,7 @@ public static partial class MediaContainerExtractor
     /// with spaces, and FILE track.bin BINARY captures the first bare token. A quoted name cannot
     /// itself contain a double quote.
     /// </summary>
-    [GeneratedRegex(@"^\s*FILE\s+(?:""(?<quoted>[^""]+)""|(?<bare>\S+))", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
-    private static partial Regex CueFileLineRegex();
+    private static readonly Regex CueFileLineRegex = new(@"^\s*FILE\s+(?:""(?<quoted>[^""]+)""|(?<bare>\S+))", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public static MediaContainerFormat DetectFormat(string path)
     {
@@ -204,11 +203,11 @@ public static partial class MediaContainerExtractor
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
                 var src = entry.Open();
-                await using var srcScope = src.ConfigureAwait(false);
+                using var srcScope = src;
                 // FileMode.Create overwrites an existing file of the same name left from an
                 // earlier run.
                 var dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
-                await using var dstScope = dst.ConfigureAwait(false);
+                using var dstScope = dst;
                 await src.CopyToAsync(dst, ct).ConfigureAwait(false);
                 extracted.Add(destPath);
             }
@@ -371,7 +370,7 @@ public static partial class MediaContainerExtractor
         // INDEX, REM) are ignored.
         foreach (var line in File.ReadLines(cuePath))
         {
-            var match = CueFileLineRegex().Match(line);
+            var match = CueFileLineRegex.Match(line);
             if (!match.Success) continue;
             var file = match.Groups["quoted"].Success ? match.Groups["quoted"].Value : match.Groups["bare"].Value;
             // Blank names are dropped and the rest are trimmed. Order follows the sheet.
@@ -383,9 +382,9 @@ public static partial class MediaContainerExtractor
     private static async Task CopyFileAsync(string src, string dst, CancellationToken ct)
     {
         var s = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read);
-        await using var sScope = s.ConfigureAwait(false);
+        using var sScope = s;
         var d = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None);
-        await using var dScope = d.ConfigureAwait(false);
+        using var dScope = d;
         await s.CopyToAsync(d, ct).ConfigureAwait(false);
     }
 
@@ -394,7 +393,7 @@ public static partial class MediaContainerExtractor
         // A 64 KiB buffer with async I/O suits hashing large disc images. FileShare.Read lets
         // other readers open the file meanwhile.
         var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
-        await using var streamScope = stream.ConfigureAwait(false);
+        using var streamScope = stream;
         var hash = await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }

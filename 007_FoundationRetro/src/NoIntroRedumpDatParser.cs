@@ -123,7 +123,7 @@ namespace Foundation.Retro
 
             // Strips a trailing "- Datfile..." suffix or a "(digits)..." tail, e.g. "Nintendo -
             // Game Boy (20240101-000000)" becomes "Nintendo - Game Boy".
-            string name = Regex.Replace(headerName, @"\s*-\s*Datfile.*$|\s*\(\d+\).*$", "", RegexOptions.IgnoreCase).Trim();
+            string name = Regex.Replace(headerName, @"\s*-\s*Datfile.*$|\s*\([\d-]+\).*$", "", RegexOptions.IgnoreCase).Trim();
             string? fromHeader = resolve(name);
             if (!string.IsNullOrWhiteSpace(fromHeader))
                 return fromHeader;
@@ -189,13 +189,13 @@ namespace Foundation.Retro
                         }
                         else if (inHeader && name.Equals("name", StringComparison.OrdinalIgnoreCase))
                         {
-                            // ReadElementContentAsString advances the reader past the element, so
-                            // the next Read continues after it.
-                            headerName = reader.ReadElementContentAsString().Trim();
+                            // ReadString stops on the element's end tag, so the next Read continues
+                            // with the node after it.
+                            headerName = reader.ReadString().Trim();
                         }
                         else if (inHeader && name.Equals("version", StringComparison.OrdinalIgnoreCase))
                         {
-                            version = reader.ReadElementContentAsString().Trim();
+                            version = reader.ReadString().Trim();
                         }
                         else if (name.Equals("game", StringComparison.OrdinalIgnoreCase) ||
                                  name.Equals("machine", StringComparison.OrdinalIgnoreCase))
@@ -212,7 +212,7 @@ namespace Foundation.Retro
                         }
                         else if (currentGameName != null && name.Equals("serial", StringComparison.OrdinalIgnoreCase))
                         {
-                            currentSerial = reader.ReadElementContentAsString().Trim();
+                            currentSerial = reader.ReadString().Trim();
                         }
                         else if (currentGameName != null && name.Equals("rom", StringComparison.OrdinalIgnoreCase))
                         {
@@ -277,12 +277,11 @@ namespace Foundation.Retro
             string version = "";
             var records = new List<ParsedDatRomRecord>();
 
-            // The non-greedy match ends at the first ')', so a header value containing ')'
-            // truncates the header block.
-            var headerMatch = Regex.Match(content, @"clrmamepro\s*\((?<inner>[\s\S]*?)\)", RegexOptions.IgnoreCase);
-            if (headerMatch.Success)
+            // The header block is found with the balanced, quote-aware scan, so a value containing
+            // ')' does not cut it short.
+            string? innerHeader = ExtractBalancedClrBlocks(content, "clrmamepro").FirstOrDefault();
+            if (innerHeader != null)
             {
-                string innerHeader = headerMatch.Groups["inner"].Value;
                 var nameMatch = Regex.Match(innerHeader, @"name\s+""([^""]+)""", RegexOptions.IgnoreCase);
                 if (nameMatch.Success) headerName = nameMatch.Groups[1].Value.Trim();
                 
