@@ -349,6 +349,15 @@ internal static class Program
         "Foundation.Installer",
         "Foundation.Retro",
         "reEngine.Core",
+        // On .NET Framework and Mono, System.Text.Json and its dependencies are packages, not
+        // part of the runtime, so they ship the same way.
+        "System.Text.Json",
+        "System.Text.Encodings.Web",
+        "System.Memory",
+        "System.Buffers",
+        "System.Runtime.CompilerServices.Unsafe",
+        "System.Threading.Tasks.Extensions",
+        "Microsoft.Bcl.AsyncInterfaces",
         "reCart.Contracts"
     ];
 
@@ -493,7 +502,7 @@ internal static class Program
             // dry runs, so a failed or simulated install leaves the suite untouched.
             if (code == 0 && placement is not null && !options.ShowVersion && !options.ShowHelp && !verifyOnlyCli && !dryRunCli)
             {
-                if (uninstallCli)
+                if (options.Uninstall)
                 {
                     ReCartSuitePlacementHelper.RemoveEngineMetadataOnUninstall(placement.InstallDir);
                 }
@@ -533,17 +542,17 @@ internal static class Program
             ctx,
             placement.InstallDir,
             cli.PayloadPath,
-            uninstallOnly: cli.Uninstall,
-            createShortcuts: !cli.NoShortcuts,
-            addUninstallEntry: false,
-            autoLaunch: !cli.NoLaunch,
-            purgeData: cli.PurgeData,
-            selectedProfileId: profileId,
-            siteRootDir: placement.SuiteRootDir,
-            secondaryInstallDirFlagName: "--suite-dir",
-            autoStart: false,
+            isUninstallMode: cli.Uninstall,
+            initialCreateShortcuts: !cli.NoShortcuts,
+            initialAutoStart: false,
+            initialLaunchAfter: !cli.NoLaunch,
+            initialPurgeData: cli.PurgeData,
+            initialProfileId: profileId,
+            initialSecondaryDir: placement.SuiteRootDir,
+            secondaryFlagName: "--suite-dir",
+            initialMigrateLegacy: false,
             false,
-            presentationAssembly: typeof(Program).Assembly);
+            payloadAssembly: typeof(Program).Assembly);
 
         ReCartSuitePlacementHelper.WireWizardAutoSortHandlers(wizard);
 
@@ -593,20 +602,20 @@ internal static class Program
     private static InstallerAppDescriptor CreateDescriptor(InstallerThemeOptions theme)
     {
         var baseDescriptor = new InstallerAppDescriptor(
-            SuiteDisplayName: "reCart",
-            AppDisplayName: theme.DisplayName,
-            CompanyName: "IxriDor",
+            ProductName: "reCart",
+            DisplayName: theme.DisplayName,
+            Publisher: "IxriDor",
             Version: theme.Version,
-            ExecutableName: "reCart.exe",
-            ProductDescription: theme.Subtitle,
+            MainExecutableRelativePath: "reCart.exe",
+            Subtitle: theme.Subtitle,
             EmbeddedPayloadResourceName: "reCart.Installer.Embedded.payload.zip",
-            AccentHexColor: theme.BrandAccentHex,
+            BrandAccentHex: theme.BrandAccentHex,
             AllowAutoStart: false,
             StudioName: "IxriDor",
             SuiteName: "reEngine",
             UmbrellaSubpath: "IxriDor\\reEngine\\engines\\reCart\\v0.1.3",
-            DefaultProfileId: theme.DefaultProfileId,
-            BootstrapSharedSuiteDaemon: false);
+            DefaultProfile: theme.DefaultProfileId,
+            AllowLegacyMigration: false);
 
         var manifest = InstallerManifestStore.TryLoadFromDirectoryOrAssembly(AppContext.BaseDirectory, typeof(Program).Assembly, "installer.manifest.json");
         if (manifest is null)
@@ -650,9 +659,9 @@ internal static class Program
         var secondaryPathPicker = new SecondaryPathPickerOptions(
             FlagName: "--suite-dir",
             Label: "reEngine Suite Root:",
-            SuggestedPath: initialBasePath,
-            PlaceholderText: @"%LOCALAPPDATA%\Programs\IxriDor\reEngine",
-            BrowseDescription: "Parent IxriDor\\reEngine suite directory containing side-by-side engines.");
+            DefaultPath: initialBasePath,
+            Placeholder: @"%LOCALAPPDATA%\Programs\IxriDor\reEngine",
+            Tooltip: "Parent IxriDor\\reEngine suite directory containing side-by-side engines.");
 
         if (manifest is not null)
         {

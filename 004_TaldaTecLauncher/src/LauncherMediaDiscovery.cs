@@ -412,7 +412,7 @@ internal static class LauncherMediaDiscovery
             return CartPackageManifest.Deserialize(reader.ReadToEnd());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
-                                   or JsonException)
+                                   or JsonException or ArgumentException)
         {
             return null;
         }
@@ -459,7 +459,7 @@ internal static class LauncherMediaDiscovery
         else
         {
             // Bundle layout games/<this-game>/: the suite root is the parent of games/.
-            var parent = Directory.GetParent(fullBase);
+            var parent = Directory.GetParent(fullBase.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             // When the parent of the base directory is games/, its own parent is the suite root;
             // otherwise the root is derived from the data directory.
             candidate = parent is null || !parent.Name.Equals("games", StringComparison.OrdinalIgnoreCase)

@@ -219,7 +219,8 @@ internal static class LauncherCliAndContainment
                 {
                     // "??=" keeps the first ROM path seen. An earlier "--rom" wins over a later
                     // "--preload-media" path, and the reverse holds too.
-                    state.RomPath ??= normalized[++i];
+                    i++;
+                    state.RomPath ??= normalized[i];
                     state.Forwarded.Add(normalized[i]);
                 }
                 continue;

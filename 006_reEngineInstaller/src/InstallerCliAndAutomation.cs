@@ -74,8 +74,8 @@ internal static class InstallerCliAndAutomation
                 isolatedTest,
                 dataDir,
                 silent: silent,
-                interactivePerUserPrompts: false,
-                confirmLegacyCleanup: confirmLegacyCleanup);
+                dryRun: false,
+                confirmCleanupFlag: confirmLegacyCleanup);
             Console.WriteLine(result.Summary);
         }
 

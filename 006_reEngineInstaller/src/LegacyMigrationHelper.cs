@@ -341,11 +341,11 @@ internal static class LegacyMigrationHelper
         if (string.IsNullOrWhiteSpace(legacyRoot) || !Directory.Exists(legacyRoot))
         {
             return new LegacyMigrationResult(
-                settingsMigrated: false,
-                romsPreserved: 0,
-                strandedArtifacts: Array.Empty<string>(),
-                strandedCleaned: false,
-                message: "No legacy installation found.");
+                MigratedSettings: false,
+                PreservedRomFiles: 0,
+                StrandedArtifactsFound: Array.Empty<string>(),
+                StrandedArtifactsCleaned: false,
+                Summary: "No legacy installation found.");
         }
 
         bool settingsMigrated = false;

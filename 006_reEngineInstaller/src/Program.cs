@@ -167,7 +167,7 @@ internal static class Program
                 && !cli.ShowVersion
                 && !cli.ShowHelp
                 && !verifyOnCli
-                && !uninstallCli
+                && !cli.Uninstall
                 && !dryRunCli)
             {
                 string installDirForActions =
@@ -375,8 +375,7 @@ internal static class Program
             theme.StudioName,
             theme.SuiteName,
             theme.UmbrellaSubpath,
-            theme.DefaultProfileId,
-            AllowProfileDiscovery: false);
+            theme.DefaultProfileId);
 
     internal static IReadOnlyList<InstallerProfileOption> CreateAvailableProfiles() =>
         new InstallerProfileOption[]
@@ -398,13 +397,13 @@ internal static class Program
     internal static SecondaryPathPickerOptions CreateSecondaryPathPicker() =>
         new SecondaryPathPickerOptions(
             FlagName: "--suite-dir",
-            CaptionText: "Suite Root Directory:",
+            Label: "Suite Root Directory:",
             DefaultPath: reEngine.Core.Bootstrap.ReEngineBootstrapHelper.ResolveDefaultSuiteInstallDir(
                 explicitSuiteDir: null,
                 reEngineDir: null,
                 allowSharedSuiteBootstrap: false),
-            PlaceholderText: @"%LOCALAPPDATA%\Programs\IxriDor\reEngine",
-            FooterText: "Optional companion suite directory for shared engines and games (--suite-dir / --reengine-dir).");
+            Placeholder: @"%LOCALAPPDATA%\Programs\IxriDor\reEngine",
+            Tooltip: "Optional companion suite directory for shared engines and games (--suite-dir / --reengine-dir).");
 
     internal static InstallerThemeOptions CreateThemeOptions()
     {

@@ -179,7 +179,7 @@ public sealed class InstallerEngineCore
             var heartbeatSw = Stopwatch.StartNew();
 
             const int BufferSize = 81920;
-            await using (var fs = new FileStream(tempZipPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true))
+            using (var fs = new FileStream(tempZipPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true))
             using (var zip = new ZipArchive(fs, ZipArchiveMode.Create, false))
             {
                 foreach (var (srcFileName, entryName, len) in backupEntries)
@@ -270,9 +270,9 @@ public sealed class InstallerEngineCore
         // Opening with ReadWrite and Delete sharing lets files that are open in a running app
         // still be copied. A file that changes during the copy is captured as it stands at that
         // moment.
-        await using var fs = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read,
+        using var fs = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete, BufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        await using var entryStream = entry.Open();
+        using var entryStream = entry.Open();
         await fs.CopyToAsync(entryStream, BufferSize, ct).ConfigureAwait(false);
     }
 
@@ -558,8 +558,8 @@ public sealed class InstallerEngineCore
             if (!File.Exists(destFile))
             {
                 const int BufferSize = 81920;
-                await using var inFs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
-                await using var outFs = new FileStream(destFile, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
+                using var inFs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
+                using var outFs = new FileStream(destFile, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
                 await inFs.CopyToAsync(outFs, ct).ConfigureAwait(false);
                 count++;
             }
@@ -752,10 +752,13 @@ public sealed class InstallerEngineCore
         bool wasUpgrade = HasExistingInstallation(installDir);
         onProgress?.Invoke(5, $"Preparing {(wasUpgrade ? "upgrade" : "clean installation")} in '{installDir}'...");
 
-        Directory.CreateDirectory(installDir);
-        Directory.CreateDirectory(Path.Combine(installDir, "app"));
-        Directory.CreateDirectory(Path.Combine(installDir, "data"));
-        Directory.CreateDirectory(Path.Combine(installDir, "logs"));
+        if (!RuntimeEnvironment.DryRun)
+        {
+            Directory.CreateDirectory(installDir);
+            Directory.CreateDirectory(Path.Combine(installDir, "app"));
+            Directory.CreateDirectory(Path.Combine(installDir, "data"));
+            Directory.CreateDirectory(Path.Combine(installDir, "logs"));
+        }
 
         // The payload is buffered once so that the same bytes feed both the SHA-256 recorded in
         // the manifest and the extraction pass.
@@ -919,6 +922,11 @@ public sealed class InstallerEngineCore
         if (InstallerEngine.CheckForeignOwnershipForTheme(installDir, Theme.AppId, Theme.DisplayName, out string actualOwner))
         {
             return new FoundationInstallResult(false, installDir, string.Empty, 0, $"ProductMismatch: Directory '{installDir}' is owned by '{actualOwner}', not '{Theme.DisplayName}'. Refusing to uninstall.", false);
+        }
+
+        if (RuntimeEnvironment.DryRun)
+        {
+            return new FoundationInstallResult(true, installDir, string.Empty, 0, $"[DRY-RUN] Would uninstall {Theme.DisplayName} from '{installDir}' (PurgeData={purgeUserData}).", false);
         }
 
         // A purge removes the entire folder, including user data. Otherwise only the app and

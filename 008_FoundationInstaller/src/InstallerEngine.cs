@@ -1006,7 +1006,7 @@ public sealed class InstallerEngine
                 Success: false,
                 InstallDirectory: installDir,
                 PayloadSha256: string.Empty,
-                InstalledFileCount: 0,
+                FileCount: 0,
                 Message: errorMsg);
         }
 
@@ -1048,7 +1048,7 @@ public sealed class InstallerEngine
                 Success: false,
                 InstallDirectory: installDir,
                 PayloadSha256: string.Empty,
-                InstalledFileCount: 0,
+                FileCount: 0,
                 Message: batch.Message);
         }
 
@@ -1057,7 +1057,7 @@ public sealed class InstallerEngine
         if (_ctx.DryRun)
         {
             var dryMessage = $"[DRY-RUN] Verified payload ({batch.TotalEntries:N0} files, SHA-256: {batch.CombinedSha256}); would install {Descriptor.DisplayName} v{InstallerVersion} (profile: {effectiveProfile}) into '{installDir}'.";
-            return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: batch.CombinedSha256, InstalledFileCount: 0, Message: dryMessage);
+            return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: batch.CombinedSha256, FileCount: 0, Message: dryMessage);
         }
 
         progress?.Report($"Checking for running {Descriptor.DisplayName} instances...");
@@ -1120,7 +1120,7 @@ public sealed class InstallerEngine
                         try
                         {
                             var dest = EnsureWithinDirectory(installDir, Path.Combine(installDir, oldRel.Replace('/', Path.DirectorySeparatorChar)));
-                            FileLockRetryHelper.DeleteIfExists(dest, maxAttempts: 10, warn: msg => _ctx.WriteLog("WARN", msg), ct: ct);
+                            FileLockRetryHelper.DeleteIfExists(dest, maxAttempts: 10, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
                         }
                         catch (Exception) { }
                     }
@@ -1145,7 +1145,7 @@ public sealed class InstallerEngine
             && !Path.GetFileName(processPath).Equals("testhost.exe", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(Path.GetFullPath(processPath), Path.GetFullPath(uninstallerPath), StringComparison.OrdinalIgnoreCase))
         {
-            FileLockRetryHelper.CopyWithOverwrite(processPath, uninstallerPath, maxAttempts: 10, warn: msg => _ctx.WriteLog("WARN", msg), ct: ct);
+            FileLockRetryHelper.CopyWithOverwrite(processPath, uninstallerPath, maxAttempts: 10, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
         }
 
         var createdShortcuts = new List<string>();
@@ -1200,7 +1200,7 @@ public sealed class InstallerEngine
                               $"ReEngineDir={reEngineDir ?? "none"} SuiteDir={suiteDir ?? "none"} MigrateLegacy={migrateLegacy}");
         progress?.Report(opMessage);
 
-        return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: batch.CombinedSha256, InstalledFileCount: installedRelFiles.Count, Message: opMessage, WasRunning: wasRunning, BackupZipPath: backupZipPath);
+        return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: batch.CombinedSha256, FileCount: installedRelFiles.Count, Message: opMessage, WasRunningBeforeInstall: wasRunning, BackupArchivePath: backupZipPath);
     }
 
     private static string? NormalizeOptionalProfile(string? rawProfile)
@@ -1559,13 +1559,13 @@ public sealed class InstallerEngine
                     var tempDest = destPath + ".tmp_" + Guid.NewGuid().ToString("N")[..8];
                     try
                     {
-                        await using (var entryStream = entry.Open())
-                        await using (var outFs = new FileStream(tempDest, FileMode.Create, FileAccess.Write, FileShare.None))
+                        using (var entryStream = entry.Open())
+                        using (var outFs = new FileStream(tempDest, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             await entryStream.CopyToAsync(outFs, ct).ConfigureAwait(false);
                         }
 
-                        FileLockRetryHelper.MoveWithOverwrite(tempDest, destPath, maxAttempts: 10, warn: msg => _ctx.WriteLog("WARN", msg), ct: ct);
+                        FileLockRetryHelper.MoveWithOverwrite(tempDest, destPath, maxAttempts: 10, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
                         installedRelFiles.Add(manifestRel);
                     }
                     finally
@@ -1690,7 +1690,7 @@ public sealed class InstallerEngine
     {
         if (string.IsNullOrWhiteSpace(candidateDir) || !Directory.Exists(candidateDir.Trim()))
         {
-            return new InstallOwnershipCheckResult(InstallDirectoryOwnership.EmptyOrClean);
+            return new InstallOwnershipCheckResult(InstallDirectoryOwnership.EmptyOrClean, string.Empty, null, string.Empty);
         }
 
         var manifest = TryReadInstallManifest(candidateDir, out var manifestPath);
@@ -1712,7 +1712,8 @@ public sealed class InstallerEngine
         // Without a named manifest, artifacts found mark the directory as legacy. Install treats
         // that as an upgrade, and uninstall proceeds without a file list.
         return new InstallOwnershipCheckResult(
-            Status: exists ? InstallDirectoryOwnership.LegacyUnmanaged : InstallDirectoryOwnership.EmptyOrClean,
+            Status: exists ? InstallDirectoryOwnership.UnownedArtifacts : InstallDirectoryOwnership.EmptyOrClean,
+            ExistingProductName: string.Empty,
             Manifest: manifest,
             ManifestPath: manifestPath);
     }
@@ -1844,13 +1845,13 @@ public sealed class InstallerEngine
                 Success: false,
                 InstallDirectory: installDir,
                 PayloadSha256: string.Empty,
-                InstalledFileCount: 0,
+                FileCount: 0,
                 Message: errorMsg);
         }
 
         if (_ctx.DryRun)
         {
-            return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: string.Empty, InstalledFileCount: 0, Message: $"[DRY-RUN] Would uninstall {Descriptor.DisplayName} from '{installDir}' (PurgeData={purgeData}).");
+            return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: string.Empty, FileCount: 0, Message: $"[DRY-RUN] Would uninstall {Descriptor.DisplayName} from '{installDir}' (PurgeData={purgeData}).");
         }
 
         progress?.Report($"Stopping running {Descriptor.DisplayName} instances...");
@@ -1996,7 +1997,7 @@ public sealed class InstallerEngine
         _ctx.WriteLog("INFO", message);
         progress?.Report(message);
 
-        return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: string.Empty, InstalledFileCount: removedCount, Message: message);
+        return new InstallerOperationResult(Success: true, InstallDirectory: installDir, PayloadSha256: string.Empty, FileCount: removedCount, Message: message);
     }
 
     private int RemoveApplicationShortcuts(string installDir, InstallManifest? manifest)
@@ -2179,7 +2180,7 @@ public sealed class InstallerEngine
         string? externalPayloadPath,
         CancellationToken ct)
     {
-        await using var payloadStream = OpenPayloadStream(externalPayloadPath);
+        using var payloadStream = OpenPayloadStream(externalPayloadPath);
         if (payloadStream is null)
         {
             return (false, string.Empty, 0, 0, $"No embedded {Descriptor.DisplayName} payload archive or --payload file was found.");
@@ -2188,7 +2189,7 @@ public sealed class InstallerEngine
         // Hashing consumes the stream, and an embedded resource may not support seeking, so the
         // payload is opened a second time for the archive check.
         var (hex, length) = await ComputeSha256AndLengthAsync(payloadStream, ct).ConfigureAwait(false);
-        await using var verifyStream = OpenPayloadStream(externalPayloadPath);
+        using var verifyStream = OpenPayloadStream(externalPayloadPath);
         if (verifyStream is null)
             return (false, hex, length, 0, "Unable to reopen payload archive for central directory verification.");
 
@@ -2209,7 +2210,7 @@ public sealed class InstallerEngine
         string? expectedSha256Hex,
         CancellationToken ct)
     {
-        await using var fs = new FileStream(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 65536, useAsync: true);
+        using var fs = new FileStream(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 65536, useAsync: true);
         var (hex, total) = await ComputeSha256AndLengthAsync(fs, ct).ConfigureAwait(false);
         // A size of 0 or less, or null, skips the size check. A blank hash skips the hash check.
         if (expectedSizeBytes.HasValue && expectedSizeBytes.Value > 0 && total != expectedSizeBytes.Value)
@@ -2221,7 +2222,7 @@ public sealed class InstallerEngine
             return (false, hex, total, 0, $"SHA-256 mismatch for '{Path.GetFileName(zipFilePath)}': expected {expectedSha256Hex}, got {hex}.");
         }
 
-        await using var verifyStream = new FileStream(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 65536, useAsync: true);
+        using var verifyStream = new FileStream(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 65536, useAsync: true);
         var (ok, count, msg) = CountAndVerifyZipEntries(verifyStream);
         return ok
             ? (true, hex, total, count, $"Verified '{Path.GetFileName(zipFilePath)}' ({count:N0} files).")

@@ -109,6 +109,7 @@ namespace Foundation.Installer
                 // Any parse failure ends the run with exit code 2, before a runtime context or log
                 // exists, so only stderr gets the message.
                 cli = InstallerEngine.ParseCliArgs(args, effectiveDescriptor);
+                ValidateProfileOrThrow(cli.ProfileId);
             }
             catch (Exception ex)
             {
@@ -235,11 +236,11 @@ namespace Foundation.Installer
 
                 var installResult = await engine.InstallAsync(
                     new InstallerInstallOptions(
-                        InstallDir: cli.InstallDir,
+                        ExplicitInstallDir: cli.InstallDir,
                         CreateShortcuts: !cli.NoShortcuts,
-                        AutoStart: autoStart,
-                        PayloadPath: cli.PayloadPath,
-                        ProfileId: cli.ProfileId,
+                        RegisterAutoStart: autoStart,
+                        ExternalPayloadPath: cli.PayloadPath,
+                        InstallProfile: cli.ProfileId,
                         SecondaryInstallDir: cli.SecondaryDir,
                         SecondaryFlagName: cli.SecondaryFlagName,
                         MigrateLegacy: migrateLegacy)
@@ -293,6 +294,13 @@ namespace Foundation.Installer
                 Console.Error.WriteLine("Setup error: " + ex.Message);
                 return new InstallerHostRunResult(exitCode, ctx.LogDirectory, null);
             }
+        }
+
+        /// <summary>A --profile other than the usage's lightweight, full or custom is an argument error.</summary>
+        public static void ValidateProfileOrThrow(string? profileId)
+        {
+            if (!string.IsNullOrWhiteSpace(profileId) && !new[] { "lightweight", "full", "custom" }.Contains(profileId.Trim(), StringComparer.OrdinalIgnoreCase))
+                throw new ArgumentException($"Invalid --profile '{profileId}'. Expected lightweight, full or custom.");
         }
 
         private static void PrintBanner(InstallerAppDescriptor descriptor)

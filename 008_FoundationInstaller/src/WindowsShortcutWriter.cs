@@ -196,7 +196,7 @@ namespace Foundation.Installer
                 return false;
             }
 
-            var clsid = new Guid(data.Slice(4, 16));
+            var clsid = new Guid(data.Slice(4, 16).ToArray());
             return clsid == ShellLinkClsid;
         }
 

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using Foundation.Retro;
 using reEngine.Core.Associations;
 
@@ -95,8 +96,8 @@ public sealed class AotCacheManager : IAotCacheManager
 			return new AotCompileResult(
 				Success: false,
 				Entry: null,
-				ReusedExisting: false,
-				Duration: sw.Elapsed,
+				CacheHit: false,
+				Elapsed: sw.Elapsed,
 				ErrorCode: "AOT_SOURCE_MISSING",
 				ErrorMessage: $"Compiled assembly not found at '{fullSource}'.");
 		}
@@ -108,15 +109,15 @@ public sealed class AotCacheManager : IAotCacheManager
 
 		// The lock is held from the copy through the index save, so two writers cannot interleave
 		// the file replace and the index rewrite.
-		await using var indexLock = await AcquireIndexLockAsync(ct).ConfigureAwait(false);
+		using var indexLock = await AcquireIndexLockAsync(ct).ConfigureAwait(false);
 
 		// Copies to a unique temp name first and then moves it over the destination, so readers
 		// never see a half-written assembly.
 		var tempPath = $"{destPath}.tmp.{Guid.NewGuid():N}";
 		try
 		{
-			await using (var src = new FileStream(fullSource, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 81920, useAsync: true))
-			await using (var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, bufferSize: 81920, useAsync: true))
+			using (var src = new FileStream(fullSource, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 81920, useAsync: true))
+			using (var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, bufferSize: 81920, useAsync: true))
 			{
 				await src.CopyToAsync(dst, ct).ConfigureAwait(false);
 			}
@@ -158,8 +159,8 @@ public sealed class AotCacheManager : IAotCacheManager
 		return new AotCompileResult(
 			Success: true,
 			Entry: entry,
-			ReusedExisting: false,
-			Duration: sw.Elapsed,
+			CacheHit: false,
+			Elapsed: sw.Elapsed,
 			ErrorCode: null,
 			ErrorMessage: null);
 	}
@@ -180,7 +181,7 @@ public sealed class AotCacheManager : IAotCacheManager
 		}
 
 		Directory.CreateDirectory(_cacheRoot);
-		await using var indexLock = await AcquireIndexLockAsync(ct).ConfigureAwait(false);
+		using var indexLock = await AcquireIndexLockAsync(ct).ConfigureAwait(false);
 		var index = await LoadIndexAsync(ct).ConfigureAwait(false);
 		var activeComposite = activeKey is null ? null : BuildCompositeKey(activeKey);
 		var staleKeys = new List<string>();
@@ -303,7 +304,7 @@ public sealed class AotCacheManager : IAotCacheManager
 
 	private static async Task<string> ComputeSha256HexAsync(string filePath, CancellationToken ct)
 	{
-		await using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 81920, useAsync: true);
+		using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 81920, useAsync: true);
 		var hash = await System.Security.Cryptography.SHA256.HashDataAsync(fs, ct).ConfigureAwait(false);
 		// Lowercase hex matches the format that TryGetEntryAsync compares against.
 		return Convert.ToHexString(hash).ToLowerInvariant();

@@ -73,13 +73,13 @@ namespace reEngine.Core.Decomp
                     manifest.EngineId, manifest.CompatibleEngineTrack,
                     manifest.EngineVersion, manifest.ModuleId);
                 return new DecompDispatchResult(
-                    IsSuccess: false,
+                    Success: false,
                     Manifest: manifest,
-                    Engine: null,
-                    UnbuiltError: unbuiltError,
-                    Stage: null,
+                    ResolvedEngine: null,
+                    UnbuiltEngineError: unbuiltError,
+                    StageResult: null,
                     CleanRoomValidation: null,
-                    Message: unbuiltError.FormatMessage());
+                    DiagnosticMessage: unbuiltError.FormatMessage());
             }
 
             var probeLog = new List<string>();
@@ -214,7 +214,7 @@ namespace reEngine.Core.Decomp
                 return options;
 
             Dictionary<string, string> enriched = args is not null
-                ? new Dictionary<string, string>(args, StringComparer.OrdinalIgnoreCase)
+                ? args.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             // A PSX executable goes in as exePath, anything else as discPath. The copy is keyed

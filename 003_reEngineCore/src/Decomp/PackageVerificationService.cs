@@ -516,17 +516,17 @@ public sealed class PackageVerificationService
         string? fpkg = null)
     {
         return new(
-            Success: code == 0,
-            TimestampUtc: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
+            IsPassed: code == 0,
+            GeneratedAtUtc: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
             DurationMs: Math.Max(0, sw?.ElapsedMilliseconds ?? 0),
             ExitCode: code,
-            Kind: kindEff,
+            PackageKind: kindEff,
             PackagePath: fpkg,
             ModuleId: moduleId,
             EngineId: engineId,
-            SelectedEngine: eng,
-            MediaReady: mediaReady,
-            MediaPath: mediaPath,
+            ResolvedEngine: eng,
+            HasMediaReady: mediaReady,
+            PrimaryMediaPath: mediaPath,
             Warnings: warnings is null ? Array.Empty<string>() : warnings.ToList(),
             Violations: violations is null ? Array.Empty<string>() : violations.ToList());
     }

@@ -88,10 +88,9 @@ public static partial class SuiteMediaTreeWalker
     /// spaces, or a run of non-space characters. Anything after it, such as the track type, is
     /// ignored.
     /// </summary>
-    [GeneratedRegex(
+    private static readonly Regex CueFileLineRegex = new(
         @"^\s*FILE\s+(?:""(?<quoted>[^""]+)""|(?<bare>\S+))",
-        RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
-    private static partial Regex CueFileLineRegex();
+        RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     // ---- Public API ----
 
@@ -301,7 +300,7 @@ public static partial class SuiteMediaTreeWalker
 
             foreach (var rawLine in await File.ReadAllLinesAsync(fullSource, ct).ConfigureAwait(false))
             {
-                var match = CueFileLineRegex().Match(rawLine);
+                var match = CueFileLineRegex.Match(rawLine);
                 if (!match.Success)
                     continue;
 
@@ -353,9 +352,9 @@ public static partial class SuiteMediaTreeWalker
         // cases below.
         if (raw.Count == 0)
             return new SuiteMediaDiscoveryResult(
-                HasAnyMedia: false, RequiresUserSelection: false, SelectedMediaPath: null,
+                Found: false, IsAmbiguous: false, PrimaryMediaPath: null,
                 SelectedCandidate: null, Candidates: Array.Empty<SuiteMediaCandidate>(),
-                Reason: "No compatible BYO ROM, disc image, or PS-X EXE found.");
+                DiagnosticMessage: "No compatible BYO ROM, disc image, or PS-X EXE found.");
 
         // local > sha256 > slug, then disc/ROM extension priority, then path for determinism.
         var ranked = raw
@@ -370,15 +369,15 @@ public static partial class SuiteMediaTreeWalker
         // hold media.
         if (ranked[0].IsModuleLocal)
             return new SuiteMediaDiscoveryResult(
-                HasAnyMedia: true, RequiresUserSelection: false,
-                SelectedMediaPath: ranked[0].FilePath, SelectedCandidate: ranked[0], Candidates: ranked,
-                Reason: $"Selected module-local media '{ranked[0].FilePath}'.");
+                Found: true, IsAmbiguous: false,
+                PrimaryMediaPath: ranked[0].FilePath, SelectedCandidate: ranked[0], Candidates: ranked,
+                DiagnosticMessage: $"Selected module-local media '{ranked[0].FilePath}'.");
 
         if (ranked[0].MatchesExpectedSha256)
             return new SuiteMediaDiscoveryResult(
-                HasAnyMedia: true, RequiresUserSelection: false,
-                SelectedMediaPath: ranked[0].FilePath, SelectedCandidate: ranked[0], Candidates: ranked,
-                Reason: $"Matched expected SHA-256 media '{ranked[0].FilePath}'.");
+                Found: true, IsAmbiguous: false,
+                PrimaryMediaPath: ranked[0].FilePath, SelectedCandidate: ranked[0], Candidates: ranked,
+                DiagnosticMessage: $"Matched expected SHA-256 media '{ranked[0].FilePath}'.");
 
         var slugged = ranked.Where(c => c.MatchesModuleSlug).ToList();
         if (slugged.Count > 0)
@@ -389,15 +388,15 @@ public static partial class SuiteMediaTreeWalker
                 .Distinct(StringComparer.OrdinalIgnoreCase).Count();
             if (slugDirs != 1)
                 return new SuiteMediaDiscoveryResult(
-                    HasAnyMedia: false, RequiresUserSelection: true,
-                    SelectedMediaPath: null, SelectedCandidate: null, Candidates: slugged,
-                    Reason: $"Ambiguous media: {slugDirs} directories match slug '{moduleId}'.");
+                    Found: false, IsAmbiguous: true,
+                    PrimaryMediaPath: null, SelectedCandidate: null, Candidates: slugged,
+                    DiagnosticMessage: $"Ambiguous media: {slugDirs} directories match slug '{moduleId}'.");
 
             // slugged keeps the ranked order, so its first item is the best slug candidate.
             return new SuiteMediaDiscoveryResult(
-                HasAnyMedia: true, RequiresUserSelection: false,
-                SelectedMediaPath: slugged[0].FilePath, SelectedCandidate: slugged[0], Candidates: ranked,
-                Reason: $"Matched module slug '{moduleId}' media '{slugged[0].FilePath}'.");
+                Found: true, IsAmbiguous: false,
+                PrimaryMediaPath: slugged[0].FilePath, SelectedCandidate: slugged[0], Candidates: ranked,
+                DiagnosticMessage: $"Matched module slug '{moduleId}' media '{slugged[0].FilePath}'.");
         }
 
         // With no slug match, a single group is selected automatically. For example, one folder
@@ -406,14 +405,14 @@ public static partial class SuiteMediaTreeWalker
         var dirs = ranked.Select(c => c.GameDirectoryRoot).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         if (dirs <= 1)
             return new SuiteMediaDiscoveryResult(
-                HasAnyMedia: true, RequiresUserSelection: false,
-                SelectedMediaPath: ranked[0].FilePath, SelectedCandidate: ranked[0], Candidates: ranked,
-                Reason: $"Selected unambiguous suite media '{ranked[0].FilePath}'.");
+                Found: true, IsAmbiguous: false,
+                PrimaryMediaPath: ranked[0].FilePath, SelectedCandidate: ranked[0], Candidates: ranked,
+                DiagnosticMessage: $"Selected unambiguous suite media '{ranked[0].FilePath}'.");
 
         return new SuiteMediaDiscoveryResult(
-            HasAnyMedia: false, RequiresUserSelection: true,
-            SelectedMediaPath: null, SelectedCandidate: null, Candidates: ranked,
-            Reason: $"Ambiguous suite media: found candidates in {dirs} distinct directories; select a disc/ROM image.");
+            Found: false, IsAmbiguous: true,
+            PrimaryMediaPath: null, SelectedCandidate: null, Candidates: ranked,
+            DiagnosticMessage: $"Ambiguous suite media: found candidates in {dirs} distinct directories; select a disc/ROM image.");
     }
 
     // ---- Directory scanning ----
@@ -542,8 +541,8 @@ public static partial class SuiteMediaTreeWalker
             return;
 
         // FileMode.Create truncates any existing file at the destination.
-        await using var inStream = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
-        await using var outStream = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+        using var inStream = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
+        using var outStream = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
         await inStream.CopyToAsync(outStream, ct).ConfigureAwait(false);
     }
 

@@ -302,7 +302,7 @@ public sealed class SettingsDomainStore : IReEngineSettingsStore
             // so a type-incompatible object is rejected too.
             if (!string.IsNullOrWhiteSpace(text)
                 && JsonNode.Parse(text, NodeOpts, DocOpts) is JsonObject parsed
-                && JsonSerializer.Deserialize<T>(text, JsonOptions) is not null)
+                && parsed.Deserialize<T>(JsonOptions) is not null)
             {
                 obj = parsed;
                 return true;

@@ -135,18 +135,18 @@ public sealed class UpdateCoordinator
         catch (HttpRequestException ex) when (IsClientHttpError(ex))
         {
             return new MultiEngineUpdateSweepResult(
-                AttemptedRemoteChecks: true,
-                AllowedOfflineLaunch: false,
+                SweepExecuted: true,
+                NetworkUnavailable: false,
                 Outcomes: Array.Empty<UpdateCheckOutcome>(),
-                StatusSummary: $"Update feed HTTP error ({(int?)ex.StatusCode}): {ex.Message}");
+                SummaryMessage: $"Update feed HTTP error ({(int?)ex.StatusCode}): {ex.Message}");
         }
         catch (Exception ex) when (IsTransientFeedOrNetworkException(ex, ct))
         {
             return new MultiEngineUpdateSweepResult(
-                AttemptedRemoteChecks: false,
-                AllowedOfflineLaunch: true,
+                SweepExecuted: false,
+                NetworkUnavailable: true,
                 Outcomes: Array.Empty<UpdateCheckOutcome>(),
-                StatusSummary: $"Update check skipped (offline/unavailable): {ex.Message}");
+                SummaryMessage: $"Update check skipped (offline/unavailable): {ex.Message}");
         }
 
         var targets = BuildSweepTargets(installedEngines);
@@ -164,14 +164,14 @@ public sealed class UpdateCoordinator
                 // A 4xx while downloading a patch still reports the patch as available, but it
                 // stays unstaged.
                 outcomes.Add(new UpdateCheckOutcome(
-                    AttemptedRemoteChecks: true,
-                    AvailableCompatiblePatch: true,
-                    StagedCompatiblePatch: false,
+                    Checked: true,
+                    CompatiblePatchAvailable: true,
+                    CompatiblePatchStaged: false,
                     StagedPatchPath: null,
-                    AvailableBreakingUpdate: false,
-                    BreakingUpdateVersion: null,
+                    BreakingUpdateAvailable: false,
+                    BreakingVersion: null,
                     StatusMessage: $"Patch download HTTP error ({(int?)ex.StatusCode}): {ex.Message}",
-                    AllowedOfflineLaunch: false));
+                    NetworkUnavailable: false));
             }
             catch (Exception ex) when (IsTransientFeedOrNetworkException(ex, ct))
             {
@@ -179,14 +179,14 @@ public sealed class UpdateCoordinator
                 // if the other targets succeeded.
                 anyNetworkUnavailable = true;
                 outcomes.Add(new UpdateCheckOutcome(
-                    AttemptedRemoteChecks: false,
-                    AvailableCompatiblePatch: true,
-                    StagedCompatiblePatch: false,
+                    Checked: false,
+                    CompatiblePatchAvailable: true,
+                    CompatiblePatchStaged: false,
                     StagedPatchPath: null,
-                    AvailableBreakingUpdate: false,
-                    BreakingUpdateVersion: null,
+                    BreakingUpdateAvailable: false,
+                    BreakingVersion: null,
                     StatusMessage: $"Patch staging skipped (offline/unavailable): {ex.Message}",
-                    AllowedOfflineLaunch: true));
+                    NetworkUnavailable: true));
             }
         }
 
@@ -194,10 +194,10 @@ public sealed class UpdateCoordinator
         // Reaching this point means the feed was read, so remote checks count as attempted even
         // when every target was skipped.
         return new MultiEngineUpdateSweepResult(
-            AttemptedRemoteChecks: true,
-            AllowedOfflineLaunch: anyNetworkUnavailable,
+            SweepExecuted: true,
+            NetworkUnavailable: anyNetworkUnavailable,
             Outcomes: outcomes,
-            StatusSummary: summary);
+            SummaryMessage: summary);
     }
 
     private async Task<UpdateFeedManifest> FetchFeedManifestAsync(
@@ -311,16 +311,16 @@ public sealed class UpdateCoordinator
 
         var breakingVer = bestBreaking is not null ? bestBreakingVer.ToString() : null;
         return new UpdateCheckOutcome(
-            AttemptedRemoteChecks: true,
-            AvailableCompatiblePatch: bestPatch is not null,
-            StagedCompatiblePatch: stagedFlag,
+            Checked: true,
+            CompatiblePatchAvailable: bestPatch is not null,
+            CompatiblePatchStaged: stagedFlag,
             StagedPatchPath: staged,
-            AvailableBreakingUpdate: bestBreaking is not null,
-            BreakingUpdateVersion: breakingVer,
+            BreakingUpdateAvailable: bestBreaking is not null,
+            BreakingVersion: breakingVer,
             StatusMessage: BuildStatusMessage(
                 bestPatch is not null, stagedFlag, bestPatchVer,
                 bestBreaking is not null, breakingVer, compatibleEngineTrack),
-            AllowedOfflineLaunch: false);
+            NetworkUnavailable: false);
     }
 
     private async Task<string> StageCompatiblePatchAsync(
@@ -349,12 +349,12 @@ public sealed class UpdateCoordinator
         // the final name.
         var partPath = EnsurePathWithin(stageDir, Path.Combine(stageDir, fileName + ".part"));
         var partMeta = new UpdatePartMeta(
-            TargetEngineId: patch.EngineId,
-            TargetVersion: patchVersion.ToString(),
-            SourceUrl: uri.ToString(),
-            ExpectedSha256Hex: patch.Sha256Hex,
-            TotalExpectedBytes: patch.FileSizeBytes,
-            ResumeOffsetBytes: 0,
+            EngineId: patch.EngineId,
+            Version: patchVersion.ToString(),
+            DownloadUrl: uri.ToString(),
+            Sha256Hex: patch.Sha256Hex,
+            ExpectedSizeBytes: patch.FileSizeBytes,
+            FileSizeBytes: 0,
             UpdatedAtUtc: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
         await UpdatePackageApplier.DownloadResumablePartAsync(
             uri, partPath, partMeta,

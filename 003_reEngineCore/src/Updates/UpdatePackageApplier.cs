@@ -258,8 +258,8 @@ public sealed class UpdatePackageApplier
             ? serverContentLength.Value + initialOffset
             : seedMeta.ExpectedSizeBytes;
 
-        await using (var net = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-        await using (var fs = new FileStream(partPath,
+        using (var net = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+        using (var fs = new FileStream(partPath,
                          append ? FileMode.Append : FileMode.Create,
                          FileAccess.Write,
                          FileShare.None,
@@ -290,7 +290,7 @@ public sealed class UpdatePackageApplier
         // SHA-256 verification
         if (!string.IsNullOrWhiteSpace(seedMeta.Sha256Hex))
         {
-            await using var fs = File.OpenRead(partPath);
+            using var fs = File.OpenRead(partPath);
             var hash = await SHA256.HashDataAsync(fs, ct).ConfigureAwait(false);
             var computed = Convert.ToHexString(hash).ToLowerInvariant();
             // The hash covers the whole file, resumed bytes included. On a mismatch the bad part
@@ -390,9 +390,8 @@ public sealed class UpdatePackageApplier
     {
         if (customHandler is null)
         {
-            var handler = new SocketsHttpHandler
+            var handler = new HttpClientHandler
             {
-                ConnectTimeout = TimeSpan.FromSeconds(10),
                 AutomaticDecompression = DecompressionMethods.All
             };
             var client0 = new HttpClient(handler, disposeHandler: true);

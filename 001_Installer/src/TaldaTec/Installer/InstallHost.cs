@@ -10,7 +10,7 @@ namespace TaldaTec.Installer;
 /// <summary>
 /// Partition-safe CLI + path math for per-game installs. One game seat per <c>games/</c> folder under the suite root.
 /// </summary>
-internal static class InstallerArgsAndContainment
+internal static partial class InstallerArgsAndContainment
 {
     internal const string AppId = "selvonia-outerfortress-cart-01";
     internal const string ModuleId = "selvonia-outerfortress-cart-01";
@@ -210,8 +210,9 @@ internal static class InstallerArgsAndContainment
                 continue;
             }
 
-            // Every non-value token is forwarded as typed, including ones not recognized below.
-            modularArgs.Add(tok);
+            // Every non-value token is forwarded as typed, including ones not recognized below;
+            // only --launch-after becomes --launch, the form Foundation's parser knows.
+            modularArgs.Add(key == "--launch-after" ? "--launch" : tok);
 
             if (key is "--silent" or "--quiet") { silent = true; continue; }
             if (key == "--dry-run") { dryRun = true; continue; }

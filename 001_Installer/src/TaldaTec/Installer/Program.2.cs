@@ -127,20 +127,18 @@ internal static class Program
         // auto-start, legacy migration, suite name and payload resource are always pinned
         // afterwards.
         var compiled= new InstallerAppDescriptor(
-            productSlug: "SelvoNia-OuterFortress-Cart-01",
-            productName: "SelvoNia OuterFortress (Cart) 01",
-            publisher: "IxriDor",
-            version: informationalVersion,
-            installedFileName: "SelvoNia-OuterFortress-Cart-01.exe",
-            description: "Clean-Room Static Recompilation Module (Cart 01) for reCart & reEngine",
-            embeddedPayloadResourceName: PayloadResourceName,
-            accentColorHex: "#F59E0B",
-            isOnlineSetup: false,
-            suiteName: "IxriDor",
-            platformName: "reEngine",
-            suiteRelativeChildPath: "IxriDor\\reEngine\\games\\SelvoNia-OuterFortress-Cart-01",
-            platformSegment: "lightweight",
-            requiresEgui: false) with {
+            ProductName: "SelvoNia-OuterFortress-Cart-01",
+            DisplayName: "SelvoNia OuterFortress (Cart) 01",
+            Publisher: "IxriDor",
+            Version: informationalVersion,
+            MainExecutableRelativePath: "SelvoNia-OuterFortress-Cart-01.exe",
+            Subtitle: "Clean-Room Static Recompilation Module (Cart 01) for reCart & reEngine",
+            EmbeddedPayloadResourceName: PayloadResourceName,
+            BrandAccentHex: "#F59E0B",
+            StudioName: "IxriDor",
+            SuiteName: "reEngine",
+            UmbrellaSubpath: "IxriDor\\reEngine\\games\\SelvoNia-OuterFortress-Cart-01",
+            DefaultProfile: "lightweight") with {
                 IconPath = IconResourceName,
                 LogoPath = LogoResourceName,
                 SurfaceBackdropHex = "#0E0E10",
@@ -273,8 +271,8 @@ internal static class Program
                         CancellationToken.None)
                     .GetAwaiter()
                     .GetResult();
-                Console.WriteLine(v.CliMessage);
-                return v.Verified ? 0 : 1;
+                Console.WriteLine(v.Message);
+                return v.Valid ? 0 : 1;
             }
 
             // The resolved offline bundle, including an auto-detected one, is passed on unless the
@@ -283,7 +281,7 @@ internal static class Program
             return StandardInstallerHost.Run(descriptor, verifyForwarded, typeof(Program).Assembly);
         }
 
-        if (host.Uninstall)
+        if (cli.Uninstall)
         {
             var updatedUninstallArgs = InstallerArgsAndContainment.ReplaceInstallDirArg(
                 host.ForwardedArgs,
@@ -332,14 +330,14 @@ internal static class Program
             {
                 var engine = CreateInstallerEngine(descriptor, ctx, typeof(Program).Assembly);
                 var opts = new InstallerInstallOptions(
-                    gameInstallDir: paths.GameInstallDir,
-                    createShortcuts: !cli.NoShortcuts,
-                    registerUninstall: false,
-                    payloadPath: cli.PayloadPath,
-                    profileId: profileId,
-                    reEngineInstallDir: reEngineInstallDir,
-                    primaryTargetFlag: "--reengine-dir",
-                    launchAfter: false) with { OfflineBundlePath = effectiveOfflineBundle };
+                    ExplicitInstallDir: paths.GameInstallDir,
+                    CreateShortcuts: !cli.NoShortcuts,
+                    RegisterAutoStart: false,
+                    ExternalPayloadPath: cli.PayloadPath,
+                    InstallProfile: profileId,
+                    SecondaryInstallDir: reEngineInstallDir,
+                    SecondaryFlagName: "--reengine-dir",
+                    MigrateLegacy: false) with { OfflineBundlePath = effectiveOfflineBundle };
                 var r = engine.InstallAsync(opts, CancellationToken.None, progress: null).GetAwaiter().GetResult();
                 Console.WriteLine(r.Message);
                 code = r.Success ? 0 : 1;
@@ -420,7 +418,7 @@ internal static class Program
         {
             schemaVersion = "selvonia-outerfortress-cart-01",
             module = "selvonia-outerfortress-cart-01",
-            displayName = descriptor.ProductName,
+            displayName = descriptor.DisplayName,
             version = descriptor.Version,
             completedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)
         };

@@ -280,6 +280,36 @@ internal static class InstallerSettingsAndRomPreserver
 
         return count;
     }
+
+    /// <summary>
+    /// Reads <c>installProfile</c> (only lightweight or full), <c>suiteInstallDir</c> and
+    /// <c>reEngineInstallDir</c> from <c>data\config\settings.json</c>, else <c>data\settings.json</c>.
+    /// </summary>
+    internal static bool TryReadSavedInstallSettings(string? dataDir, out string? profileId, out string? suiteDir, out string? reEngineDir)
+    {
+        profileId = suiteDir = reEngineDir = null;
+        if (string.IsNullOrWhiteSpace(dataDir)) return false;
+        var full = Path.GetFullPath(dataDir);
+        var path = Path.Combine(full, "config", "settings.json");
+        if (!File.Exists(path)) path = Path.Combine(full, "settings.json");
+        if (!File.Exists(path)) return false;
+        try
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(path));
+            if (doc.RootElement.ValueKind != JsonValueKind.Object) return false;
+            string? Read(string key) => doc.RootElement.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(v.GetString()) ? v.GetString()!.Trim() : null;
+            var profile = Read("installProfile")?.ToLowerInvariant();
+            profileId = profile is "lightweight" or "full" ? profile : null;
+            suiteDir = Read("suiteInstallDir") is { } s ? Path.GetFullPath(s) : null;
+            reEngineDir = Read("reEngineInstallDir") is { } r ? Path.GetFullPath(r) : null;
+        }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+
+        return profileId is not null || suiteDir is not null || reEngineDir is not null;
+    }
 }
 
 // ---------------------------------------------------------------------
@@ -304,11 +334,11 @@ internal static class InstallerWizardHost
         };
 
         var secondaryPicker = new SecondaryPathPickerOptions(
-            CliFlag: secondaryFlag ?? "--suite-dir",
+            FlagName: secondaryFlag ?? "--suite-dir",
             Label: string.Equals(secondaryFlag, "--reengine-dir", StringComparison.OrdinalIgnoreCase) ? "reEngine Directory:" : "reEngine Suite Root:",
-            Value: derivedSuiteRoot,
-            PlaceholderText: "%LOCALAPPDATA%\\Programs\\IxriDor\\reEngine",
-            Hint: "Parent IxriDor\\reEngine directory containing reEngine and side-by-side engines.");
+            DefaultPath: derivedSuiteRoot,
+            Placeholder: "%LOCALAPPDATA%\\Programs\\IxriDor\\reEngine",
+            Tooltip: "Parent IxriDor\\reEngine directory containing reEngine and side-by-side engines.");
 
         // With a manifest, the manifest supplies the brand values, but the fields below are still
         // forced so that profiles, executable and suite behave the same whichever branch runs.
