@@ -12,7 +12,11 @@ namespace reEngine.Installer;
 
 internal static class Program
 {
-    private static readonly string[] EmbeddedAssemblies = ["Foundation.Core", "Foundation.Installer", "Foundation.Retro", "reEngine.Core"];
+    private static readonly string[] EmbeddedAssemblies = ["Foundation.Core", "Foundation.Installer", "Foundation.Retro", "reEngine.Core",
+        // On .NET Framework and Mono, System.Text.Json and its dependencies are packages, not
+        // part of the runtime, so they ship the same way.
+        "System.Text.Json", "System.Text.Encodings.Web", "System.Memory", "System.Buffers", "System.Runtime.CompilerServices.Unsafe",
+        "System.Numerics.Vectors", "System.Threading.Tasks.Extensions", "Microsoft.Bcl.AsyncInterfaces", "System.ValueTuple"];
     private static readonly ConcurrentDictionary<string, Assembly> ResolvedAssemblies =
         new(StringComparer.OrdinalIgnoreCase);
 
