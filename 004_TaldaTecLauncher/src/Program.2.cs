@@ -34,6 +34,17 @@ internal static class Program
         "Foundation.Launcher",
         "Foundation.Retro",
         "reEngine.Core",
+        // On .NET Framework and Mono, System.Text.Json and its dependencies are packages, not
+        // part of the runtime, so they ship the same way.
+        "System.Text.Json",
+        "System.Text.Encodings.Web",
+        "System.Memory",
+        "System.Buffers",
+        "System.Runtime.CompilerServices.Unsafe",
+        "System.Numerics.Vectors",
+        "System.Threading.Tasks.Extensions",
+        "Microsoft.Bcl.AsyncInterfaces",
+        "System.ValueTuple",
         "reCart.Contracts"
     };
 
