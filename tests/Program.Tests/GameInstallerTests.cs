@@ -102,11 +102,29 @@ public sealed class GameInstallerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(suite, "games", "SelvoNia-OuterFortress-Cart-01", Exe)));
         Assert.Contains("\"installProfile\": \"full\"", Settings(_tmp.Sub("data")));
 
-        // The second run finds both and starts no setup; the saved profile makes it full again.
+        // The second run takes the saved profile (full), finds both and starts no setup.
         var started = 0;
         InstallerBootstrapHelper.ExternalBootstrapRunnerForTests = (_, _, _) => { started++; return Task.FromResult(1); };
         Assert.Equal(0, Run("--silent", "--suite-dir", suite, "--data-dir", _tmp.Sub("data")));
         Assert.Equal(0, started);
+        Assert.Contains("\"installProfile\": \"full\"", Settings(_tmp.Sub("data")));
+    }
+
+    [Fact]
+    public void LaunchStartsInstalledGame()
+    {
+        var suite = _tmp.Sub("suite");
+        Assert.Equal(0, Run("--silent", "--profile", "full", "--suite-dir", suite, "--data-dir", _tmp.Sub("data")));
+
+        // A run that keeps its data beside the game is not isolated, so it may start the game.
+        Environment.SetEnvironmentVariable("APP_ISOLATED_TEST", null);
+        var game = Path.Combine(suite, "games", "SelvoNia-OuterFortress-Cart-01");
+        Assert.Equal(0, Run("--silent", "--launch", "--suite-dir", suite, "--install-dir", game));
+
+        // The launcher starts the reCart player (the stand-in), which records its arguments.
+        var playerArgs = Path.Combine(game, "data", "logs", "reCart.args.txt");
+        for (var i = 0; i < 150 && !File.Exists(playerArgs); i++) Thread.Sleep(200);
+        Assert.True(File.Exists(playerArgs));
     }
 
     [Fact]
