@@ -4,11 +4,7 @@ namespace System.Windows.Forms
 {
     public enum HighDpiMode
     {
-        DpiUnaware,
-        SystemAware,
-        PerMonitor,
-        PerMonitorV2,
-        DpiUnawareGdiScaled
+        PerMonitorV2
     }
 
     public static class WinFormsCompat
@@ -22,13 +18,13 @@ namespace System.Windows.Forms
         extension(TextBox textBox)
         {
             /// <summary>net48 text boxes show no placeholder.</summary>
-            public string PlaceholderText { get => string.Empty; set { } }
+            public string PlaceholderText { set { } }
         }
 
         extension(FolderBrowserDialog dialog)
         {
             /// <summary>net48 dialogs always show the description inside the dialog.</summary>
-            public bool UseDescriptionForTitle { get => false; set { } }
+            public bool UseDescriptionForTitle { set { } }
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Foundation.Core;
 /// <summary>
 /// Outcome of <see cref="GranularSettingsManager.LoadOrSelfHeal{T}"/>.
 /// </summary>
-public sealed record SettingsLoadOutcome<T>(T Value, bool WasCreated, bool WasRecovered, IReadOnlyList<string> Diagnostics);
+public sealed record SettingsLoadOutcome<T>(T Value);
 
 /// <summary>
 /// Settings files under <c>&lt;data&gt;/config</c>: load or self-heal from <c>.bak</c> and history,
@@ -44,25 +44,23 @@ public sealed class GranularSettingsManager
     /// </summary>
     public SettingsLoadOutcome<T> LoadOrSelfHeal<T>(string path, Func<T> createDefault)
     {
-        var diagnostics = new List<string>();
         var exists = File.Exists(path);
-        if (exists && TryRead<T>(path, diagnostics, out var value))
-            return new SettingsLoadOutcome<T>(value, false, false, diagnostics);
+        if (exists && TryRead<T>(path, out var value))
+            return new SettingsLoadOutcome<T>(value);
 
         if (exists)
         {
             foreach (var candidate in new[] { path + ".bak" }.Concat(GetHistorySnapshots(Path.GetFileName(path))))
             {
-                if (File.Exists(candidate) && TryRead<T>(candidate, diagnostics, out var healed))
+                if (File.Exists(candidate) && TryRead<T>(candidate, out var healed))
                 {
-                    diagnostics.Add($"Recovered '{Path.GetFileName(path)}' from '{Path.GetFileName(candidate)}'.");
                     SaveAtomically(path, healed);
-                    return new SettingsLoadOutcome<T>(healed, false, true, diagnostics);
+                    return new SettingsLoadOutcome<T>(healed);
                 }
             }
         }
 
-        return new SettingsLoadOutcome<T>(createDefault(), true, false, diagnostics);
+        return new SettingsLoadOutcome<T>(createDefault());
     }
 
     /// <summary>
@@ -105,7 +103,7 @@ public sealed class GranularSettingsManager
             File.Delete(old);
     }
 
-    private static bool TryRead<T>(string path, List<string> diagnostics, out T value)
+    private static bool TryRead<T>(string path, out T value)
     {
         value = default!;
         try
@@ -118,7 +116,6 @@ public sealed class GranularSettingsManager
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
-            diagnostics.Add($"'{Path.GetFileName(path)}' is unreadable ({ex.Message}).");
             return false;
         }
     }

@@ -90,8 +90,6 @@ namespace System
 
             public string[] Split(char separator, int count, StringSplitOptions options = StringSplitOptions.None) => s.Split([separator], count, options);
 
-            public string TrimStart(char trimChar) => s.TrimStart([trimChar]);
-
             public string[] Split(char separator, StringSplitOptions options = StringSplitOptions.None)
             {
                 var parts = s.Split([separator]).Select(p => ((int)options & 2) != 0 ? p.Trim() : p);
@@ -199,12 +197,6 @@ namespace System.IO
 
             public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) =>
                 new(stream.WriteAsync(buffer.ToArray(), 0, buffer.Length, cancellationToken));
-
-            public void ReadExactly(byte[] buffer)
-            {
-                for (int read = 0, n; read < buffer.Length; read += n)
-                    if ((n = stream.Read(buffer, read, buffer.Length - read)) == 0) throw new EndOfStreamException();
-            }
         }
 
         extension(TextReader reader)

@@ -433,10 +433,7 @@ public sealed class ReEngineCoreTests
     {
         using var tmp = new TempDir();
         var coordinator = new UpdateCoordinator(tmp.Sub("data"));
-        var created = coordinator.LoadSettings();
-        Assert.True(created.WasCreated);
-
-        var settings = created.Value;
+        var settings = coordinator.LoadSettings().Value;
         settings.LastUpdateFeedUrl = "https://feed.example.invalid/one.json";
         coordinator.SaveSettings(settings);
         settings.LastUpdateFeedUrl = "https://feed.example.invalid/two.json";
@@ -446,7 +443,6 @@ public sealed class ReEngineCoreTests
         var path = tmp.Sub("data", "config", "settings.json");
         File.WriteAllText(path, "{ broken");
         var healed = coordinator.LoadSettings();
-        Assert.True(healed.WasRecovered);
         Assert.Equal("https://feed.example.invalid/one.json", healed.Value.LastUpdateFeedUrl);
         Assert.Contains("one.json", File.ReadAllText(path));
     }
