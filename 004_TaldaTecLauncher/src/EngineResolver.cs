@@ -9,6 +9,7 @@ internal sealed record PlayerResolution(string? PlayerExecutablePath, string Dia
 /// <summary>
 /// Finds the reCart player in the suite's engines folders: <c>--reengine-dir</c>, <c>--suite-dir</c>,
 /// the bundle layout (<c>&lt;suite&gt;\games\&lt;game&gt;</c>) and the default suite under the local programs folder.
+/// A player that is this launcher itself is refused at launch, not here.
 /// </summary>
 internal static class EngineResolver
 {
@@ -40,9 +41,6 @@ internal static class EngineResolver
             detail = "searched " + string.Join(", ", roots);
         else if (version!.Value.CompareTo(minVersion) < 0)
             detail = $"found v{version} at '{exe}'";
-        else if (!string.IsNullOrWhiteSpace(selfPath)
-                 && string.Equals(Path.GetFullPath(exe), Path.GetFullPath(selfPath), StringComparison.OrdinalIgnoreCase))
-            detail = $"'{exe}' is this launcher";
         else
             return new PlayerResolution(exe, $"reCart v{version} at '{exe}'.");
 

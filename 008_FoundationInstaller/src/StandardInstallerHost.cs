@@ -297,7 +297,7 @@ namespace Foundation.Installer
         }
 
         /// <summary>A --profile other than the usage's lightweight, full or custom is an argument error.</summary>
-        public static void ValidateProfileOrThrow(string? profileId)
+        private static void ValidateProfileOrThrow(string? profileId)
         {
             if (!string.IsNullOrWhiteSpace(profileId) && !new[] { "lightweight", "full", "custom" }.Contains(profileId.Trim(), StringComparer.OrdinalIgnoreCase))
                 throw new ArgumentException($"Invalid --profile '{profileId}'. Expected lightweight, full or custom.");

@@ -48,14 +48,11 @@ public static partial class SafeNetworkTransfer
 
             string actual;
             using (var stream = File.OpenRead(partPath))
-            using (var sha = SHA256.Create())
-                actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+                actual = Convert.ToHexString(SHA256.HashData(stream));
             if (!string.Equals(actual, expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"Download '{source}' SHA-256 {actual} does not match the pinned {expectedSha256}.");
 
-            if (File.Exists(destinationPath))
-                File.Delete(destinationPath);
-            File.Move(partPath, destinationPath);
+            File.Move(partPath, destinationPath, overwrite: true);
             return new SafeTransferResult(destinationPath);
         }
         finally

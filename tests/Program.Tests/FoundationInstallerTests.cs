@@ -197,8 +197,7 @@ public sealed class FoundationInstallerTests : IDisposable
     public async Task OnlineSetup_DownloadsPinnedPayloadOverLoopback_WrongHashRefused()
     {
         var bytes = File.ReadAllBytes(MakePayload());
-        string sha;
-        using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

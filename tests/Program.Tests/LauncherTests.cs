@@ -8,32 +8,14 @@ namespace Program.Tests;
 
 /// <summary>The game launcher (004) through Program.Run, against a suite holding the stand-in reCart player.</summary>
 [Collection(ProcessStateCollection.Name)]
-public sealed class LauncherTests : IDisposable
+public sealed class LauncherTests() : ProgramRunTests("APP_ISOLATED_TEST", "SELVONIA_OUTERFORTRESS_CART_01_DATA_DIR", "DATA_DIR", "APP_HOME")
 {
-    private static readonly string[] EnvNames = { "APP_ISOLATED_TEST", "SELVONIA_OUTERFORTRESS_CART_01_DATA_DIR", "DATA_DIR", "APP_HOME" };
-    private readonly Dictionary<string, string?> _savedEnv = EnvNames.ToDictionary(n => n, Environment.GetEnvironmentVariable);
-    private readonly TextWriter _out = Console.Out, _err = Console.Error;
-    private readonly StringWriter _stdout = new(), _stderr = new();
-    private readonly TempDir _t = new();
-
-    public LauncherTests()
+    public override void Dispose()
     {
-        foreach (var n in EnvNames) Environment.SetEnvironmentVariable(n, null);
-        Environment.SetEnvironmentVariable("APP_ISOLATED_TEST", "1");
-        Console.SetOut(_stdout);
-        Console.SetError(_stderr);
-    }
-
-    public void Dispose()
-    {
-        Console.SetOut(_out);
-        Console.SetError(_err);
         LauncherProgram.LaunchSeamForTests = null;
-        foreach (var kv in _savedEnv) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-        _t.Dispose();
+        base.Dispose();
     }
 
-    private string Data => _t.Sub("data");
     private string GameDir => _t.Sub("suite", "games", "selvonia");
 
     /// <summary>The reCart setup's layout: &lt;suite&gt;/engines/reCart/&lt;version&gt;/reCart.exe.</summary>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Xunit;
 using ReCartSetup = reCart.Installer.Program;
@@ -7,33 +6,9 @@ namespace Program.Tests;
 
 /// <summary>The cartridge runtime's setup (002) through Program.RunMain, installing its embedded payload (the stand-in player) side by side in a suite in temp folders.</summary>
 [Collection(ProcessStateCollection.Name)]
-public sealed class ReCartInstallerTests : IDisposable
+public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST", "RECART_INSTALL_DIR")
 {
-    private static readonly string[] EnvNames = { "APP_ISOLATED_TEST", "RECART_INSTALL_DIR" };
-    private readonly Dictionary<string, string?> _savedEnv = EnvNames.ToDictionary(n => n, Environment.GetEnvironmentVariable);
-    private readonly TextWriter _out = Console.Out, _err = Console.Error;
-    private readonly StringWriter _stdout = new(), _stderr = new();
-    private readonly TempDir _t = new();
-
-    public ReCartInstallerTests()
-    {
-        foreach (var n in EnvNames) Environment.SetEnvironmentVariable(n, null);
-        Environment.SetEnvironmentVariable("APP_ISOLATED_TEST", "1");
-        Console.SetOut(_stdout);
-        Console.SetError(_stderr);
-    }
-
-    public void Dispose()
-    {
-        Console.SetOut(_out);
-        Console.SetError(_err);
-        foreach (var kv in _savedEnv) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-        _t.Dispose();
-    }
-
     // Isolated runs must stay inside the data dir, so every suite lies below it.
-    private string Data => _t.Sub("data");
-
     private string InData(params string[] parts) => Path.Combine([Data, .. parts]);
 
     private static string Engine(string suite) => Path.Combine(suite, "engines", "reCart", "v0.1.3");
@@ -160,19 +135,5 @@ public sealed class ReCartInstallerTests : IDisposable
         Assert.False(File.Exists(Path.Combine(dir, "reCart.exe")));
         Assert.False(File.Exists(Path.Combine(dir, ".ready")));
         Assert.False(File.Exists(Path.Combine(dir, "engine.manifest.json")));
-    }
-
-    private int Mono(string exe, params string[] args)
-    {
-        var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.EnvironmentVariables["APP_ISOLATED_TEST"] = "1";
-        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-        psi.Arguments = string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""));
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEndAsync();
-        var error = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        _stdout.Write(output.Result + error);
-        return p.ExitCode;
     }
 }

@@ -43,10 +43,10 @@ public sealed class ReEngineCoreTests
     }
 
     /// <summary>Serves fixed answers by URL, so no test touches the network.</summary>
-    private sealed class FakeHandler(Func<Uri, HttpResponseMessage> answer) : HttpMessageHandler
+    private sealed class FakeHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(answer(request.RequestUri!));
+            Task.FromResult(answer(request));
     }
 
     private static HttpResponseMessage Ok(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
@@ -462,7 +462,7 @@ public sealed class ReEngineCoreTests
               {"engineId":"reCart","version":"0.1.4","downloadUrl":"https://updates.example.invalid/reCart-0.1.4.zip","sha256Hex":"","fileSizeBytes":1},
               {"engineId":"reCart","version":"0.2.0","downloadUrl":"https://updates.example.invalid/reCart-0.2.0.zip","sha256Hex":"","fileSizeBytes":1}]}
             """);
-        var handler = new FakeHandler(uri => uri.AbsolutePath.EndsWith("0.1.5.zip") ? Ok(patch) : new HttpResponseMessage(HttpStatusCode.NotFound));
+        var handler = new FakeHandler(req => req.RequestUri!.AbsolutePath.EndsWith("0.1.5.zip") ? Ok(patch) : new HttpResponseMessage(HttpStatusCode.NotFound));
         var settings = new ReEngineSettings();
         SemVer.TryParse("0.1.3", out var installed);
 
@@ -528,7 +528,7 @@ public sealed class ReEngineCoreTests
         var meta = new UpdatePartMeta("reCart", "0.1.5", url.ToString(), Sha256Hex(body), body.Length, 4, "t");
         File.WriteAllText(part + ".meta.json", System.Text.Json.JsonSerializer.Serialize(meta));
         long? rangeFrom = null;
-        var handler = new FakeHandlerWithRequest(req =>
+        var handler = new FakeHandler(req =>
         {
             rangeFrom = req.Headers.Range?.Ranges.Single().From;
             return new HttpResponseMessage(HttpStatusCode.PartialContent) { Content = new ByteArrayContent(body.Skip(4).ToArray()) };
@@ -542,12 +542,6 @@ public sealed class ReEngineCoreTests
         var wrong = meta with { Sha256Hex = new string('0', 64) };
         await Assert.ThrowsAsync<InvalidDataException>(() =>
             UpdatePackageApplier.DownloadResumablePartAsync(url, part, wrong, new FakeHandler(_ => Ok(body))));
-    }
-
-    private sealed class FakeHandlerWithRequest(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(answer(request));
     }
 
     // ---- 11. Update apply ----

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Xunit;
 using ReEngineSetup = reEngine.Installer.Program;
@@ -8,32 +6,8 @@ namespace Program.Tests;
 
 /// <summary>The engine's setup (006) through Program.RunMain, installing its embedded payload (the stand-in engine) into temp folders.</summary>
 [Collection(ProcessStateCollection.Name)]
-public sealed class ReEngineInstallerTests : IDisposable
+public sealed class ReEngineInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST", "REENGINE_LEGACY_DIR", "REENGINE_INSTALL_DIR")
 {
-    private static readonly string[] EnvNames = { "APP_ISOLATED_TEST", "REENGINE_LEGACY_DIR", "REENGINE_INSTALL_DIR" };
-    private readonly Dictionary<string, string?> _savedEnv = EnvNames.ToDictionary(n => n, Environment.GetEnvironmentVariable);
-    private readonly TextWriter _out = Console.Out, _err = Console.Error;
-    private readonly StringWriter _stdout = new(), _stderr = new();
-    private readonly TempDir _t = new();
-
-    public ReEngineInstallerTests()
-    {
-        foreach (var n in EnvNames) Environment.SetEnvironmentVariable(n, null);
-        Environment.SetEnvironmentVariable("APP_ISOLATED_TEST", "1");
-        Console.SetOut(_stdout);
-        Console.SetError(_stderr);
-    }
-
-    public void Dispose()
-    {
-        Console.SetOut(_out);
-        Console.SetError(_err);
-        foreach (var kv in _savedEnv) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-        _t.Dispose();
-    }
-
-    private string Data => _t.Sub("data");
-
     private int Run(params string[] args) => ReEngineSetup.RunMain([.. args, "--data-dir", Data]);
 
     private static JsonObject Settings(string installDir) =>
@@ -173,19 +147,5 @@ public sealed class ReEngineInstallerTests : IDisposable
         var log = Path.Combine(dir, "reEngine.args.txt");
         for (int i = 0; i < 300 && !File.Exists(log); i++) Thread.Sleep(100);
         Assert.True(File.Exists(log));
-    }
-
-    private int Mono(string exe, params string[] args)
-    {
-        var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.EnvironmentVariables["APP_ISOLATED_TEST"] = "1";
-        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-        psi.Arguments = string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""));
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEndAsync();
-        var error = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        _stdout.Write(output.Result + error);
-        return p.ExitCode;
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace Program.Tests;
@@ -25,5 +26,51 @@ public sealed class TempDir : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
+
+/// <summary>
+/// Base of the tests that run a program in process: clears the given environment variables (then sets
+/// APP_ISOLATED_TEST=1), captures the console and gives a TempDir; all are restored afterwards.
+/// </summary>
+public abstract class ProgramRunTests : IDisposable
+{
+    private readonly Dictionary<string, string?> _savedEnv;
+    private readonly TextWriter _out = Console.Out, _err = Console.Error;
+    protected readonly StringWriter _stdout = new(), _stderr = new();
+    protected readonly TempDir _t = new();
+
+    protected ProgramRunTests(params string[] envNames)
+    {
+        _savedEnv = envNames.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+        foreach (var n in envNames) Environment.SetEnvironmentVariable(n, null);
+        Environment.SetEnvironmentVariable("APP_ISOLATED_TEST", "1");
+        Console.SetOut(_stdout);
+        Console.SetError(_stderr);
+    }
+
+    protected string Data => _t.Sub("data");
+
+    public virtual void Dispose()
+    {
+        Console.SetOut(_out);
+        Console.SetError(_err);
+        foreach (var kv in _savedEnv) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+        _t.Dispose();
+    }
+
+    /// <summary>Runs an exe under mono as an isolated test run; its output goes to the captured stdout.</summary>
+    protected int Mono(string exe, params string[] args)
+    {
+        var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.EnvironmentVariables["APP_ISOLATED_TEST"] = "1";
+        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+        psi.Arguments = string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""));
+        using var p = Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        var error = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        _stdout.Write(output.Result + error);
+        return p.ExitCode;
     }
 }

@@ -8,16 +8,12 @@ namespace reEngine.Core.Execution;
 /// </summary>
 public static class ExecutionTierPolicy
 {
-    private static readonly string[] KnownTiers = ["staticAotOnly", "aotWithJitFallback", "aotWithThreadedIr", "jitBringup", "interpreterOracle"];
-
-    private static ExecutionTierScope GetScope(string tier) =>
-        string.Equals(tier, "interpreterOracle", StringComparison.OrdinalIgnoreCase) ? ExecutionTierScope.AllowCliOnly : ExecutionTierScope.PersistedSetting;
+    private static readonly string[] PersistableTiers = ["staticAotOnly", "aotWithJitFallback", "aotWithThreadedIr", "jitBringup"];
 
     /// <summary>Unknown or CLI-only tiers become <c>staticAotOnly</c>; <c>jitBringup</c> turns JIT on.</summary>
     public static void EnforcePersistenceInvariants(ReEngineSettings settings)
     {
-        var tier = KnownTiers.FirstOrDefault(t => string.Equals(t, settings.ExecutionTierMode?.Trim(), StringComparison.OrdinalIgnoreCase));
-        settings.ExecutionTierMode = tier is null || GetScope(tier) == ExecutionTierScope.AllowCliOnly ? "staticAotOnly" : tier;
+        settings.ExecutionTierMode = PersistableTiers.FirstOrDefault(t => string.Equals(t, settings.ExecutionTierMode?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "staticAotOnly";
         if (settings.ExecutionTierMode == "jitBringup")
             settings.IsJitEnabled = true;
     }

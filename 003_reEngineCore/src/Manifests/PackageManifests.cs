@@ -22,27 +22,17 @@ public sealed class DecompPackageManifest
 }
 
 /// <summary>
-/// The engine-side projection of a <c>.recomp</c> module manifest (<c>module.recomp.json</c>);
-/// fields it does not model, such as <c>expectedSha256</c>, stay in <see cref="ExtensionData"/>.
+/// The engine-side projection of a <c>.recomp</c> module manifest (<c>module.recomp.json</c>), read
+/// case-insensitively from camelCase JSON; fields it does not model, such as <c>expectedSha256</c>,
+/// stay in <see cref="ExtensionData"/>.
 /// </summary>
 public sealed class RecompPackageManifest
 {
-    [JsonPropertyName("moduleId")]
     public string ModuleId { get; set; } = string.Empty;
-
-    [JsonPropertyName("engineId")]
     public string EngineId { get; set; } = string.Empty;
-
-    [JsonPropertyName("engineVersion")]
     public string EngineVersion { get; set; } = string.Empty;
-
-    [JsonPropertyName("compatibleEngineTrack")]
     public string? CompatibleEngineTrack { get; set; }
-
-    [JsonPropertyName("supportedEngineTracks")]
     public List<string>? SupportedEngineTracks { get; set; }
-
-    [JsonPropertyName("preloadRomDir")]
     public string PreloadRomDir { get; set; } = "data/rom";
 
     [JsonExtensionData]
