@@ -193,7 +193,8 @@ internal static class LauncherCliAndContainment
 
             if (token.Equals("--help", StringComparison.OrdinalIgnoreCase) ||
                 token.Equals("-h", StringComparison.OrdinalIgnoreCase) ||
-                token.Equals("/?", StringComparison.OrdinalIgnoreCase))
+                token.Equals("/?", StringComparison.OrdinalIgnoreCase) ||
+                token.Equals("help", StringComparison.OrdinalIgnoreCase))
             {
                 state.Help = true;
                 continue;

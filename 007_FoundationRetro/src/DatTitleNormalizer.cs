@@ -68,8 +68,9 @@ public static class DatTitleNormalizer
         // Uses the compound extension so "Game.nkit.iso" loses both parts; if the whole name is
         // the extension, it falls back to the plain extension strip.
         var nameNoExt = ext.Length > 0 && baseName.Length > ext.Length ? baseName[..^ext.Length] : Path.GetFileNameWithoutExtension(baseName);
-        // A dot followed by spaces or tags is part of the title ("Dr. Mario (Japan, USA)"), not an extension.
-        if (ext.IndexOfAny([' ', '(', '[']) >= 0) (ext, nameNoExt) = ("", baseName);
+        // A dot followed by spaces or tags ("Dr. Mario (Japan, USA)"), or inside the last tag ("(v1.1)"),
+        // is part of the name, not an extension.
+        if (ext.IndexOfAny([' ', '(', '[', ')', ']']) >= 0) (ext, nameNoExt) = ("", baseName);
 
         var meta = new ParsedRomFilenameMetadata
         {

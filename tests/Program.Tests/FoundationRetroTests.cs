@@ -112,6 +112,9 @@ public sealed class FoundationRetroTests : IDisposable
 
         var noExt = DatTitleNormalizer.ParseFilename("Dr. Mario (Japan) (Disc 2)");
         Assert.Equal(("Dr. Mario", "Japan", 2), (noExt.CleanTitle, noExt.Region, noExt.DiscNumber));
+        // A dot inside the last tag is no extension.
+        var dotted = DatTitleNormalizer.ParseFilename("Final Fantasy VII (USA) (Disc 1) (v1.1)");
+        Assert.Equal(("v1.1", false), (dotted.Revision, dotted.HasMalformedTags));
 
         Assert.Equal(DatTitleNormalizer.NormalizeTitleKey("Dr. Mario"), DatTitleNormalizer.NormalizeTitleKey("dr mario"));
     }

@@ -81,7 +81,8 @@ public sealed class LauncherTests() : ProgramRunTests("APP_ISOLATED_TEST", "SELV
         Assert.Contains("--automation-port", _stderr.ToString());
         Assert.Equal(2, Run("--data-dir", Data, "--scale"));
         Assert.Contains("Launcher argument error", _stderr.ToString());
-        Assert.Equal(0, Run("--help"));
+        // Bare "help" is help too, not a package path.
+        Assert.Equal(0, Run("help"));
         Assert.Contains("Usage:", _stdout.ToString());
         Assert.Equal(0, Run("--version"));
         Assert.Contains("SelvoNia OuterFortress (Cart) 01 v0.1.0 (selvonia-outerfortress-cart-01)", _stdout.ToString());

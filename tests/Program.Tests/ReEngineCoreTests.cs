@@ -493,6 +493,12 @@ public sealed class ReEngineCoreTests
         Assert.True(ok.Outcomes.Single().CompatiblePatchAvailable);
         Assert.True(File.Exists(tmp.Sub("data", "cache", "update_feed.json")));
 
+        // A leftover .part longer than the feed gets 416 for its Range; it is dropped and the feed fetched whole.
+        File.WriteAllBytes(tmp.Sub("data", "cache", "update_feed.json.part"), new byte[500]);
+        var resumed = await coordinator.CheckAllInstalledEnginesAsync(settings, [], url,
+            new FakeHandler(req => req.Headers.Range is null ? Ok(feed) : new HttpResponseMessage(HttpStatusCode.RequestedRangeNotSatisfiable)));
+        Assert.True(resumed.Outcomes.Single().CompatiblePatchAvailable, resumed.SummaryMessage);
+
         var notFound = await coordinator.CheckAllInstalledEnginesAsync(settings, [], url, new FakeHandler(_ => new HttpResponseMessage(HttpStatusCode.NotFound)));
         Assert.True(notFound.SweepExecuted);
         Assert.False(notFound.NetworkUnavailable);
