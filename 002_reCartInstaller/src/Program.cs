@@ -667,7 +667,7 @@ internal static class Program
         {
             // Profile choices and the suite picker always come from here and override whatever the
             // manifest supplies.
-            return InstallerManifestStore.ToThemeOptions(manifest, suggestedChild) with
+            return InstallerManifestStore.ToThemeOptions(manifest, suggestedChild, reCart.Contracts.CartEngineConstants.Version) with
             {
                 AllowAutoStart = false,
                 BootstrapSharedSuiteDaemon = false,

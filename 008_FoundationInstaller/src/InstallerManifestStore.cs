@@ -1,8 +1,10 @@
 namespace Foundation.Installer;
 
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 /// <summary>
 /// Loads <c>installer.manifest.json</c> and applies it to a descriptor or theme.
@@ -11,6 +13,9 @@ public static class InstallerManifestStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
+    /// <summary>The JSON keys each loaded manifest sets, so its record defaults override nothing.</summary>
+    private static readonly ConditionalWeakTable<InstallerMarkupManifest, HashSet<string>> JsonKeys = new();
+
     /// <summary>The file beside the program first, else an embedded resource ending in the name; null when missing or invalid.</summary>
     public static InstallerMarkupManifest? TryLoadFromDirectoryOrAssembly(string directory, Assembly assembly, string fileName)
     {
@@ -18,14 +23,14 @@ public static class InstallerManifestStore
         {
             var path = Path.Combine(directory, fileName);
             if (File.Exists(path))
-                return JsonSerializer.Deserialize<InstallerMarkupManifest>(File.ReadAllText(path, Encoding.UTF8), JsonOptions);
+                return Parse(File.ReadAllText(path, Encoding.UTF8));
 
             var resource = assembly?.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(fileName, StringComparison.OrdinalIgnoreCase));
             if (resource is null)
                 return null;
             using var stream = assembly!.GetManifestResourceStream(resource)!;
             using var reader = new StreamReader(stream, Encoding.UTF8);
-            return JsonSerializer.Deserialize<InstallerMarkupManifest>(reader.ReadToEnd(), JsonOptions);
+            return Parse(reader.ReadToEnd());
         }
         catch (Exception)
         {
@@ -33,12 +38,23 @@ public static class InstallerManifestStore
         }
     }
 
+    private static InstallerMarkupManifest? Parse(string json)
+    {
+        var manifest = JsonSerializer.Deserialize<InstallerMarkupManifest>(json, JsonOptions);
+        if (manifest is not null && JsonNode.Parse(json) is JsonObject fields)
+            JsonKeys.Add(manifest, new HashSet<string>(fields.Select(f => f.Key), StringComparer.OrdinalIgnoreCase));
+        return manifest;
+    }
+
+    private static bool Sets(InstallerMarkupManifest manifest, string jsonKey) => JsonKeys.TryGetValue(manifest, out var keys) && keys.Contains(jsonKey);
+
     /// <summary>Merges the manifest's non-empty fields into the descriptor.</summary>
     public static InstallerAppDescriptor ApplyToDescriptor(InstallerAppDescriptor descriptor, InstallerMarkupManifest manifest)
     {
         return descriptor with
         {
             DisplayName = Pick(manifest.DisplayName ?? manifest.AppTitle, descriptor.DisplayName)!,
+            Version = Pick(manifest.Version, descriptor.Version)!,
             Publisher = Pick(manifest.Publisher, descriptor.Publisher)!,
             Subtitle = Pick(manifest.Subtitle, descriptor.Subtitle),
             StudioName = Pick(manifest.StudioName, descriptor.StudioName),
@@ -52,28 +68,28 @@ public static class InstallerManifestStore
             SurfaceCardHex = Pick(manifest.Theme?.Surface, descriptor.SurfaceCardHex),
             TextPrimaryHex = Pick(manifest.Theme?.Text, descriptor.TextPrimaryHex),
             BorderHex = Pick(manifest.Theme?.Border, descriptor.BorderHex),
-            LayoutMode = NormalizeLayoutMode(manifest.LayoutMode),
-            SupportedProfiles = NormalizeSupportedProfiles(manifest.SupportedProfiles),
-            DefaultProfile = Pick(manifest.DefaultProfile, descriptor.DefaultProfile),
-            Buttons = manifest.Buttons ?? descriptor.Buttons,
+            LayoutMode = Sets(manifest, "layoutMode") ? NormalizeLayoutMode(manifest.LayoutMode) : descriptor.LayoutMode,
+            SupportedProfiles = Sets(manifest, "supportedProfiles") ? NormalizeSupportedProfiles(manifest.SupportedProfiles) : descriptor.SupportedProfiles,
+            DefaultProfile = Sets(manifest, "defaultProfile") ? Pick(manifest.DefaultProfile, descriptor.DefaultProfile) : descriptor.DefaultProfile,
+            Buttons = Sets(manifest, "buttons") ? manifest.Buttons ?? descriptor.Buttons : descriptor.Buttons,
             Tooltips = manifest.Tooltips is { Count: > 0 } ? manifest.Tooltips : descriptor.Tooltips,
             SecondaryPickers = manifest.SecondaryPickers is { Count: > 0 } ? ToPickers(manifest) : descriptor.SecondaryPickers,
             AllowAutoStart = manifest.AllowAutoStart ?? descriptor.AllowAutoStart,
             AllowLegacyMigration = manifest.AllowLegacyMigration ?? descriptor.AllowLegacyMigration,
-            InstallerDeliveryKind = Pick(manifest.InstallerDeliveryKind, descriptor.InstallerDeliveryKind)!,
+            InstallerDeliveryKind = Sets(manifest, "installerDeliveryKind") ? Pick(manifest.InstallerDeliveryKind, descriptor.InstallerDeliveryKind)! : descriptor.InstallerDeliveryKind,
             PayloadDownloadUrl = Pick(manifest.PayloadDownloadUrl, descriptor.PayloadDownloadUrl),
             PayloadAssets = manifest.PayloadAssets is { Count: > 0 } ? manifest.PayloadAssets : descriptor.PayloadAssets,
         };
     }
 
-    /// <summary>A wizard theme for <see cref="InstallerEngineCore"/> built from the manifest.</summary>
-    public static InstallerThemeOptions ToThemeOptions(InstallerMarkupManifest manifest, string defaultInstallDir)
+    /// <summary>A wizard theme for <see cref="InstallerEngineCore"/> built from the manifest; the setup's own version stands where it sets none.</summary>
+    public static InstallerThemeOptions ToThemeOptions(InstallerMarkupManifest manifest, string defaultInstallDir, string? fallbackVersion = null)
     {
         var theme = new InstallerThemeOptions
         {
             AppId = manifest.AppId,
             DisplayName = manifest.EffectiveDisplayName,
-            Version = manifest.Version,
+            Version = Pick(manifest.Version, fallbackVersion) ?? string.Empty,
             DefaultInstallDir = defaultInstallDir,
             SuiteName = manifest.SuiteName,
             UmbrellaSubpath = manifest.UmbrellaSubpath,

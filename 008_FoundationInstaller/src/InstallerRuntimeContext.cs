@@ -16,6 +16,7 @@ public sealed class InstallerRuntimeContext
         DataDirectory = string.IsNullOrWhiteSpace(dataDirectory) ? null : Path.GetFullPath(dataDirectory);
         ConfigFilePath = string.IsNullOrWhiteSpace(configPath) ? null : Path.GetFullPath(configPath);
         LogDirectory = string.IsNullOrWhiteSpace(logDirectory) ? null : Path.GetFullPath(logDirectory);
+        _createLogDirectoryOnWrite = LogDirectory is not null;
         DryRun = dryRun;
         if (ConfigFilePath is not null && File.Exists(ConfigFilePath))
             ConfigOverride = JsonSerializer.Deserialize<InstallerConfigOverride>(File.ReadAllText(ConfigFilePath, Encoding.UTF8));
@@ -29,6 +30,7 @@ public sealed class InstallerRuntimeContext
     public InstallerConfigOverride? ConfigOverride { get; }
     public SandboxResolution Sandbox { get; } = SandboxResolution.Inactive;
     public IPlatformRegistry Registry { get; }
+    private bool _createLogDirectoryOnWrite;
 
     public bool IsIsolatedTestProcess =>
         Environment.GetEnvironmentVariable("APP_ISOLATED_TEST")?.Trim() is { } v
@@ -50,24 +52,33 @@ public sealed class InstallerRuntimeContext
 
     public static bool IsSafeIsolatedInstallDirectory(string candidateDir) => FileLockRetryHelper.IsSafeIsolatedInstallDirectory(candidateDir);
 
-    /// <summary>Without <c>--log-dir</c>, logs go to <c>&lt;installDir&gt;/logs</c>; a dry run creates nothing.</summary>
+    /// <summary>
+    /// Without <c>--log-dir</c>, logs go to <c>&lt;installDir&gt;/logs</c>; a dry run creates nothing,
+    /// and for an install folder that is not there yet the log folder waits for the first line.
+    /// </summary>
     public void EnsureDefaultLogDirectory(string installDir)
     {
         LogDirectory ??= Path.Combine(installDir, "logs");
-        if (!DryRun)
+        if (DryRun || !Directory.Exists(installDir))
+            _createLogDirectoryOnWrite = true;
+        else
             Directory.CreateDirectory(LogDirectory);
     }
 
     /// <summary>
-    /// Appends one line to <c>installer.log</c> in an existing log folder, opening and closing the
-    /// file each time (an uninstall may purge the folder mid-run); a dry run writes nothing.
+    /// Appends one line to <c>installer.log</c>, opening and closing the file each time; the log
+    /// folder is created once, by the first line when none was made before, and not again once
+    /// removed (an uninstall may purge it mid-run); a dry run writes nothing.
     /// </summary>
     public void WriteLog(string level, string message)
     {
-        if (LogDirectory is null || DryRun || !Directory.Exists(LogDirectory))
+        if (LogDirectory is null || DryRun || (!_createLogDirectoryOnWrite && !Directory.Exists(LogDirectory)))
             return;
         try
         {
+            if (_createLogDirectoryOnWrite)
+                Directory.CreateDirectory(LogDirectory);
+            _createLogDirectoryOnWrite = false;
             File.AppendAllText(Path.Combine(LogDirectory, "installer.log"), $"[{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z] [{level}] {message}{Environment.NewLine}", Encoding.UTF8);
         }
         catch (IOException) { }

@@ -53,14 +53,16 @@ public sealed class FoundationInstallerTests : IDisposable
         var original = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
+        string version;
         try
         {
-            Assert.Equal(0, Run("--help").ExitCode);
             Assert.Equal(0, Run("--version").ExitCode);
+            version = output.ToString();
+            Assert.Equal(0, Run("--help").ExitCode);
         }
         finally { Console.SetOut(original); }
         Assert.Contains("Usage: Demo-Setup.exe", output.ToString());
-        Assert.Contains("1.0.0", output.ToString());
+        Assert.Equal("1.0.0", version.Trim());
     }
 
     [Fact]

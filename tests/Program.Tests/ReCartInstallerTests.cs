@@ -41,6 +41,30 @@ public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST"
     }
 
     [Fact]
+    public void A_manifest_beside_a_setup_overrides_only_what_it_sets()
+    {
+        // reCart: a manifest without a version keeps the setup's own; reEngine: a manifest version is applied.
+        string Setup(string exe, string manifest)
+        {
+            var copy = _t.Sub(exe, exe);
+            Directory.CreateDirectory(_t.Sub(exe));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, exe), copy);
+            File.WriteAllText(_t.Sub(exe, "installer.manifest.json"), manifest);
+            return copy;
+        }
+
+        var reCart = Setup("reCart.Installer.exe", "{\"displayName\":\"X\"}");
+        Assert.Equal(0, Mono(reCart, "--version"));
+        Assert.Equal("0.1.3", _stdout.ToString().Trim());
+        Assert.Equal(0, Mono(reCart, "--help"));
+        Assert.Contains("X Setup & Self-Contained Installer (v0.1.3)", _stdout.ToString());
+
+        _stdout.GetStringBuilder().Clear();
+        Assert.Equal(0, Mono(Setup("reEngine.Installer.exe", "{\"version\":\"9.9.9\"}"), "--version"));
+        Assert.Equal("9.9.9", _stdout.ToString().Trim());
+    }
+
+    [Fact]
     public void Verifies_the_embedded_payload()
     {
         Assert.Equal(0, Run("--verify", "--silent"));

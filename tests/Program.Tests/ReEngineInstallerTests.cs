@@ -104,8 +104,12 @@ public sealed class ReEngineInstallerTests() : ProgramRunTests("APP_ISOLATED_TES
     }
 
     [Fact]
-    public void Uninstall_keeps_data_unless_purged()
+    public void Uninstall_keeps_data_unless_purged_and_refuses_a_missing_folder()
     {
+        Assert.Equal(1, Run("--silent", "--uninstall", "--install-dir", _t.Sub("typo", "reEngine")));
+        Assert.Contains("Install directory does not exist", _stdout.ToString());
+        Assert.False(Directory.Exists(_t.Sub("typo")));
+
         var dir = _t.Sub("suite", "reEngine");
         Assert.Equal(0, Run("--silent", "--install-dir", dir));
         Assert.Equal(0, Run("--silent", "--uninstall", "--install-dir", dir));

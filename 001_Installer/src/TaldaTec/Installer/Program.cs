@@ -345,7 +345,7 @@ internal static class InstallerWizardHost
         var manifest = InstallerManifestStore.TryLoadFromDirectoryOrAssembly(AppContext.BaseDirectory, typeof(Program).Assembly, "installer.manifest.json");
         if (manifest is not null)
         {
-            return InstallerManifestStore.ToThemeOptions(manifest, defaultGamePath) with
+            return InstallerManifestStore.ToThemeOptions(manifest, defaultGamePath, desc.Version) with
             {
                 AllowAutoStart = false,
                 BootstrapSharedSuiteDaemon = false,
