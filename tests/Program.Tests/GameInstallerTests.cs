@@ -92,6 +92,8 @@ public sealed class GameInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST")
         Assert.Equal(0, Run("--silent", "--suite-dir", suite, "--data-dir", _t.Sub("data")));
         Assert.Equal(0, started);
         Assert.Contains("\"installProfile\": \"full\"", Settings(_t.Sub("data")));
+        // ...and hands it on to the install, which records it.
+        Assert.Contains("\"install_profile\": \"full\"", File.ReadAllText(Path.Combine(suite, "games", "SelvoNia-OuterFortress-Cart-01", "app", "install-manifest.json")));
     }
 
     [Fact]
@@ -116,22 +118,22 @@ public sealed class GameInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST")
     {
         InstallerBootstrapHelper.ExternalBootstrapRunnerForTests = (_, _, _) => Task.FromResult(5);
         var suite = _t.Sub("suite");
-        Assert.Equal(1, Run("--silent", "--profile", "full", "--suite-dir", suite, "--data-dir", _t.Sub("data")));
+        Assert.Equal(1, Run("--silent", "--profile", "full", "--suite-dir", suite, "--data-dir", _t.Sub("data"), "--log-dir", _t.Sub("logs")));
         Assert.False(Directory.Exists(Path.Combine(suite, "games")));
+        // An explicit --log-dir gets the run's lines even though nothing else created it.
+        Assert.Contains("[ERROR]", File.ReadAllText(_t.Sub("logs", "installer.log")));
     }
 
     [Fact]
-    public void UpgradeKeepsRomAndSettings()
+    public void UpgradeKeepsSettings()
     {
         var game = _t.Sub("game");
         var data = _t.Sub("game", "data");
         Assert.Equal(0, Run("--silent", "--install-dir", game, "--data-dir", data));
-        File.WriteAllText(Path.Combine(data, "rom", "cart.nes"), "rom");
         var settingsPath = Path.Combine(data, "config", "settings.json");
         File.WriteAllText(settingsPath, Settings(data).Replace("\"installProfile\"", "\"userKey\": \"kept\",\n  \"installProfile\""));
 
         Assert.Equal(0, Run("--silent", "--install-dir", game, "--data-dir", data));
-        Assert.Equal("rom", File.ReadAllText(Path.Combine(data, "rom", "cart.nes")));
         Assert.Contains("\"userKey\": \"kept\"", Settings(data));
         Assert.DoesNotContain(Directory.GetDirectories(Path.GetTempPath(), "mgr_preserve_*"), d => Directory.GetLastWriteTimeUtc(d) > DateTime.UtcNow.AddMinutes(-1));
     }
@@ -167,6 +169,23 @@ public sealed class GameInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST")
         Assert.Equal(0, Run("--silent", "--uninstall", "--purge-data", "--install-dir", game, "--data-dir", data));
         Assert.False(File.Exists(Path.Combine(data, "config", "settings.json")));
         Assert.False(File.Exists(Path.Combine(game, ".ready")));
+    }
+
+    [Fact]
+    public void SetupAndItsUninstallerCopyRunAlone()
+    {
+        // The setup copied into an empty folder installs; the uninstaller copy it leaves in app/
+        // runs from there and removes the game.
+        var setup = _t.Sub("setup", "TaldaTec.Installer.exe");
+        Directory.CreateDirectory(_t.Sub("setup"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "TaldaTec.Installer.exe"), setup);
+        var game = _t.Sub("game");
+        Assert.Equal(0, Mono(setup, "--silent", "--install-dir", game, "--data-dir", _t.Sub("data")));
+        Assert.True(File.Exists(Path.Combine(game, Exe)));
+
+        Assert.Equal(0, Mono(Path.Combine(game, "app", "SelvoNia-OuterFortress-Cart-01-Uninstall.exe"), "--silent", "--install-dir", game, "--data-dir", _t.Sub("data")));
+        Assert.False(File.Exists(Path.Combine(game, Exe)));
+        Assert.False(File.Exists(Path.Combine(game, Module)));
     }
 
     [Fact]

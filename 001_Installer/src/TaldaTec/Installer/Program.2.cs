@@ -348,6 +348,7 @@ internal static class Program
             {
                 var updatedInstallArgs = InstallerArgsAndContainment.ReplaceInstallDirArg(host.ForwardedArgs, paths.GameInstallDir);
                 updatedInstallArgs = AppendFlagIfMissing(updatedInstallArgs, "--offline-bundle", effectiveOfflineBundle);
+                updatedInstallArgs = AppendFlagIfMissing(updatedInstallArgs, "--profile", profileId);
                 if (!HasAnyFlag(updatedInstallArgs, "--reengine-dir", "--suite-dir"))
                     updatedInstallArgs = AppendFlagIfMissing(updatedInstallArgs, "--reengine-dir", reEngineInstallDir);
                 // The install itself never launches; launching happens below, only after settings
