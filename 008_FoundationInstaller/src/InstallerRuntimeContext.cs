@@ -11,6 +11,8 @@ using Foundation.Core;
 /// </summary>
 public sealed class InstallerRuntimeContext
 {
+    private bool _createLogDirectoryOnWrite;
+
     public InstallerRuntimeContext(string? dataDirectory, string? configPath, string? logDirectory, bool dryRun, string envPrefix)
     {
         DataDirectory = string.IsNullOrWhiteSpace(dataDirectory) ? null : Path.GetFullPath(dataDirectory);
@@ -30,7 +32,6 @@ public sealed class InstallerRuntimeContext
     public InstallerConfigOverride? ConfigOverride { get; }
     public SandboxResolution Sandbox { get; } = SandboxResolution.Inactive;
     public IPlatformRegistry Registry { get; }
-    private bool _createLogDirectoryOnWrite;
 
     public bool IsIsolatedTestProcess =>
         Environment.GetEnvironmentVariable("APP_ISOLATED_TEST")?.Trim() is { } v

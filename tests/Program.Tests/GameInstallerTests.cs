@@ -176,9 +176,7 @@ public sealed class GameInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST")
     {
         // The setup copied into an empty folder installs; the uninstaller copy it leaves in app/
         // runs from there and removes the game.
-        var setup = _t.Sub("setup", "TaldaTec.Installer.exe");
-        Directory.CreateDirectory(_t.Sub("setup"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "TaldaTec.Installer.exe"), setup);
+        var setup = CopyAlone("TaldaTec.Installer.exe", "setup");
         var game = _t.Sub("game");
         Assert.Equal(0, Mono(setup, "--silent", "--install-dir", game, "--data-dir", _t.Sub("data")));
         Assert.True(File.Exists(Path.Combine(game, Exe)));

@@ -46,9 +46,7 @@ public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST"
         // reCart: a manifest without a version keeps the setup's own; reEngine: a manifest version is applied.
         string Setup(string exe, string manifest)
         {
-            var copy = _t.Sub(exe, exe);
-            Directory.CreateDirectory(_t.Sub(exe));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, exe), copy);
+            var copy = CopyAlone(exe, exe);
             File.WriteAllText(_t.Sub(exe, "installer.manifest.json"), manifest);
             return copy;
         }
@@ -145,9 +143,7 @@ public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST"
     {
         // Copied into an empty folder (as the game's setup runs it), the exe installs and copies itself
         // as reCart-Uninstall.exe, whose name alone means uninstall: .ready and the manifest stay gone.
-        var setup = _t.Sub("setup", "reCart-Setup.exe");
-        Directory.CreateDirectory(_t.Sub("setup"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "reCart.Installer.exe"), setup);
+        var setup = CopyAlone("reCart.Installer.exe", "setup", "reCart-Setup.exe");
         var suite = InData("suite");
         var dir = Engine(suite);
         Assert.Equal(0, Mono(setup, "--silent", "--suite-dir", suite, "--data-dir", Data));

@@ -128,9 +128,7 @@ public sealed class ReEngineInstallerTests() : ProgramRunTests("APP_ISOLATED_TES
         // The exe copied into an empty folder (as the game's setup runs it) installs into the isolated
         // default dir and copies itself as reEngine-Uninstall.exe; that name alone means uninstall, after
         // which no settings.json is written back into the same default dir.
-        var setup = _t.Sub("setup", "reEngine-Setup.exe");
-        Directory.CreateDirectory(_t.Sub("setup"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "reEngine.Installer.exe"), setup);
+        var setup = CopyAlone("reEngine.Installer.exe", "setup", "reEngine-Setup.exe");
         var dir = Path.Combine(Data, "installed-app");
         Assert.Equal(0, Mono(setup, "--silent", "--data-dir", Data));
         Assert.True(File.Exists(Path.Combine(dir, "data", "config", "settings.json")));

@@ -59,6 +59,15 @@ public abstract class ProgramRunTests : IDisposable
         _t.Dispose();
     }
 
+    /// <summary>Copies a built program alone into a new folder of the TempDir (as <paramref name="name"/>, else its own name).</summary>
+    protected string CopyAlone(string exe, string folder, string? name = null)
+    {
+        Directory.CreateDirectory(_t.Sub(folder));
+        var copy = _t.Sub(folder, name ?? exe);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, exe), copy);
+        return copy;
+    }
+
     /// <summary>Runs an exe under mono as an isolated test run; its output goes to the captured stdout.</summary>
     protected int Mono(string exe, params string[] args)
     {
