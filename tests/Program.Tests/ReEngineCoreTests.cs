@@ -290,6 +290,8 @@ public sealed class ReEngineCoreTests
         var found = SuiteMediaTreeWalker.Discover(null, suite, "game");
         Assert.True(found.Found, found.DiagnosticMessage);
         Assert.Equal(Path.Combine(romDir, "game.nes"), found.PrimaryMediaPath);
+        // A module id that differs from its folder only in case still finds the folder's media.
+        Assert.Equal(Path.Combine(romDir, "game.nes"), SuiteMediaTreeWalker.Discover(null, suite, "Game").PrimaryMediaPath);
         Assert.Equal(suite, SuiteMediaTreeWalker.DeriveSuiteRootDirectory(Path.Combine(suite, "engines"), null));
 
         var staged = await SuiteMediaTreeWalker.StageMediaIntoRomDirectoryAsync(found.PrimaryMediaPath!, tmp.Sub("module", "rom"));
@@ -548,6 +550,23 @@ public sealed class ReEngineCoreTests
         var wrong = meta with { Sha256Hex = new string('0', 64) };
         await Assert.ThrowsAsync<InvalidDataException>(() =>
             UpdatePackageApplier.DownloadResumablePartAsync(url, part, wrong, new FakeHandler(_ => Ok(body))));
+
+        // A redirect to a blocked host is refused before it is followed.
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096], 0, 4096);
+            var answer = Encoding.ASCII.GetBytes("HTTP/1.1 302 Found\r\nLocation: http://metadata.google.internal/p.zip\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+            await stream.WriteAsync(answer, 0, answer.Length);
+        });
+        var local = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/p.zip");
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            UpdatePackageApplier.DownloadResumablePartAsync(local, tmp.Sub("r.zip.part"), meta, allowLoopback: true));
+        Assert.Contains("metadata.google.internal", refused.Message);
+        listener.Stop();
     }
 
     // ---- 11. Update apply ----

@@ -393,6 +393,7 @@ public sealed class AotCacheManager : IAotCacheManager
 		public DateTimeOffset UpdatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
 
 		[System.Text.Json.Serialization.JsonPropertyName("entries")]
+		[System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
 		public Dictionary<string, AotCacheEntry> Entries { get; set; } =
 			new(StringComparer.OrdinalIgnoreCase);
 	}

@@ -107,7 +107,7 @@ public sealed class VirtualRegistryAssociationStore : IFileAssociationStore
             ProgId: progId,
             CommandTemplate: commandTemplate,
             IconPath: normalizedIcon,
-            InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
         var records = ReadAllRecords();
         records[extension] = record;

@@ -135,7 +135,7 @@ public sealed class WindowsRegistryAssociationStore : IFileAssociationStore
             ProgId: progId,
             CommandTemplate: command,
             IconPath: normalizedIcon,
-            InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
         return record;
     }
@@ -172,7 +172,7 @@ public sealed class WindowsRegistryAssociationStore : IFileAssociationStore
             ProgId: progId,
             CommandTemplate: command,
             IconPath: iconPath,
-            InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
     }
 
     private static bool UnregisterExtension(string extension, string progId)
@@ -188,16 +188,18 @@ public sealed class WindowsRegistryAssociationStore : IFileAssociationStore
 
         // Each key is tested first so the result is true only if something was really removed; an
         // absent key leaves the result false.
-        if (rootKey.OpenSubKey(extension) != null)
+        if (rootKey.OpenSubKey(extension) is { } extensionKey)
         {
+            extensionKey.Dispose();
             rootKey.DeleteSubKeyTree(extension, throwOnMissingSubKey: false);
             deleted = true;
         }
 
         // The ProgId tree holds the icon and open command, so deleting it together with the
         // extension key leaves no half-registered link.
-        if (rootKey.OpenSubKey(progId) != null)
+        if (rootKey.OpenSubKey(progId) is { } progIdKey)
         {
+            progIdKey.Dispose();
             rootKey.DeleteSubKeyTree(progId, throwOnMissingSubKey: false);
             deleted = true;
         }

@@ -166,7 +166,7 @@ public static class OfflineToolchainLocator
             ToolchainDirectory: toolchainDir,
             GhidraDirectory: ghidraDir,
             AnalyzeHeadlessPath: analyzeHeadlessPath,
-            JdkDirectory: jdkDir,
+            JdkDirectory: Directory.Exists(jdkDir) ? jdkDir : null,
             JavaExecutablePath: javaPath,
             ThirdPartyLicensesPath: licensePath,
             LicensesPresent: true,

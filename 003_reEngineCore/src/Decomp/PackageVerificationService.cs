@@ -73,7 +73,7 @@ public sealed class PackageVerificationService
             InstalledEngineCandidate? engine = ResolveCompatibleEngine(fullEngines, kind, loaded, settings, violations);
             // A suite root given explicitly is used as is. Otherwise it is derived from the
             // engines folder, the data directory and the containment root.
-            string sr = suiteRootDir ?? SuiteMediaTreeWalker.DeriveSuiteRootDirectory(fullEngines, dataDirectory, containmentRoot);
+            string sr = string.IsNullOrWhiteSpace(suiteRootDir) ? SuiteMediaTreeWalker.DeriveSuiteRootDirectory(fullEngines, dataDirectory, containmentRoot) : suiteRootDir;
             SuiteMediaDiscoveryResult media = SuiteMediaTreeWalker.Discover(moduleRootDir, sr, loaded.ModuleId, loaded.ExpectedSha, loaded.PreloadRomDir, containmentRoot);
             bool mediaOk = media.Found && !string.IsNullOrWhiteSpace(media.PrimaryMediaPath);
             if (!mediaOk)

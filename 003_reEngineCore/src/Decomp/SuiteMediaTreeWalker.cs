@@ -433,9 +433,9 @@ public static partial class SuiteMediaTreeWalker
         bool isLocal, bool defaultSlug, bool groupBySubdir, WalkState state)
     {
         var full = Contain(rootDir, state.Boundary);
-        // Add comes first, so a directory is claimed even if it turns out not to exist or to have
-        // unsafe ancestors. Any later attempt to scan it is skipped.
-        if (!state.ScannedDirs.Add(full) || !Directory.Exists(full) || !HasSafeAncestors(full, boundaryAncestor))
+        // Only an existing directory is claimed, even if it turns out to have unsafe ancestors. Any
+        // later attempt to scan it is skipped.
+        if (!Directory.Exists(full) || !state.ScannedDirs.Add(full) || !HasSafeAncestors(full, boundaryAncestor))
             return;
         WalkDirectory(full, full, defaultGroup, isLocal, defaultSlug, groupBySubdir, depth: 0, state);
     }

@@ -19,7 +19,7 @@ public sealed class ReEngineAudioSettings
     public string Domain { get; set; } = "audio";
 
     [JsonPropertyName("updatedAtUtc")]
-    public string UpdatedAtUtc { get; set; } = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+    public string UpdatedAtUtc { get; set; } = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Volumes default to a 0 to 1 scale; no range is enforced here.

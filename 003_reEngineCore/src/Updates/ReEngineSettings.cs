@@ -43,7 +43,7 @@ public sealed class ReEngineSettings
     /// sets it again.
     /// </summary>
     [JsonPropertyName("updatedAtUtc")]
-    public string UpdatedAtUtc { get; set; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+    public string UpdatedAtUtc { get; set; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
     [JsonPropertyName("executionTierMode")]
     public string ExecutionTierMode { get; set; } = "staticAotOnly";

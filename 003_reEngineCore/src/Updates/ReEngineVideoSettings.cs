@@ -24,7 +24,7 @@ public sealed class ReEngineVideoSettings
     /// value.
     /// </summary>
     [JsonPropertyName("updatedAtUtc")]
-    public string UpdatedAtUtc { get; set; } = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+    public string UpdatedAtUtc { get; set; } = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
     [JsonPropertyName("backendId")]
     public string BackendId { get; set; } = "opengl";

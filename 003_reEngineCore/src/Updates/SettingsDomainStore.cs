@@ -247,6 +247,7 @@ public sealed class SettingsDomainStore : IReEngineSettingsStore
     {
         recovered = false;
         var fileName = Path.GetFileName(primaryPath);
+        var diagnosticsBefore = diagnostics.Count;
 
         if (File.Exists(primaryPath))
         {
@@ -283,7 +284,7 @@ public sealed class SettingsDomainStore : IReEngineSettingsStore
             }
         }
 
-        if (diagnostics.Count > 0)
+        if (diagnostics.Count > diagnosticsBefore)
         {
             diagnostics.Add($"Falling back to clean defaults for '{fileName}'.");
         }
@@ -402,7 +403,7 @@ public sealed class SettingsDomainStore : IReEngineSettingsStore
         core.SchemaVersion = Math.Max(2, core.SchemaVersion);
         core.AppId = "reengine";
         core.Domain = "core";
-        core.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        core.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         core.PreferredResolutionScale = null;
         // Non-finite or non-positive values become 2.0, and others are clamped; for example 5
         // becomes 4.0 and 2.5 stays 2.5.
@@ -417,7 +418,7 @@ public sealed class SettingsDomainStore : IReEngineSettingsStore
         video.SchemaVersion = Math.Max(2, video.SchemaVersion);
         video.AppId = "reengine";
         video.Domain = "video";
-        video.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        video.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         video.OverscanCropPx ??= new OverscanCropPxSettings();
         // Rounds up to the next allowed scale of 1, 2, 4 or 8. For example 0 becomes 1, 3 becomes
         // 4, 5 becomes 8 and 100 becomes 8.
@@ -453,7 +454,7 @@ public sealed class SettingsDomainStore : IReEngineSettingsStore
         audio.SchemaVersion = Math.Max(2, audio.SchemaVersion);
         audio.AppId = "reengine";
         audio.Domain = "audio";
-        audio.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        audio.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         audio.MasterVolume = Clamp01(audio.MasterVolume, 0.85);
         audio.BgmVolume = Clamp01(audio.BgmVolume, 1.0);
         audio.SfxVolume = Clamp01(audio.SfxVolume, 1.0);

@@ -53,8 +53,8 @@ public sealed class UpdateCoordinator
         settings.SchemaVersion = Math.Max(1, settings.SchemaVersion);
         settings.AppId = string.IsNullOrWhiteSpace(settings.AppId) ? "reengine" : settings.AppId;
         // Millisecond UTC timestamp with a literal "Z", e.g. "2024-01-05T09:03:07.120Z"; formatted
-        // with the current culture.
-        settings.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        // with the invariant culture.
+        settings.UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         _settingsManager.SaveAtomically(_settingsPath, settings);
     }
 
@@ -84,7 +84,7 @@ public sealed class UpdateCoordinator
         var source = !string.IsNullOrWhiteSpace(feedSource) ? feedSource.Trim() : settings.LastUpdateFeedUrl;
         if (string.IsNullOrWhiteSpace(source))
         {
-            return new UpdateCheckOutcome(true, false, false, null, false, null, "No update feed configured; skipping remote check.", false);
+            return new UpdateCheckOutcome(false, false, false, null, false, null, "No update feed configured; skipping remote check.", false);
         }
 
         // Unlike the sweep, no exception is caught here; feed and download errors reach the
@@ -228,7 +228,7 @@ public sealed class UpdateCoordinator
             // A JSON "null" document yields an empty manifest with schema 1, which reports "Up to
             // date." for every target.
             return JsonSerializer.Deserialize<UpdateFeedManifest>(json, JsonOptions)
-                   ?? new UpdateFeedManifest(1, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), Array.Empty<UpdateFeedEntry>());
+                   ?? new UpdateFeedManifest(1, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture), Array.Empty<UpdateFeedEntry>());
         }
 
         // Any source that is not an absolute http/https URI is treated as a local file path.
@@ -249,7 +249,7 @@ public sealed class UpdateCoordinator
 
         var localJson = await File.ReadAllTextAsync(path, System.Text.Encoding.UTF8, ct).ConfigureAwait(false);
         return JsonSerializer.Deserialize<UpdateFeedManifest>(localJson, JsonOptions)
-               ?? new UpdateFeedManifest(1, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), Array.Empty<UpdateFeedEntry>());
+               ?? new UpdateFeedManifest(1, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture), Array.Empty<UpdateFeedEntry>());
     }
 
     private async Task<UpdateCheckOutcome> EvaluateAndStageAsync(
@@ -355,7 +355,7 @@ public sealed class UpdateCoordinator
             Sha256Hex: patch.Sha256Hex,
             ExpectedSizeBytes: patch.FileSizeBytes,
             FileSizeBytes: 0,
-            UpdatedAtUtc: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            UpdatedAtUtc: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
         await UpdatePackageApplier.DownloadResumablePartAsync(
             uri, partPath, partMeta,
             customHandler: customHandler,

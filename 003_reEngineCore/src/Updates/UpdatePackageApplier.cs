@@ -125,7 +125,7 @@ public sealed class UpdatePackageApplier
         }
 
         // --- HTTP fetch ---
-        using var client = CreateClient(customHandler, downloadTimeout ?? TimeSpan.FromMinutes(5));
+        using var client = CreateClient(customHandler, downloadTimeout ?? TimeSpan.FromMinutes(5), allowLoopback);
         using var req = new HttpRequestMessage(HttpMethod.Get, sourceUri);
 
         if (existingBytes > 0)
@@ -210,7 +210,7 @@ public sealed class UpdatePackageApplier
         {
             engineId = engineId.Trim(),
             version = normalizedVersion,
-            activatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+            activatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)
         }, JsonOptions);
         // The .ready stamp is written last, so a folder without it did not finish promotion.
         File.WriteAllText(Path.Combine(destinationDir, ".ready"), readyPayload, Encoding.UTF8);
@@ -280,7 +280,7 @@ public sealed class UpdatePackageApplier
                 {
                     ExpectedSizeBytes = totalExpectedBytes,
                     FileSizeBytes = written,
-                    UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+                    UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)
                 });
             }
 
@@ -386,20 +386,42 @@ public sealed class UpdatePackageApplier
         }
     }
 
-    private static HttpClient CreateClient(HttpMessageHandler? customHandler, TimeSpan timeout)
+    private static HttpClient CreateClient(HttpMessageHandler? customHandler, TimeSpan timeout, bool allowLoopback)
     {
         if (customHandler is null)
         {
+            // Redirects are followed by GuardedRedirectHandler, so each hop passes the SSRF guard.
             var handler = new HttpClientHandler
             {
-                AutomaticDecompression = DecompressionMethods.All
+                AutomaticDecompression = DecompressionMethods.All,
+                AllowAutoRedirect = false
             };
-            var client0 = new HttpClient(handler, disposeHandler: true);
+            var client0 = new HttpClient(new GuardedRedirectHandler(handler, allowLoopback), disposeHandler: true);
             client0.Timeout = timeout;
             return client0;
         }
         // A caller's handler is not disposed here, so it can be reused across downloads.
         return new HttpClient(customHandler, disposeHandler: false) { Timeout = timeout };
+    }
+
+    /// <summary>Follows up to 50 redirects itself, checking each target with <see cref="AssertSafeRemoteUrl"/>.</summary>
+    private sealed class GuardedRedirectHandler(HttpMessageHandler inner, bool allowLoopback) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            for (var hop = 0; ; hop++)
+            {
+                var resp = await base.SendAsync(request, ct).ConfigureAwait(false);
+                if ((int)resp.StatusCode is < 300 or > 399 || resp.Headers.Location is null || hop == 50)
+                    return resp;
+                var target = new Uri(request.RequestUri!, resp.Headers.Location);
+                AssertSafeRemoteUrl(target, allowLoopback);
+                resp.Dispose();
+                var range = request.Headers.Range;
+                request = new HttpRequestMessage(HttpMethod.Get, target);
+                request.Headers.Range = range;
+            }
+        }
     }
 
     private static UpdatePartMeta? TryReadMeta(string path)
