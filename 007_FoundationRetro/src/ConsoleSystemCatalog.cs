@@ -199,9 +199,8 @@ namespace Foundation.Retro
         public static List<RetroPlatformCatalogEntry> BuildDefaultPlatforms()
         {
             // List order matters. The resolver returns the first entry that matches, so an alias
-            // that appears on two entries resolves to the earlier one. For example,
-            // "TurboGrafx-CD" is an alias of both PCEngine and PCEngineCD, and an exact match
-            // returns "PCEngine". Several extensions are shared, such as .chd, .iso, .st and .bin.
+            // that appears on two entries resolves to the earlier one. Several extensions are
+            // shared, such as .chd, .iso, .st and .bin.
             // Those extensions never resolve through the extension fallback.
             var platforms = new List<RetroPlatformCatalogEntry>();
 
@@ -623,7 +622,7 @@ namespace Foundation.Retro
 
             // 65. NEC PC Engine / TurboGrafx-16 (PCEngine)
             platforms.Add(P("PCEngine", "TurboGrafx16", "NEC PC Engine / TurboGrafx-16", "NEC-PCEngine", "Console", new[] { ".pce" },
-                new[] { "PC Engine", "TurboGrafx-16", "PCEngineCD", "TurboGrafx-CD" }, null, "7z", "7z", null, false, "",
+                new[] { "PC Engine", "TurboGrafx-16" }, null, "7z", "7z", null, false, "",
                 new[] {
                     B("syscard3.pce", "PC Engine CD Super System Card 3.0", "38179df8f4ac870017db21ebcbf53114", "eef1f3b8f918d710c849f813bf4b904a625874f6", 262144L, true)
                 }));
@@ -815,7 +814,7 @@ namespace Foundation.Retro
             if (Regex.IsMatch(text, @"(?i)\b(GoodGen|Sega\s*-\s*Mega\s*Drive|Sega\s*-\s*Genesis)\b")) return "Genesis";
             if (Regex.IsMatch(text, @"(?i)\b(Good2600|Atari\s*-\s*2600|Atari\s*2600)\b")) return "Atari2600";
             if (Regex.IsMatch(text, @"(?i)\b(Commodore\s*-\s*Amiga|Amiga-Fullset)\b")) return "Amiga";
-            if (Regex.IsMatch(text, @"(?i)\b(Commodore\s*-\s*64|C64\(PP\)|C64\(Tapes\))\b")) return "C64";
+            if (Regex.IsMatch(text, @"(?i)\b(Commodore\s*-\s*64|C64\(PP\)|C64\(Tapes\))(?!\w)")) return "C64";
             if (Regex.IsMatch(text, @"(?i)\b(BBC\s*Micro|BBCMicro)\b")) return "BBCMicro";
             // Inside the group, ^ and $ anchor to the whole text. A bare "Electron" matches only
             // when it is the entire input, while "Acorn - Electron" may appear anywhere.

@@ -421,7 +421,16 @@ public static partial class MediaContainerExtractor
         // up, a tool blocks on writing and would never exit.
         var outTask = proc.StandardOutput.ReadToEndAsync(ct);
         var errTask = proc.StandardError.ReadToEndAsync(ct);
-        await proc.WaitForExitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await proc.WaitForExitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled extraction stops the tool, so it writes nothing more into the destination.
+            try { proc.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
         // Standard output is drained but discarded. Only stderr is reported back.
         await outTask.ConfigureAwait(false);
         var errText = await errTask.ConfigureAwait(false);

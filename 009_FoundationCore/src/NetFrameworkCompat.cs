@@ -248,7 +248,11 @@ namespace System.Diagnostics
             /// <summary>net48 has no process-tree kill: ends the process itself.</summary>
             public void Kill(bool entireProcessTree) => process.Kill();
 
-            public Task WaitForExitAsync(CancellationToken cancellationToken = default) => Task.Run(() => process.WaitForExit(), cancellationToken);
+            /// <summary>Polls, so a token cancelled during the wait ends it with an OperationCanceledException.</summary>
+            public Task WaitForExitAsync(CancellationToken cancellationToken = default) => Task.Run(() =>
+            {
+                while (!process.WaitForExit(50)) cancellationToken.ThrowIfCancellationRequested();
+            }, cancellationToken);
         }
 
         private sealed class ArgumentListAppender(ProcessStartInfo psi) : Collection<string>

@@ -35,6 +35,8 @@ public sealed class FoundationRetroTests : IDisposable
         Assert.Equal("Genesis", ConsoleSystemCatalog.ResolvePlatformId("Sega - Mega Drive - Genesis (20240101)"));
         Assert.Equal("SNES", ConsoleSystemCatalog.ResolvePlatformId(null, "SFC"));
         Assert.Null(ConsoleSystemCatalog.ResolvePlatformId(null, ".chd")); // shared extension is never guessed
+        Assert.Equal("PCEngineCD", ConsoleSystemCatalog.ResolvePlatformId("PCEngineCD"));
+        Assert.Equal("PCEngineCD", ConsoleSystemCatalog.ResolvePlatformId("TurboGrafx-CD"));
 
         var ps1 = ConsoleSystemCatalog.BuildDefaultPlatforms().Single(p => p.PlatformId == "PS1");
         Assert.Contains(ps1.RequiredBiosFiles, b => b.FileName == "scph5501.bin" && b.Required && b.IsVerifiedReferenceHash);
@@ -211,6 +213,15 @@ public sealed class FoundationRetroTests : IDisposable
         Assert.True(result.Success, result.DiagnosticMessage);
         Assert.Equal(_t.Sub("out dir", "game.iso"), result.PrimaryMediaPath);
         Assert.Equal(Sha([1, 2, 3]), result.Sha256ByRelativePath["game.iso"]);
+
+        // Cancelling stops a tool that is still extracting, so it writes nothing more.
+        var slowTool = Write("slow/7z", "#!/bin/sh\nsleep 1\necho late > late.txt\n");
+        Process.Start("chmod", $"+x \"{slowTool}\"")!.WaitForExit();
+        using var cts = new CancellationTokenSource(200);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            MediaContainerExtractor.ExtractOrVerifyAsync(archive, _t.Sub("cancelled"), new MediaExtractionOptions(SevenZipOverridePath: slowTool), cts.Token));
+        await Task.Delay(2000);
+        Assert.False(File.Exists(_t.Sub("cancelled", "late.txt")));
     }
 
     [Fact]
