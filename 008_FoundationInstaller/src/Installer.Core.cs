@@ -437,7 +437,8 @@ public sealed class InstallerEngineCore
     /// <summary>
     /// Migrates state-critical assets from a legacy flat install (D:\Programs\X)
     /// to the resolved target install directory.
-    /// Copies the protected directories and settings.json, then removes the legacy directory.
+    /// Copies the protected and user-state directories, settings.json and the library database
+    /// files, then removes the legacy directory.
     /// </summary>
     public async Task<FoundationInstallResult> MigrateLegacyInstallAsync(
         string legacySourceDir,
@@ -502,7 +503,8 @@ public sealed class InstallerEngineCore
 
         Directory.CreateDirectory(fullTarget);
         int migratedCount = 0;
-        foreach (string protectedDir in ProtectedTopDirectories)
+        // The user-state folders that the pre-upgrade backup keeps are moved as well.
+        foreach (string protectedDir in ProtectedTopDirectories.Concat(["saves", "dats_ra", "config_history"]))
         {
             cancellationToken.ThrowIfCancellationRequested();
             string sourceSub = Path.Combine(fullSource, protectedDir);
@@ -514,14 +516,17 @@ public sealed class InstallerEngineCore
             }
         }
 
-        string sourceSettings = Path.Combine(fullSource, "settings.json");
-        string targetSettings = Path.Combine(fullTarget, "settings.json");
-        // settings.json is copied only when the target has none, so settings already present at
-        // the target win over the legacy copy.
-        if (File.Exists(sourceSettings) && !File.Exists(targetSettings))
+        // settings.json and the library database files are copied only when the target has none,
+        // so files already present at the target win over the legacy copy.
+        foreach (string stateFile in new[] { "settings.json", "shadowlibrary.db", "shadowlibrary.db-wal", "ShadowLibrary.manifest", "ShadowLibrary.manifest.tsv" })
         {
-            FileLockRetryHelper.CopyWithOverwrite(sourceSettings, targetSettings, 10, null, cancellationToken);
-            migratedCount++;
+            string sourceSettings = Path.Combine(fullSource, stateFile);
+            string targetSettings = Path.Combine(fullTarget, stateFile);
+            if (File.Exists(sourceSettings) && !File.Exists(targetSettings))
+            {
+                FileLockRetryHelper.CopyWithOverwrite(sourceSettings, targetSettings, 10, null, cancellationToken);
+                migratedCount++;
+            }
         }
 
         // The legacy folder is deleted only after everything has been copied. A locked file leaves
@@ -723,7 +728,7 @@ public sealed class InstallerEngineCore
                     try
                     {
                         string? path = proc.MainModule?.FileName;
-                        if (!string.IsNullOrWhiteSpace(path) && path.StartsWith(Path.GetFullPath(targetDir), StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrWhiteSpace(path) && path.StartsWith(Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             return true;
                     }
                     catch { /* Access denied or exited */ }
@@ -849,7 +854,7 @@ public sealed class InstallerEngineCore
                 AppId = Theme.AppId,
                 DisplayName = Theme.DisplayName,
                 Version = Theme.Version,
-                InstalledAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                InstalledAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                 InstallDirectory = installDir,
                 PayloadSha256 = sha256,
                 InstalledRelativeFiles = installedFiles

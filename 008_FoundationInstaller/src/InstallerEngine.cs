@@ -357,10 +357,9 @@ public sealed class InstallerEngine
                 CreateNoWindow = true,
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
             };
-            // "/c" makes cmd.exe exit once the loop finishes. ArgumentList passes the whole
-            // command as one argument.
-            psi.ArgumentList.Add("/c");
-            psi.ArgumentList.Add(BuildSelfDeleteTrampolineCommand(uninstallerPath, installDir));
+            // "/c" makes cmd.exe exit once the loop finishes. The command is passed verbatim,
+            // because cmd.exe does not understand the backslash-escaped quotes of ArgumentList.
+            psi.Arguments = "/c " + BuildSelfDeleteTrampolineCommand(uninstallerPath, installDir);
             System.Diagnostics.Process.Start(psi);
         }
         catch
@@ -1464,9 +1463,9 @@ public sealed class InstallerEngine
         IProgress<string>? progress,
         CancellationToken ct)
     {
-        long expandedBytes = 0;
         foreach (var item in batch.Items)
         {
+            long expandedBytes = 0;
             var cleanSubdir = InstallerManifestStore.NormalizeRelativeSubdir(item.RelativeSubdir);
             // A RelativeSubdir places the whole archive under that folder of installDir. It is
             // normalized and bounds-checked first, and a reparse point anywhere in the existing
@@ -1529,10 +1528,8 @@ public sealed class InstallerEngine
                         continue;
                     }
 
-                    // expandedBytes is declared outside the item loop, so the 2 GB cap applies to
-                    // the whole batch, not to each archive. Two archives of 1.5 GB uncompressed
-                    // each fail partway through the second one. Files from the first archive are
-                    // already in place by then.
+                    // expandedBytes starts at zero for each item, so the 2 GB cap applies to each
+                    // archive, as verification checks it.
                     expandedBytes += entry.Length;
                     if (expandedBytes > MaxArchiveExpandedBytes)
                         throw new InvalidDataException("Payload archive exceeded 2 GB uncompressed safety cap during extraction.");

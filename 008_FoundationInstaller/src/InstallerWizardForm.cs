@@ -764,7 +764,10 @@ public sealed class InstallerWizardForm : Form
                     FoundationInstallResult coreResult;
                     if (_isUninstallMode)
                     {
-                        coreResult = _coreEngine!.Uninstall(targetDir, _chkPurgeData!.Checked);
+                        bool purge = _chkPurgeData!.Checked;
+                        // On the thread pool, as the full engine's uninstall above, so the window
+                        // keeps responding.
+                        coreResult = await Task.Run(() => _coreEngine!.Uninstall(targetDir, purge));
                     }
                     else
                     {

@@ -273,6 +273,26 @@ public sealed class FoundationInstallerTests : IDisposable
     }
 
     [Fact]
+    public async Task CoreEngine_MigratesLegacyUserStateThenRemovesTheLegacyFolder()
+    {
+        var theme = new InstallerThemeOptions { AppId = "demo", DisplayName = "Demo App", Version = "1.0.0", DefaultInstallDir = Inst };
+        var core = new InstallerEngineCore(theme, new AppEnvironment("demo", ["--data-dir", _t.Sub("data")]));
+        var legacy = _t.Sub("legacy");
+        string[] state = ["settings.json", "shadowlibrary.db", "data/library.txt", "saves/slot1.sav", "config_history/settings.1.json"];
+        foreach (var file in state)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(legacy, file))!);
+            File.WriteAllText(Path.Combine(legacy, file), file);
+        }
+
+        var result = await core.MigrateLegacyInstallAsync(legacy, Inst, optInConfirmed: true);
+
+        Assert.True(result.Success, result.Message);
+        Assert.False(Directory.Exists(legacy));
+        Assert.All(state, file => Assert.Equal(file, File.ReadAllText(Path.Combine(Inst, file))));
+    }
+
+    [Fact]
     public void Isolation_IsolatedTestWithoutDataDir_ExitThree()
     {
         Assert.Equal(3, Run("--payload", MakePayload(), "--silent", "--dry-run").ExitCode);
