@@ -290,7 +290,7 @@ internal static class InstallerCliAndAutomation
         }
 
         // Example value: "2024-05-01T12:00:00.000Z", always in UTC with milliseconds.
-        obj["updatedAtUtc"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        obj["updatedAtUtc"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
         // Writing to a temporary file and then moving it over the target means a failed write
         // never leaves a half-written settings.json; the previous version is copied to ".bak"

@@ -187,7 +187,7 @@ internal static class ReCartSuitePlacementHelper
     {
         var safe = NormalizeTrimmedFullPath(installDir);
         Directory.CreateDirectory(safe);
-        var ts = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        var ts = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         WriteAtomicJson(Path.Combine(safe, "engine.manifest.json"), new
         {
             schemaVersion = 2,
@@ -262,10 +262,11 @@ internal static class ReCartSuitePlacementHelper
                     // finally.
                     if (string.IsNullOrWhiteSpace(p)) return;
                     SetBox(wizard.InstallDirTextBox, p);
+                    // lastPrimary keeps the last value set from the suite, so the suite sync can
+                    // tell the user's own engine dir from it.
                     if (!p.Equals(lastPrimary, StringComparison.OrdinalIgnoreCase))
                     {
                         customPrimary = true;
-                        lastPrimary = p;
                     }
                     if (!customSecondary)
                     {

@@ -305,7 +305,7 @@ public sealed class FoundationInstallerTests : IDisposable
         var payload = MakePayload();
         int exitCode = -1;
         string? shownDir = null;
-        var ui = new Thread(() =>
+        UiThread.Run(() =>
         {
             using var form = new InstallerWizardForm(new InstallerEngine(Descriptor, ctx, typeof(FoundationInstallerTests).Assembly), ctx,
                 initialInstallDir: Inst, externalPayloadPath: payload, isUninstallMode: false, initialCreateShortcuts: false);
@@ -326,10 +326,7 @@ public sealed class FoundationInstallerTests : IDisposable
             System.Windows.Forms.Application.Run(form);
             timer.Dispose();
             exitCode = form.ExitCode;
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ui.Join(TimeSpan.FromSeconds(90)));
+        }, TimeSpan.FromSeconds(90));
 
         Assert.Equal(Inst, shownDir);
         Assert.Equal(0, exitCode);

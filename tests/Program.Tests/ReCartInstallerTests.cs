@@ -1,4 +1,8 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using Foundation.Installer;
+using reCart.Installer;
 using Xunit;
 using ReCartSetup = reCart.Installer.Program;
 
@@ -155,5 +159,29 @@ public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST"
         Assert.False(File.Exists(Path.Combine(dir, "reCart.exe")));
         Assert.False(File.Exists(Path.Combine(dir, ".ready")));
         Assert.False(File.Exists(Path.Combine(dir, "engine.manifest.json")));
+    }
+
+    [Fact]
+    public void The_wizard_keeps_a_typed_engine_folder_when_the_primary_button_is_pressed()
+    {
+        // The user sets the suite, then types an engine folder of their own, then presses Install.
+        var custom = InData("custom", "reCart", "v0.1.3");
+        string? shown = null;
+        UiThread.Run(() =>
+        {
+            var ctx = new InstallerRuntimeContext(Data, null, null, false, ReCartSetup.CreateDescriptor().EnvPrefix);
+            using var wizard = new InstallerWizardForm(new InstallerEngine(ReCartSetup.CreateDescriptor(), ctx), ctx,
+                Engine(InData("suite")), initialSecondaryDir: InData("suite"), secondaryFlagName: "--suite-dir");
+            ReCartSuitePlacementHelper.WireWizardAutoSortHandlers(wizard);
+            void Raise(Control control, string handler, EventArgs e) =>
+                typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic, null, [e.GetType()], null)!.Invoke(control, [e]);
+            wizard.SecondaryDirTextBox!.Text = InData("other");
+            Raise(wizard.SecondaryDirTextBox, "OnLeave", EventArgs.Empty);
+            wizard.InstallDirTextBox!.Text = custom;
+            Raise(wizard.InstallDirTextBox, "OnLeave", EventArgs.Empty);
+            Raise(wizard.PrimaryButton!, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            shown = wizard.InstallDirTextBox.Text;
+        }, TimeSpan.FromSeconds(30));
+        Assert.Equal(custom, shown);
     }
 }

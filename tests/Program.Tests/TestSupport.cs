@@ -83,3 +83,34 @@ public abstract class ProgramRunTests : IDisposable
         return p.ExitCode;
     }
 }
+
+/// <summary>
+/// Runs form code on one STA thread kept for the whole test run: under Mono, once a form has run on
+/// one thread, a form on another thread no longer gets the work posted to it (async continuations).
+/// </summary>
+public static class UiThread
+{
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Queue = new();
+
+    static UiThread()
+    {
+        var thread = new Thread(() => { foreach (var work in Queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    /// <summary>Runs <paramref name="action"/> there, waiting at most <paramref name="timeout"/>, and rethrows what it throws.</summary>
+    public static void Run(Action action, TimeSpan timeout)
+    {
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? error = null;
+        var done = new ManualResetEventSlim();
+        Queue.Add(() =>
+        {
+            try { action(); }
+            catch (Exception ex) { error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        Assert.True(done.Wait(timeout), "The UI work did not finish in time.");
+        error?.Throw();
+    }
+}
