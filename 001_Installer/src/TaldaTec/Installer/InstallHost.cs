@@ -450,10 +450,11 @@ internal static partial class InstallerArgsAndContainment
             {
                 SetBox(wizard.InstallDirTextBox, pri);
                 var changed = !PathsEqual(pri, lastPri);
+                // lastPri keeps the last synced value, so the suite sync can tell an operator's
+                // own game folder from the one it set.
                 if (changed)
                 {
                     customPri = true;
-                    lastPri = pri;
                 }
 
                 var suggestRoot = TryExtractSuiteRootFromGameDir(pri);

@@ -576,7 +576,9 @@ internal static class InstallerWizardHost
                 var headerPicture = wizard.HeaderPanel.Controls.OfType<PictureBox>().FirstOrDefault();
                 if (headerPicture is not null)
                 {
-                    headerPicture.Image = System.Drawing.Image.FromStream(logoStream);
+                    // Copied into a new Bitmap, so the image outlives the resource stream.
+                    using var logo = System.Drawing.Image.FromStream(logoStream);
+                    headerPicture.Image = new System.Drawing.Bitmap(logo);
                     headerPicture.Visible = true;
                 }
             }
