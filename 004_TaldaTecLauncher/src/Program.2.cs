@@ -316,7 +316,8 @@ internal static class Program
             FileName = playerExe,
             WorkingDirectory = Path.GetDirectoryName(playerExe) ?? AppContext.BaseDirectory,
             UseShellExecute = false,
-            CreateNoWindow = waitForChild && !redirectOut && !redirectErr,
+            // The child shares this console, so its output shows and it gets the same Ctrl+C.
+            CreateNoWindow = false,
             RedirectStandardOutput = redirectOut,
             RedirectStandardError = redirectErr
         };
