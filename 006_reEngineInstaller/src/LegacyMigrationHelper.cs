@@ -192,7 +192,7 @@ internal static class LegacyMigrationHelper
         SetCanonicalNode(
             root,
             "updatedAtUtc",
-            DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
         // The file is written to a temp file and then moved into place, so a failure mid-write
         // leaves the previous settings intact.
