@@ -169,8 +169,9 @@ public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST"
         string? shown = null;
         UiThread.Run(() =>
         {
-            var ctx = new InstallerRuntimeContext(Data, null, null, false, ReCartSetup.CreateDescriptor().EnvPrefix);
-            using var wizard = new InstallerWizardForm(new InstallerEngine(ReCartSetup.CreateDescriptor(), ctx), ctx,
+            var descriptor = ReCartSetup.CreateDescriptor();
+            var ctx = new InstallerRuntimeContext(Data, null, null, false, descriptor.EnvPrefix);
+            using var wizard = new InstallerWizardForm(new InstallerEngine(descriptor, ctx), ctx,
                 Engine(InData("suite")), initialSecondaryDir: InData("suite"), secondaryFlagName: "--suite-dir");
             ReCartSuitePlacementHelper.WireWizardAutoSortHandlers(wizard);
             void Raise(Control control, string handler, EventArgs e) =>
