@@ -61,10 +61,8 @@ public sealed record CartAotRecipeSpec
         ArgumentException.ThrowIfNullOrWhiteSpace(json);
 
         // The JSON literal "null" deserializes to null, which is rejected here.
-        var spec = JsonSerializer.Deserialize<CartAotRecipeSpec>(json, JsonOptions)
-                   ?? throw new InvalidDataException("aot-recipe.json deserialized to null.");
-
-        return spec;
+        return JsonSerializer.Deserialize<CartAotRecipeSpec>(json, JsonOptions)
+               ?? throw new InvalidDataException("aot-recipe.json deserialized to null.");
     }
 
     public string Serialize()

@@ -15,7 +15,7 @@ public static class CartPrgHeaderSynthesizer
     /// iNES magic signature ("NES\x1A").
     /// </summary>
     public static bool HasInesMagic(ReadOnlySpan<byte> bytes)
-        => bytes.Length >= 16 &&
+        => bytes.Length >= CartRomHeaderParser.HeaderSizeBytes &&
            bytes[0] == (byte)'N' &&
            bytes[1] == (byte)'E' &&
            bytes[2] == (byte)'S' &&
@@ -70,7 +70,7 @@ public static class CartPrgHeaderSynthesizer
 
         // New buffer with the 16-byte header first and the PRG data after it. Bytes not set below
         // stay zero.
-        var synthesized = new byte[16 + rawBytes.Length];
+        var synthesized = new byte[CartRomHeaderParser.HeaderSizeBytes + rawBytes.Length];
 
         // Magic: "NES" + MS-DOS EOF (0x1A)
         synthesized[0] = (byte)'N';
@@ -94,17 +94,17 @@ public static class CartPrgHeaderSynthesizer
         synthesized[6] = flags6;
 
         // Byte 7: Flags 7 — high mapper nibble + NES 2.0 header signature bits (0x08)
-        bool is20 = mapperId > 0xFF || submapperId > 0 || region == CartVideoRegionStandard.Dendy;
+        bool isNes20 = mapperId > 0xFF || submapperId > 0 || region == CartVideoRegionStandard.Dendy;
         // Mapper bits 4-7 go in the high nibble of flags 7. For example, mapper 0x42 sets byte 6
         // to 0x21 for Vertical and byte 7 to 0x40.
         byte flags7 = (byte)(mapperId & 0xF0);
         // The NES 2.0 header form is used only when iNES 1.0 cannot express the values: mapper
         // above 255, a nonzero submapper, or Dendy timing.
-        if (is20) flags7 |= 0x08;
+        if (isNes20) flags7 |= 0x08;
         synthesized[7] = flags7;
 
         // Bytes 8-15: NES 2.0 extensions (written when NES 2.0 signature is active)
-        if (is20)
+        if (isNes20)
         {
             // Byte 8: Submapper (high nibble) + mapper bits 11-8 (low nibble)
             synthesized[8] = (byte)(((submapperId & 0x0F) << 4) | ((mapperId >> 8) & 0x0F));
@@ -125,7 +125,7 @@ public static class CartPrgHeaderSynthesizer
         }
 
         // Copy exact raw game PRG banks immediately after header
-        Buffer.BlockCopy(rawBytes, 0, synthesized, 16, rawBytes.Length);
+        Buffer.BlockCopy(rawBytes, 0, synthesized, CartRomHeaderParser.HeaderSizeBytes, rawBytes.Length);
 
         // The caller receives a new array 16 bytes longer than the input, which remains unchanged.
         return synthesized;

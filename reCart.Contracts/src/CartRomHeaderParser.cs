@@ -41,7 +41,7 @@ public static class CartRomHeaderParser
         ushort mapper = (ushort)((flags7 & 0xF0) | (flags6 >> 4));
         byte submapper = 0;
 
-        int prgRomSize = prgBanks * 16384;
+        int prgRomSize = prgBanks * CartPrgHeaderSynthesizer.PrgBankSizeBytes;
         int chrRomSize = chrBanks * 8192;
         int prgRamSize = 8192;
         // Without CHR ROM the cartridge is assumed to carry 8 KiB of CHR RAM.
@@ -54,7 +54,7 @@ public static class CartRomHeaderParser
             mapper |= (ushort)((romBytes[8] & 0x0F) << 8);
             submapper = (byte)(romBytes[8] >> 4);
 
-            prgRomSize = DecodeNes20Size(prgBanks, romBytes[9] & 0x0F, 16384);
+            prgRomSize = DecodeNes20Size(prgBanks, romBytes[9] & 0x0F, CartPrgHeaderSynthesizer.PrgBankSizeBytes);
             chrRomSize = DecodeNes20Size(chrBanks, (romBytes[9] >> 4) & 0x0F, 8192);
 
             // Each nibble is a shift code for volatile and battery RAM; both parts are summed.
