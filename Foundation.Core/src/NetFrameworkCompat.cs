@@ -92,7 +92,7 @@ namespace System
 
             public string[] Split(char separator, StringSplitOptions options = StringSplitOptions.None)
             {
-                var parts = s.Split([separator]).Select(p => ((int)options & 2) != 0 ? p.Trim() : p);
+                var parts = s.Split([separator]).Select(p => (options & StringSplitOptions.TrimEntries) != 0 ? p.Trim() : p);
                 return ((options & StringSplitOptions.RemoveEmptyEntries) != 0 ? parts.Where(p => p.Length > 0) : parts).ToArray();
             }
         }
