@@ -420,10 +420,10 @@ internal static partial class InstallerArgsAndContainment
         var updating = false;
         // The custom flags record which field the operator edited, so an edited field is never
         // overwritten by a suggestion from the other.
-        var customPri = false;
-        var customSec = false;
-        var lastPri = SafeFullTrim(wizard.InstallDirTextBox.Text);
-        var lastSec = SafeFullTrim(wizard.SecondaryDirTextBox.Text);
+        var customPrimary = false;
+        var customSecondary = false;
+        var lastPrimary = SafeFullTrim(wizard.InstallDirTextBox.Text);
+        var lastSecondary = SafeFullTrim(wizard.SecondaryDirTextBox.Text);
 
         void HookInputSync(TextBox box, Button? browse, Action sync)
         {
@@ -442,28 +442,28 @@ internal static partial class InstallerArgsAndContainment
         void SyncSecondaryFromPrimary()
         {
             if (updating || !wizard.InstallDirTextBox.Enabled) return;
-            var pri = NormalizeWizardGameInstallDir(wizard.InstallDirTextBox.Text);
-            if (string.IsNullOrWhiteSpace(pri)) return;
+            var primary = NormalizeWizardGameInstallDir(wizard.InstallDirTextBox.Text);
+            if (string.IsNullOrWhiteSpace(primary)) return;
 
             updating = true;
             try
             {
-                SetBox(wizard.InstallDirTextBox, pri);
-                var changed = !PathsEqual(pri, lastPri);
-                // lastPri keeps the last synced value, so the suite sync can tell an operator's
+                SetBox(wizard.InstallDirTextBox, primary);
+                var changed = !PathsEqual(primary, lastPrimary);
+                // lastPrimary keeps the last synced value, so the suite sync can tell an operator's
                 // own game folder from the one it set.
                 if (changed)
                 {
-                    customPri = true;
+                    customPrimary = true;
                 }
 
-                var suggestRoot = TryExtractSuiteRootFromGameDir(pri);
+                var suggestRoot = TryExtractSuiteRootFromGameDir(primary);
                 // The suite root is suggested only when the game folder actually changed and the
                 // suite field was never edited.
-                if (changed && !customSec && !string.IsNullOrWhiteSpace(suggestRoot))
+                if (changed && !customSecondary && !string.IsNullOrWhiteSpace(suggestRoot))
                 {
                     SetBox(wizard.SecondaryDirTextBox, suggestRoot!);
-                    lastSec = suggestRoot!;
+                    lastSecondary = suggestRoot!;
                 }
             }
             finally
@@ -475,30 +475,30 @@ internal static partial class InstallerArgsAndContainment
         void SyncPrimaryFromSecondary()
         {
             if (updating || !wizard.SecondaryDirTextBox.Visible || !wizard.SecondaryDirTextBox.Enabled) return;
-            var sec = NormalizeSuiteRoot(wizard.SecondaryDirTextBox.Text);
-            if (string.IsNullOrWhiteSpace(sec)) return;
+            var secondary = NormalizeSuiteRoot(wizard.SecondaryDirTextBox.Text);
+            if (string.IsNullOrWhiteSpace(secondary)) return;
 
             updating = true;
             try
             {
-                SetBox(wizard.SecondaryDirTextBox, sec);
-                var changed = !PathsEqual(sec, lastSec);
+                SetBox(wizard.SecondaryDirTextBox, secondary);
+                var changed = !PathsEqual(secondary, lastSecondary);
                 if (changed)
                 {
-                    customSec = true;
-                    lastSec = sec;
+                    customSecondary = true;
+                    lastSecondary = secondary;
                 }
 
-                var pri = SafeFullTrim(wizard.InstallDirTextBox.Text);
+                var primary = SafeFullTrim(wizard.InstallDirTextBox.Text);
                 // The game folder follows the suite root unless the operator set a custom game
                 // folder that still differs from the last synced value.
-                if (changed && (!customPri || string.IsNullOrWhiteSpace(pri) || PathsEqual(pri, lastPri)))
+                if (changed && (!customPrimary || string.IsNullOrWhiteSpace(primary) || PathsEqual(primary, lastPrimary)))
                 {
                     // For example, suite "D:\Suite" gives
                     // "D:\Suite\games\SelvoNia-OuterFortress-Cart-01".
-                    var suggested = Path.Combine(sec, "games", ProductName);
+                    var suggested = Path.Combine(secondary, "games", ProductName);
                     SetBox(wizard.InstallDirTextBox, suggested);
-                    lastPri = suggested;
+                    lastPrimary = suggested;
                 }
             }
             finally
@@ -511,11 +511,11 @@ internal static partial class InstallerArgsAndContainment
 
         // The second browse button is found by its caption, skipping the game-folder one; when
         // none matches, only typing and focus changes sync the suite field.
-        var secBrowse = EnumerateButtons(wizard)
+        var secondaryBrowse = EnumerateButtons(wizard)
             .FirstOrDefault(b => !ReferenceEquals(b, wizard.BrowseButton)
                                && (b.Text.StartsWith("Browse", StringComparison.OrdinalIgnoreCase)
                                    || b.Text.StartsWith("Change", StringComparison.OrdinalIgnoreCase)));
-        HookInputSync(wizard.SecondaryDirTextBox, secBrowse, SyncPrimaryFromSecondary);
+        HookInputSync(wizard.SecondaryDirTextBox, secondaryBrowse, SyncPrimaryFromSecondary);
 
         // Syncing on both mouse-down and focus makes pending edits settle before the primary
         // button acts; suite first, so a typed game folder wins last.
