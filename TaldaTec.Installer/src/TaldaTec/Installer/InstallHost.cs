@@ -133,7 +133,7 @@ internal static partial class InstallerArgsAndContainment
         int? automationPort = null;
         string? automationToken = null;
 
-        var modularArgs = new List<string>(argList.Length + 2);
+        var forwardedArgs = new List<string>(argList.Length + 2);
 
         for (int i = 0; i < argList.Length; i++)
         {
@@ -159,7 +159,7 @@ internal static partial class InstallerArgsAndContainment
                             || p is < 0 or > 65535)
                             throw new ArgumentException($"--automation-port expects an integer in 0..65535, got '{val}'.");
                         automationPort = p;
-                        // The automation port and token are not copied into modularArgs, so they
+                        // The automation port and token are not copied into forwardedArgs, so they
                         // are never forwarded with the other options.
                         continue;
                     case "--automation-token":
@@ -205,14 +205,14 @@ internal static partial class InstallerArgsAndContainment
 
                 // The key is forwarded in lower case with the normalized value, so later stages
                 // see full paths and the canonical profile id.
-                modularArgs.Add(key);
-                modularArgs.Add(val);
+                forwardedArgs.Add(key);
+                forwardedArgs.Add(val);
                 continue;
             }
 
             // Every non-value token is forwarded as typed, including ones not recognized below;
             // only --launch-after becomes --launch, the form Foundation's parser knows.
-            modularArgs.Add(key == "--launch-after" ? "--launch" : tok);
+            forwardedArgs.Add(key == "--launch-after" ? "--launch" : tok);
 
             if (key is "--silent" or "--quiet") { silent = true; continue; }
             if (key == "--dry-run") { dryRun = true; continue; }
@@ -257,7 +257,7 @@ internal static partial class InstallerArgsAndContainment
             showVersion,
             automationPort,
             automationToken,
-            modularArgs.ToArray());
+            forwardedArgs.ToArray());
     }
 
     /// <summary>
