@@ -322,10 +322,10 @@ internal static class InstallerWizardHost
     {
         // Sandbox paths apply only while the sandbox is active. Otherwise the resolvers get null
         // and use the real locations.
-        var sbxForAccents = ctx.IsSandboxActive ? ctx.Sandbox : null;
-        var defaultGamePath = desc.ResolveCanonicalDefaultInstallDir(sbxForAccents);
+        var sandbox = ctx.IsSandboxActive ? ctx.Sandbox : null;
+        var defaultGamePath = desc.ResolveCanonicalDefaultInstallDir(sandbox);
         // A caller's suite dir takes precedence over the derived default.
-        var derivedSuiteRoot = secondarySuiteDir ?? InstallerPathResolver.DeriveCanonicalSuiteRoot(sbxForAccents);
+        var derivedSuiteRoot = secondarySuiteDir ?? InstallerPathResolver.DeriveCanonicalSuiteRoot(sandbox);
 
         var profiles = new[]
         {
@@ -495,7 +495,7 @@ internal static class InstallerWizardHost
                 typeof(Program).Assembly,
                 effectiveOfflineBundle);
 
-            using var autoUn = InstallerArgsAndContainment.TryAttachWizardAutomation(wizard, host.AutomationPort, host.AutomationToken, ctx);
+            using var uninstallAutomation = InstallerArgsAndContainment.TryAttachWizardAutomation(wizard, host.AutomationPort, host.AutomationToken, ctx);
             Application.Run(wizard);
             // The ready marker is removed only when the uninstall wizard exits with 0.
             if (wizard.ExitCode == 0)
@@ -507,8 +507,8 @@ internal static class InstallerWizardHost
         }
 
         // "--reengine-dir" is used only when a reEngine dir was given and no suite dir was.
-        var secondaryFlagIn = !string.IsNullOrWhiteSpace(host.ReEngineDir) && string.IsNullOrWhiteSpace(host.SuiteDir) ? "--reengine-dir" : "--suite-dir";
-        var theme = CreateThemeOptions(descriptor, ctx, initialPaths.SuiteRootDir, secondaryFlagIn);
+        var secondaryFlag = !string.IsNullOrWhiteSpace(host.ReEngineDir) && string.IsNullOrWhiteSpace(host.SuiteDir) ? "--reengine-dir" : "--suite-dir";
+        var theme = CreateThemeOptions(descriptor, ctx, initialPaths.SuiteRootDir, secondaryFlag);
 
         var engineCliArgs = new List<string>();
         if (ctx.DryRun)
