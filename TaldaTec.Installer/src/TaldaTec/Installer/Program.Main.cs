@@ -126,7 +126,7 @@ internal static class Program
         // Hard-coded values apply only when no manifest is found; a manifest overrides them, but
         // auto-start, legacy migration, suite name and payload resource are always pinned
         // afterwards.
-        var compiled= new InstallerAppDescriptor(
+        var compiled = new InstallerAppDescriptor(
             ProductName: "SelvoNia-OuterFortress-Cart-01",
             DisplayName: "SelvoNia OuterFortress (Cart) 01",
             Publisher: "IxriDor",
@@ -319,14 +319,14 @@ internal static class Program
         var preSnap = InstallerSettingsAndRomPreserver.CapturePreUpgradeSnapshot(effectiveDataDir, ctx);
         try
         {
-            var useEngineAsDirect= AllowLoopbackHttpForTesting
+            var useEngineDirectly = AllowLoopbackHttpForTesting
                 || InstallerEngineFactoryForTests is not null
                 || DescriptorFactoryForTests is not null;
 
             int code;
             var relaunchRunning = false;
             var actualInstallDir = paths.GameInstallDir;
-            if (useEngineAsDirect)
+            if (useEngineDirectly)
             {
                 var engine = CreateInstallerEngine(descriptor, ctx, typeof(Program).Assembly);
                 var opts = new InstallerInstallOptions(
