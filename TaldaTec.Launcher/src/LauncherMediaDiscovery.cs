@@ -115,10 +115,9 @@ internal static class LauncherMediaDiscovery
         }
 
         // First pass: walk the suite tree via the shared tree walker.
-        var sha256Order = expected;
         // Expected hashes are tried in HashSet order, which is unspecified, so with several hashes
         // the image that wins is not guaranteed across runs.
-        foreach (var sha in sha256Order)
+        foreach (var sha in expected)
         {
             var found = SuiteMediaTreeWalker.Discover(baseFull, suiteRoot, "selvonia-outerfortress-cart-01", sha, "data/rom", boundary)
                 .Candidates
