@@ -524,7 +524,7 @@ internal static class LauncherCliAndContainment
         public string? SaveDir;
         public string? OpenPath;
         public string? RomPath;
-        public string? DumpShot;
+        public string? DumpScreenshot;
         public string? DumpAudio;
         public string? FixturePath;
         public bool HasExplicitOpenOrModule;
@@ -569,7 +569,7 @@ internal static class LauncherCliAndContainment
                 case "--rom":
                 case "--preload-media":
                     RomPath ??= val; break;
-                case "--dump-screenshot": DumpShot = val; break;
+                case "--dump-screenshot": DumpScreenshot = val; break;
                 case "--dump-audio": DumpAudio = val; break;
                 case "--fixture":
                     FixturePath = val;
@@ -587,7 +587,7 @@ internal static class LauncherCliAndContainment
 
         public LauncherCliOptions Build(string[] raw, string[] rebased, bool strippedAutoStart) => new(
             raw, rebased, Forwarded.ToArray(), ReEngineDir, SuiteDir, DataDir, ConfigPath, LogDir, SaveDir,
-            OpenPath, HasExplicitOpenOrModule, UsedLegacyModule, RomPath, DumpShot, DumpAudio, FixturePath,
+            OpenPath, HasExplicitOpenOrModule, UsedLegacyModule, RomPath, DumpScreenshot, DumpAudio, FixturePath,
             AutomationPort, Help, Version, DryRun, Verify, Wait, strippedAutoStart);
     }
 }
