@@ -129,7 +129,7 @@ internal static class Program
             return StandardInstallerHost.Run(descriptor, hostArgs, typeof(Program).Assembly);
         }
 
-        bool interactiveTest = InstallerCliAndAutomation.IsIsolatedTestEnv();
+        bool isolatedTest = InstallerCliAndAutomation.IsIsolatedTestEnv();
 
         // The wizard runs only for an interactive Windows launch with no install directory; every
         // other case goes through the headless host.
@@ -138,7 +138,7 @@ internal static class Program
                             && !cli.Silent
                             && !cli.DryRun
                             && !cli.VerifyOnly
-                            && !interactiveTest && string.IsNullOrWhiteSpace(cli.InstallDir)
+                            && !isolatedTest && string.IsNullOrWhiteSpace(cli.InstallDir)
                             && OperatingSystem.IsWindows();
 
         if (launchWizard)
@@ -175,7 +175,7 @@ internal static class Program
                 && !dryRunCli)
             {
                 string installDirForActions =
-                    ResolveEffectiveInstallDir(descriptor, cli, installDirCli, dataDirCli, interactiveTest);
+                    ResolveEffectiveInstallDir(descriptor, cli, installDirCli, dataDirCli, isolatedTest);
 
                 LegacyMigrationHelper.TryReadExistingInstallSettings(
                     installDirForActions,
@@ -210,7 +210,7 @@ internal static class Program
                     resolvedReEngineDirForActions,
                     migrateLegacyCli,
                     confirmLegacyCleanupCli,
-                    interactiveTest,
+                    isolatedTest,
                     dataDirCli,
                     silentCli);
             }
