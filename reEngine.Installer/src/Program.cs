@@ -93,7 +93,7 @@ internal static class Program
         bool confirmLegacyCleanupCli;
         bool silentCli;
         bool dryRunCli;
-        bool verifyOnCli;
+        bool verifyOnlyCli;
         bool uninstallCli;
         try
         {
@@ -108,7 +108,7 @@ internal static class Program
                 out confirmLegacyCleanupCli,
                 out silentCli,
                 out dryRunCli,
-                out verifyOnCli,
+                out verifyOnlyCli,
                 out uninstallCli,
                 out installDirCli,
                 out dataDirCli);
@@ -170,7 +170,7 @@ internal static class Program
             if (exitCode == 0
                 && !cli.ShowVersion
                 && !cli.ShowHelp
-                && !verifyOnCli
+                && !verifyOnlyCli
                 && !cli.Uninstall
                 && !dryRunCli)
             {
