@@ -159,7 +159,7 @@ internal static class InstallerCliAndAutomation
         return remainder.ToArray();
     }
 
-    /// <summary>Parses installer CLI into host fields and returns args to pass to wizard <see cref="InstallerCli.ApplyHostArgs" /> (includes synthesized --install-dir).</summary>
+    /// <summary>Parses installer CLI into host fields and returns args to pass to <see cref="InstallerEngine.ParseCliArgs" /> (includes synthesized --install-dir).</summary>
     public static string[] ExtractHostArgs(
         string[] args,
         out string profileId,
@@ -270,7 +270,7 @@ internal static class InstallerCliAndAutomation
     }
 
     /// <summary>
-    /// No-op for the installer host. Kept so existing wiring (Program.Interactive / silent paths)
+    /// No-op for the installer host. Kept so existing wiring (Program's interactive / silent paths)
     /// continues to compile without sprinkling guards; the installer is not a debug target.
     /// </summary>
     public static IDisposable? TryAttachWizardAutomation(
