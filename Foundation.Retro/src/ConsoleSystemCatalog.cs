@@ -13,7 +13,7 @@ namespace Foundation.Retro
     /// </summary>
     public static class ConsoleSystemCatalog
     {
-        // ‚îÄ‚îÄ‚îÄ Internal Helpers ‚îÄ‚îÄ‚îÄ
+        // ─── Internal Helpers ───
 
         private static RetroBiosRequirement B(string file, string desc, string md5, string sha1, long? size = null, bool req = true, bool? verified = null)
         {
@@ -66,7 +66,7 @@ namespace Foundation.Retro
             };
         }
 
-        // ‚îÄ‚îÄ‚îÄ Default Header Skip Rules ‚îÄ‚îÄ‚îÄ
+        // ─── Default Header Skip Rules ───
 
         public static List<RetroHeaderSkipRule> BuildDefaultHeaderSkipRules()
         {
@@ -127,7 +127,7 @@ namespace Foundation.Retro
             };
         }
 
-        // ‚îÄ‚îÄ‚îÄ Default Provenance Tags ‚îÄ‚îÄ‚îÄ
+        // ─── Default Provenance Tags ───
 
         public static List<RetroProvenanceTagRule> BuildDefaultProvenanceTags()
         {
@@ -194,7 +194,7 @@ namespace Foundation.Retro
             };
         }
 
-        // ‚îÄ‚îÄ‚îÄ Factory Default Platforms ‚îÄ‚îÄ‚îÄ
+        // ─── Factory Default Platforms ───
 
         public static List<RetroPlatformCatalogEntry> BuildDefaultPlatforms()
         {
@@ -720,7 +720,7 @@ namespace Foundation.Retro
             return platforms;
         }
 
-        // ‚îÄ‚îÄ‚îÄ Alias Matcher ‚îÄ‚îÄ‚îÄ
+        // ─── Alias Matcher ───
 
         public static string? ResolvePlatformId(string? hintOrAlias, string? fileExtension = null, IReadOnlyList<RetroPlatformCatalogEntry>? customPlatforms = null)
         {
