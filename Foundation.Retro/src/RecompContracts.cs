@@ -73,7 +73,7 @@ public interface IRecompRenderBackend
 public static class SoftPatchEngine
 {
     /// <summary>
-    /// NF-16: Internal helper to apply an IPS patch purely in-memory.
+    /// Internal helper to apply an IPS patch purely in-memory.
     /// </summary>
     public static byte[] ApplyIpsPatchInMemory(byte[] baseRom, byte[] ipsPatch)
     {
@@ -153,7 +153,7 @@ public static class SoftPatchEngine
     }
 
     /// <summary>
-    /// NF-16: Internal helper to apply a BPS patch purely in-memory.
+    /// Internal helper to apply a BPS patch purely in-memory.
     /// </summary>
     public static byte[] ApplyBpsPatchInMemory(byte[] sourceRom, byte[] bpsPatch)
     {
@@ -281,7 +281,7 @@ public static class SoftPatchEngine
     }
 
     /// <summary>
-    /// NF-16: Checksum-backed deterministic pseudo-patch creator for testing.
+    /// Checksum-backed deterministic pseudo-patch creator for testing.
     /// </summary>
     public static byte[] CreateSimpleBpsPatch(byte[] sourceBytes, byte[] targetBytes)
     {
