@@ -244,8 +244,8 @@ public static class SoftPatchEngine
                     break;
 
                 case 2: // SourceCopy
-                    ulong displacementRaw2 = DecodeBpsNumber(bpsPatch, ref p);
-                    sourceRelativeOffset += ((displacementRaw2 & 1) != 0 ? -1L : 1L) * (long)(displacementRaw2 >> 1);
+                    ulong sourceDisplacement = DecodeBpsNumber(bpsPatch, ref p);
+                    sourceRelativeOffset += ((sourceDisplacement & 1) != 0 ? -1L : 1L) * (long)(sourceDisplacement >> 1);
                     if (sourceRelativeOffset < 0 || sourceRelativeOffset + length > sourceRom.Length)
                     {
                         throw new InvalidDataException("BPS SourceCopy exceeds source bounds.");
@@ -257,8 +257,8 @@ public static class SoftPatchEngine
                     break;
 
                 case 3: // TargetCopy
-                    ulong displacementRaw3 = DecodeBpsNumber(bpsPatch, ref p);
-                    outputRelativeOffset += ((displacementRaw3 & 1) != 0 ? -1L : 1L) * (long)(displacementRaw3 >> 1);
+                    ulong targetDisplacement = DecodeBpsNumber(bpsPatch, ref p);
+                    outputRelativeOffset += ((targetDisplacement & 1) != 0 ? -1L : 1L) * (long)(targetDisplacement >> 1);
                     if (outputRelativeOffset < 0 || outputRelativeOffset >= outPos)
                     {
                         throw new InvalidDataException("BPS TargetCopy exceeds target bounds.");
