@@ -86,8 +86,6 @@ public static class DatTitleNormalizer
             meta.SuggestedFixedFileName = healedBase + ext;
         }
 
-        string base_ = healedBase;
-
         // Tokens are stored without their brackets, so "(PR)" and "PR" are one key; two rules with
         // the same token throw on ToDictionary.
         var customRulesByToken = (provenanceRules ?? Array.Empty<RetroProvenanceTagRule>())
@@ -96,7 +94,7 @@ public static class DatTitleNormalizer
         var matchedBracketTags = new List<string>();
         var allMatchedBracketTypes = new List<string>();
 
-        foreach (Match m in ParenOrBracketRegex.Matches(base_))
+        foreach (Match m in ParenOrBracketRegex.Matches(healedBase))
         {
             string tag = m.Value.Trim();
             string inner = (tag.StartsWith('(') ? m.Groups[1].Value : m.Groups[2].Value).Trim();
@@ -160,7 +158,7 @@ public static class DatTitleNormalizer
         }
 
         // 2. Clean title: strip every parenthetical and bracket tag
-        var preservedTitle = base_;
+        var preservedTitle = healedBase;
         // Every matched tag is removed, whether recognized or not; text around an unmatched nested
         // tag stays in the title.
         foreach (string matched in allMatchedBracketTypes)
@@ -172,11 +170,11 @@ public static class DatTitleNormalizer
         // instead.
         if (string.IsNullOrWhiteSpace(meta.CleanTitle))
         {
-            meta.CleanTitle = base_.Trim();
+            meta.CleanTitle = healedBase.Trim();
         }
 
         // 3. DAT correlation name: strip only the recognized provenance, hack, homebrew and serial tags
-        string strictCorrelationBase = base_;
+        string strictCorrelationBase = healedBase;
         // Only ownership, hack, homebrew and serial tags (and custom rules that ask for stripping)
         // are removed, so region, language and revision stay for DAT name matching.
         foreach (string matched in matchedBracketTags)
