@@ -92,13 +92,13 @@ public static class DatTitleNormalizer
             .ToDictionary(r => r.TagToken.Trim('(', ')', '[', ']'), r => r, StringComparer.OrdinalIgnoreCase);
 
         var matchedBracketTags = new List<string>();
-        var allMatchedBracketTypes = new List<string>();
+        var allMatchedBracketTags = new List<string>();
 
         foreach (Match m in ParenOrBracketRegex.Matches(healedBase))
         {
             string tag = m.Value.Trim();
             string inner = (tag.StartsWith('(') ? m.Groups[1].Value : m.Groups[2].Value).Trim();
-            allMatchedBracketTypes.Add(tag);
+            allMatchedBracketTags.Add(tag);
 
             // Custom rules are checked before the built-in tags, so a rule can take over "PR",
             // "RH" or a serial-looking token.
@@ -137,14 +137,14 @@ public static class DatTitleNormalizer
                 var discMatch = DiscRegex.Match(inner);
                 // Disc numbers below 1 are ignored, so "(Disc 0)" leaves the default disc 1 and no
                 // marker.
-                if (discMatch.Success && int.TryParse(discMatch.Groups[1].Value, out int dNum) && dNum >= 1)
+                if (discMatch.Success && int.TryParse(discMatch.Groups[1].Value, out int discNumber) && discNumber >= 1)
                 {
-                    meta.DiscNumber = dNum;
+                    meta.DiscNumber = discNumber;
                     meta.HasDiscMarker = true;
                 }
-                else if (TryParseAndNormalizeRegionTag(inner, out string normReg))
+                else if (TryParseAndNormalizeRegionTag(inner, out string region))
                 {
-                    meta.Region = normReg;
+                    meta.Region = region;
                 }
                 else if (LanguageListRegex.IsMatch(inner))
                 {
@@ -161,7 +161,7 @@ public static class DatTitleNormalizer
         var preservedTitle = healedBase;
         // Every matched tag is removed, whether recognized or not; text around an unmatched nested
         // tag stays in the title.
-        foreach (string matched in allMatchedBracketTypes)
+        foreach (string matched in allMatchedBracketTags)
         {
             preservedTitle = preservedTitle.Replace(matched, " ");
         }
