@@ -355,11 +355,11 @@ namespace Foundation.Retro
 
                     // A 32-digit hash is stored as MD5 and a 40-digit one as SHA-1; the optional
                     // '*' is the binary-mode marker of md5sum/sha1sum output.
-                    var csvMatch = Regex.Match(trimmed, @"^([0-9a-fA-F]{32}|[0-9a-fA-F]{40})\s+\*?(.+)$");
-                    if (csvMatch.Success)
+                    var hashLineMatch = Regex.Match(trimmed, @"^([0-9a-fA-F]{32}|[0-9a-fA-F]{40})\s+\*?(.+)$");
+                    if (hashLineMatch.Success)
                     {
-                        string hash = csvMatch.Groups[1].Value.ToUpperInvariant();
-                        string filename = csvMatch.Groups[2].Value.Trim();
+                        string hash = hashLineMatch.Groups[1].Value.ToUpperInvariant();
+                        string filename = hashLineMatch.Groups[2].Value.Trim();
                         string stem = Path.GetFileNameWithoutExtension(filename);
 
                         records.Add(new ParsedDatRomRecord
@@ -376,11 +376,11 @@ namespace Foundation.Retro
 
                     // A line ending in 8 hex digits is read as filename then CRC32; lines matching
                     // neither pattern are skipped silently.
-                    var cueMatch = Regex.Match(trimmed, @"^(.+?)\s+([0-9a-fA-F]{8})$");
-                    if (cueMatch.Success)
+                    var crcLineMatch = Regex.Match(trimmed, @"^(.+?)\s+([0-9a-fA-F]{8})$");
+                    if (crcLineMatch.Success)
                     {
-                        string filename = cueMatch.Groups[1].Value.Trim();
-                        string crc = cueMatch.Groups[2].Value.ToUpperInvariant();
+                        string filename = crcLineMatch.Groups[1].Value.Trim();
+                        string crc = crcLineMatch.Groups[2].Value.ToUpperInvariant();
                         string stem = Path.GetFileNameWithoutExtension(filename);
 
                         records.Add(new ParsedDatRomRecord
