@@ -202,12 +202,10 @@ public static partial class MediaContainerExtractor
                     continue;
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
-                var src = entry.Open();
-                using var srcScope = src;
+                using var src = entry.Open();
                 // FileMode.Create overwrites an existing file of the same name left from an
                 // earlier run.
-                var dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
-                using var dstScope = dst;
+                using var dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 await src.CopyToAsync(dst, ct).ConfigureAwait(false);
                 extracted.Add(destPath);
             }
@@ -381,10 +379,8 @@ public static partial class MediaContainerExtractor
 
     private static async Task CopyFileAsync(string src, string dst, CancellationToken ct)
     {
-        var s = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read);
-        using var sScope = s;
-        var d = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None);
-        using var dScope = d;
+        using var s = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var d = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None);
         await s.CopyToAsync(d, ct).ConfigureAwait(false);
     }
 
@@ -392,8 +388,7 @@ public static partial class MediaContainerExtractor
     {
         // A 64 KiB buffer with async I/O suits hashing large disc images. FileShare.Read lets
         // other readers open the file meanwhile.
-        var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
-        using var streamScope = stream;
+        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
         var hash = await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
