@@ -24,7 +24,7 @@ public sealed record MediaExtractionResult(
 /// Tool absence produces a typed <see cref="MediaExtractionResult.IsToolMissingFallback"/>
 /// result rather than an exception.
 /// </summary>
-public static partial class MediaContainerExtractor
+public static class MediaContainerExtractor
 {
     /// <summary>
     /// Matches a CUE FILE line in either form: FILE "Track 01.bin" BINARY captures the quoted name
