@@ -1119,7 +1119,7 @@ public sealed class InstallerEngine
                         try
                         {
                             var dest = EnsureWithinDirectory(installDir, Path.Combine(installDir, oldRel.Replace('/', Path.DirectorySeparatorChar)));
-                            FileLockRetryHelper.DeleteIfExists(dest, maxAttempts: 10, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
+                            FileLockRetryHelper.DeleteIfExists(dest, maxAttempts: FileLockRetryHelper.DefaultMaxAttempts, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
                         }
                         catch (Exception) { }
                     }
@@ -1144,7 +1144,7 @@ public sealed class InstallerEngine
             && !Path.GetFileName(processPath).Equals("testhost.exe", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(Path.GetFullPath(processPath), Path.GetFullPath(uninstallerPath), StringComparison.OrdinalIgnoreCase))
         {
-            FileLockRetryHelper.CopyWithOverwrite(processPath, uninstallerPath, maxAttempts: 10, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
+            FileLockRetryHelper.CopyWithOverwrite(processPath, uninstallerPath, maxAttempts: FileLockRetryHelper.DefaultMaxAttempts, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
         }
 
         var createdShortcuts = new List<string>();
@@ -1562,7 +1562,7 @@ public sealed class InstallerEngine
                             await entryStream.CopyToAsync(outFs, ct).ConfigureAwait(false);
                         }
 
-                        FileLockRetryHelper.MoveWithOverwrite(tempDest, destPath, maxAttempts: 10, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
+                        FileLockRetryHelper.MoveWithOverwrite(tempDest, destPath, maxAttempts: FileLockRetryHelper.DefaultMaxAttempts, onRetryLog: msg => _ctx.WriteLog("WARN", msg), ct: ct);
                         installedRelFiles.Add(manifestRel);
                     }
                     finally

@@ -199,7 +199,7 @@ public sealed class InstallerEngineCore
             }
 
             // Safely move without losing targets (overwrite support)
-            FileLockRetryHelper.MoveWithOverwrite(tempZipPath, backupZipPath, 10, msg => logCallback?.Invoke("WARN", msg), ct);
+            FileLockRetryHelper.MoveWithOverwrite(tempZipPath, backupZipPath, FileLockRetryHelper.DefaultMaxAttempts, msg => logCallback?.Invoke("WARN", msg), ct);
 
             // Keep only the 5 most recent backups
             foreach (var oldFile in new DirectoryInfo(backupsDir)
@@ -210,7 +210,7 @@ public sealed class InstallerEngineCore
             {
                 try
                 {
-                    FileLockRetryHelper.DeleteIfExists(oldFile.FullName, 10, msg => logCallback?.Invoke("WARN", msg), ct);
+                    FileLockRetryHelper.DeleteIfExists(oldFile.FullName, FileLockRetryHelper.DefaultMaxAttempts, msg => logCallback?.Invoke("WARN", msg), ct);
                 }
                 catch { /* best effort pruning */ }
             }
@@ -524,7 +524,7 @@ public sealed class InstallerEngineCore
             string targetSettings = Path.Combine(fullTarget, stateFile);
             if (File.Exists(sourceSettings) && !File.Exists(targetSettings))
             {
-                FileLockRetryHelper.CopyWithOverwrite(sourceSettings, targetSettings, 10, null, cancellationToken);
+                FileLockRetryHelper.CopyWithOverwrite(sourceSettings, targetSettings, FileLockRetryHelper.DefaultMaxAttempts, null, cancellationToken);
                 migratedCount++;
             }
         }
@@ -839,7 +839,7 @@ public sealed class InstallerEngineCore
                     FileLockRetryHelper.ExecuteWithRetry(() =>
                     {
                         entry.ExtractToFile(destPath, overwrite: true);
-                    }, 10, null, cancellationToken);
+                    }, FileLockRetryHelper.DefaultMaxAttempts, null, cancellationToken);
                 }
                 installedFiles.Add(normalizedEntry.Replace('\\', '/'));
                 onProgress?.Invoke(15 + (int)((processed / (double)totalEntries) * 75.0), $"Extracted {normalizedEntry}");
