@@ -239,14 +239,14 @@ public sealed class InstallerEngine
     {
         if (_ctx.DryRun) return Task.FromResult<string?>(null);
         _ctx.EnsureDefaultLogDirectory(installDir);
-        // settings.json, the manifest and user-data folders are left out of the backup.
-        var excludedFiles = new[] { "settings.json", InstallManifestFileName };
-        var excludedDirs = new[] { "saves", "data", "registry", "saves_vault", "config_history" };
+        // The backup holds settings.json, the manifest and the user-data folders.
+        var filesToBackup = new[] { "settings.json", InstallManifestFileName };
+        var dirsToBackup = new[] { "saves", "data", "registry", "saves_vault", "config_history" };
         return InstallerEngineCore.CreatePreUpgradeBackupAsync(
             installDir,
             InstallerVersion,
-            excludedFiles,
-            excludedDirs,
+            filesToBackup,
+            dirsToBackup,
             progress,
             _ctx.WriteLog,
             _ctx.DryRun,
@@ -1899,12 +1899,12 @@ public sealed class InstallerEngine
         // The uninstaller may sit in app\ or in the root. A copy that is not the running process
         // is deleted directly. The running one cannot delete itself while loaded, so deletion is
         // handed to a detached cmd.exe.
-        var hostDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        var uninstallerPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             Path.Combine(installDir, "app", UninstallerExeName),
             Path.Combine(installDir, UninstallerExeName)
         };
-        foreach (var hostExePath in hostDirs)
+        foreach (var hostExePath in uninstallerPaths)
         {
             if (File.Exists(hostExePath))
             {
@@ -1958,18 +1958,18 @@ public sealed class InstallerEngine
             progress?.Report("Purging user saves, settings, logs, and backups...");
             foreach (var protectedName in ProtectedRuntimeNames)
             {
-                var pPath = EnsureWithinDirectory(installDir, Path.Combine(installDir, protectedName));
-                if (File.Exists(pPath))
+                var protectedPath = EnsureWithinDirectory(installDir, Path.Combine(installDir, protectedName));
+                if (File.Exists(protectedPath))
                 {
-                    File.Delete(pPath);
+                    File.Delete(protectedPath);
                     removedCount++;
                 }
-                else if (Directory.Exists(pPath))
+                else if (Directory.Exists(protectedPath))
                 {
                     // Files are counted before deletion, so removedCount reflects the files inside
                     // purged folders, not just the folders.
-                    removedCount += Directory.GetFiles(pPath, "*", SearchOption.AllDirectories).Length;
-                    Directory.Delete(pPath, recursive: true);
+                    removedCount += Directory.GetFiles(protectedPath, "*", SearchOption.AllDirectories).Length;
+                    Directory.Delete(protectedPath, recursive: true);
                 }
             }
         }
