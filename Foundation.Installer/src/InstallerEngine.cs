@@ -203,15 +203,15 @@ public sealed class InstallerEngine
             Descriptor.WindowsUninstallRegistrySubKey,
             new System.Collections.Generic.Dictionary<string, Foundation.Core.PlatformRegistryValue>
             {
-                [System.String.Intern("DisplayName")] = new(Foundation.Core.PlatformRegistryValueKind.String, Descriptor.DisplayName),
-                [System.String.Intern("DisplayVersion")] = new(Foundation.Core.PlatformRegistryValueKind.String, InstallerVersion),
-                [System.String.Intern("Publisher")] = new(Foundation.Core.PlatformRegistryValueKind.String, Descriptor.Publisher),
-                [System.String.Intern("InstallLocation")] = new(Foundation.Core.PlatformRegistryValueKind.String, installDir),
-                [System.String.Intern("DisplayIcon")] = new(Foundation.Core.PlatformRegistryValueKind.String, iconPath),
-                [System.String.Intern("UninstallString")] = new(Foundation.Core.PlatformRegistryValueKind.String, normalCommand),
-                [System.String.Intern("QuietUninstallString")] = new(Foundation.Core.PlatformRegistryValueKind.String, quietCommand),
-                [System.String.Intern("NoModify")] = new(Foundation.Core.PlatformRegistryValueKind.DWord, 1),
-                [System.String.Intern("NoRepair")] = new(Foundation.Core.PlatformRegistryValueKind.DWord, 1)
+                ["DisplayName"] = new(Foundation.Core.PlatformRegistryValueKind.String, Descriptor.DisplayName),
+                ["DisplayVersion"] = new(Foundation.Core.PlatformRegistryValueKind.String, InstallerVersion),
+                ["Publisher"] = new(Foundation.Core.PlatformRegistryValueKind.String, Descriptor.Publisher),
+                ["InstallLocation"] = new(Foundation.Core.PlatformRegistryValueKind.String, installDir),
+                ["DisplayIcon"] = new(Foundation.Core.PlatformRegistryValueKind.String, iconPath),
+                ["UninstallString"] = new(Foundation.Core.PlatformRegistryValueKind.String, normalCommand),
+                ["QuietUninstallString"] = new(Foundation.Core.PlatformRegistryValueKind.String, quietCommand),
+                ["NoModify"] = new(Foundation.Core.PlatformRegistryValueKind.DWord, 1),
+                ["NoRepair"] = new(Foundation.Core.PlatformRegistryValueKind.DWord, 1)
             });
         // The returned string records the hive and key that were written. It is saved in the
         // manifest.
@@ -1401,7 +1401,7 @@ public sealed class InstallerEngine
                     {
                         if (total.HasValue && total.Value > 0)
                         {
-                            var pct = Math.Clamp((double)bytesDone * 100.0 / total.Value, 0, 100);
+                            var pct = Math.Clamp(bytesDone * 100.0 / total.Value, 0, 100);
                             progress?.Report($"Downloading {safeFileName}: {pct:F0}% ({bytesDone / 1048576.0:F1} MB)");
                         }
                     }, httpHandler: CustomHttpHandler, ct: ct).ConfigureAwait(false);
