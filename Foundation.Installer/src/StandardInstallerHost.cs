@@ -221,10 +221,10 @@ namespace Foundation.Installer
                 if (cli.VerifyOnly)
                 {
                     var verifyResult = await engine.VerifyPayloadAsync(cli.PayloadPath, cli.OfflineBundlePath, cli.ProfileId);
-                    Console.WriteLine(verifyResult.Item5);
-                    // Item1 carries the verification outcome and Item5 the text printed to the
+                    Console.WriteLine(verifyResult.Message);
+                    // Valid carries the verification outcome and Message the text printed to the
                     // console.
-                    return new InstallerHostRunResult(verifyResult.Item1 ? 0 : 1, ctx.LogDirectory, null);
+                    return new InstallerHostRunResult(verifyResult.Valid ? 0 : 1, ctx.LogDirectory, null);
                 }
 
                 if (cli.Uninstall)
