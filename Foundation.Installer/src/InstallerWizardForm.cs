@@ -632,14 +632,14 @@ public sealed class InstallerWizardForm : Form
     {
         // The sandbox in effect decides which LocalApplicationData folder the dialog falls back
         // to.
-        var picker = _ctx?.EffectiveSandbox ?? _coreEngine?.EffectiveSandbox;
+        var sandbox = _ctx?.EffectiveSandbox ?? _coreEngine?.EffectiveSandbox;
         using var dialog = new FolderBrowserDialog
         {
             Description = "Select " + _displayName + " installation directory",
             UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(_txtInstallDir!.Text)
                 ? _txtInstallDir.Text
-                : KnownFolderPaths.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, picker)
+                : KnownFolderPaths.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, sandbox)
         };
 
         if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(dialog.SelectedPath))
@@ -650,13 +650,13 @@ public sealed class InstallerWizardForm : Form
 
     private void OnSecondaryBrowseClicked(object? sender, EventArgs e)
     {
-        var picker = _ctx?.EffectiveSandbox ?? _coreEngine?.EffectiveSandbox;
+        var sandbox = _ctx?.EffectiveSandbox ?? _coreEngine?.EffectiveSandbox;
         using var dialog = new FolderBrowserDialog();
         dialog.Description = "Select " + (_secondaryPickerOptions?.Label ?? "companion directory");
         dialog.UseDescriptionForTitle = true;
         dialog.SelectedPath = Directory.Exists(_txtSecondaryDir!.Text)
             ? _txtSecondaryDir.Text
-            : KnownFolderPaths.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, picker);
+            : KnownFolderPaths.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, sandbox);
 
         if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(dialog.SelectedPath))
         {
