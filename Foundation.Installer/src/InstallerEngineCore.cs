@@ -91,7 +91,7 @@ public sealed class InstallerEngineCore
             // Entry names are compared without case, so a file listed as a top-level target and
             // found again during the directory scans is stored only once. The first source to
             // claim a name wins.
-            var seenTop = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Detect whether the current install has a top-level TSV manifest
             bool hasTopLevelManifest = File.Exists(Path.Combine(installDir, "ShadowLibrary.manifest.tsv"));
@@ -103,7 +103,7 @@ public sealed class InstallerEngineCore
                     continue;
 
                 string sourcePath = Path.Combine(installDir, relPath);
-                if (File.Exists(sourcePath) && seenTop.Add(relPath))
+                if (File.Exists(sourcePath) && seenEntries.Add(relPath))
                 {
                     var fi = new FileInfo(sourcePath);
                     backupEntries.Add((sourcePath, relPath, fi.Length));
@@ -124,7 +124,7 @@ public sealed class InstallerEngineCore
                     if (rel.EndsWith("-shm", StringComparison.OrdinalIgnoreCase))
                         continue;
 
-                    if (seenTop.Add(rel))
+                    if (seenEntries.Add(rel))
                     {
                         var fi = new FileInfo(filePath);
                         backupEntries.Add((filePath, rel, fi.Length));
@@ -154,7 +154,7 @@ public sealed class InstallerEngineCore
                     if (dataHasManifest && string.Equals(rel, "data/ShadowLibrary.manifest", StringComparison.OrdinalIgnoreCase))
                         continue;
 
-                    if (seenTop.Add(rel))
+                    if (seenEntries.Add(rel))
                     {
                         var fi = new FileInfo(filePath);
                         backupEntries.Add((filePath, rel, fi.Length));
@@ -520,11 +520,11 @@ public sealed class InstallerEngineCore
         // so files already present at the target win over the legacy copy.
         foreach (string stateFile in new[] { "settings.json", "shadowlibrary.db", "shadowlibrary.db-wal", "ShadowLibrary.manifest", "ShadowLibrary.manifest.tsv" })
         {
-            string sourceSettings = Path.Combine(fullSource, stateFile);
-            string targetSettings = Path.Combine(fullTarget, stateFile);
-            if (File.Exists(sourceSettings) && !File.Exists(targetSettings))
+            string sourceFile = Path.Combine(fullSource, stateFile);
+            string targetFile = Path.Combine(fullTarget, stateFile);
+            if (File.Exists(sourceFile) && !File.Exists(targetFile))
             {
-                FileLockRetryHelper.CopyWithOverwrite(sourceSettings, targetSettings, FileLockRetryHelper.DefaultMaxAttempts, null, cancellationToken);
+                FileLockRetryHelper.CopyWithOverwrite(sourceFile, targetFile, FileLockRetryHelper.DefaultMaxAttempts, null, cancellationToken);
                 migratedCount++;
             }
         }
