@@ -66,30 +66,30 @@ public sealed record InstallerThemeOptions
             // Surrounding whitespace goes first, then leading and trailing separators of either
             // kind; RemoveEmptyEntries also drops doubled separators, so " /A//B/ " yields
             // ["A","B"].
-            var trimmed = UmbrellaSubpath
+            var segments = UmbrellaSubpath
                 .Trim()
                 .Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                 .Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             // A subpath made only of separators splits to nothing and falls through to the default
             // layout below.
-            if (trimmed.Length > 0)
+            if (segments.Length > 0)
             {
-                // Despite the name, any segment may match DisplayName or AppId, compared ignoring
+                // Any segment may match DisplayName or AppId, compared ignoring
                 // case, and then the path is returned without appending the app name again.
-                var lastIsAppName = trimmed.Any(s =>
+                var anySegmentIsAppName = segments.Any(s =>
                     string.Equals(s, DisplayName, StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(s, AppId, StringComparison.OrdinalIgnoreCase));
                 // A version-looking leaf also counts as already pointing at the app, so nothing is
                 // appended after it.
-                var lastIsVersionFolder = InstallerAppDescriptor.IsVersionLeafSegment(trimmed[^1]);
-                if (lastIsAppName || lastIsVersionFolder)
+                var lastIsVersionFolder = InstallerAppDescriptor.IsVersionLeafSegment(segments[^1]);
+                if (anySegmentIsAppName || lastIsVersionFolder)
                 {
-                    return Path.Combine(trimmed);
+                    return Path.Combine(segments);
                 }
 
                 // Otherwise the subpath is treated as the parent folder: "Studio/Suite" becomes
                 // Studio\Suite\{DisplayName}.
-                return Path.Combine(trimmed.Concat(new[] { DisplayName }).ToArray());
+                return Path.Combine(segments.Concat(new[] { DisplayName }).ToArray());
             }
         }
 
