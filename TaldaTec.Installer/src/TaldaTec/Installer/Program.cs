@@ -1,617 +1,512 @@
+using System.Globalization;
+using System.Reflection;
 using System.Text;
-using System.Text.Json;
-using System.Windows.Forms;
 using Foundation.Core;
 using Foundation.Installer;
-using reEngine.Core.Updates;
 
 namespace TaldaTec.Installer;
 
-// ---------------------------------------------------------------------
-// Settings + rom preservation and re-persistence
-// ---------------------------------------------------------------------
-
-internal static class InstallerSettingsAndRomPreserver
+internal static class Program
 {
-    private static readonly UTF8Encoding Utf8NoBom = new(false);
+    internal const string IconResourceName = "TaldaTec.Installer.Assets.icon.ico";
+    internal const string LogoResourceName = "TaldaTec.Installer.Assets.logo.png";
+    private const string PayloadResourceName = "TaldaTec.Installer.Embedded.payload.zip";
+
+    /// <summary>Allows loopback HTTP downloads for tests.</summary>
+    internal static bool AllowLoopbackHttpForTesting { get; set; }
+
+    /// <summary>Optional engine factory seam for deterministic CLI-flow smoke tests.</summary>
+    internal static Func<InstallerAppDescriptor, InstallerRuntimeContext, Assembly, InstallerEngine>? InstallerEngineFactoryForTests { get; set; }
+
+    /// <summary>Optional descriptor override seam for local offline verification smoke tests.</summary>
+    internal static Func<InstallerAppDescriptor>? DescriptorFactoryForTests { get; set; }
 
     /// <summary>
-    /// Copies the user's rom tree and settings to a fresh temp folder before the install step can
-    /// replace the data dir. Returns null on a dry run, on a blank data dir, or when there is
-    /// nothing to keep, so callers must accept null.
+    /// Windows Forms requires a single-threaded apartment for the interactive wizard.
     /// </summary>
-    internal static PreUpgradePreservationSnapshot? CapturePreUpgradeSnapshot(
-        string effectiveDataDir,
-        InstallerRuntimeContext ctx)
+    [STAThread]
+    private static int Main(string[] args)
     {
-        ArgumentNullException.ThrowIfNull(ctx);
-        if (ctx.DryRun || string.IsNullOrWhiteSpace(effectiveDataDir))
-        {
-            return null;
-        }
-
-        var fullData = Path.GetFullPath(effectiveDataDir);
-        var romDir = Path.Combine(fullData, "rom");
-        var configDir = Path.Combine(fullData, "config");
-        var legacyRootSettings = Path.Combine(fullData, "settings.json");
-
-        // A rom folder that exists but holds no file counts as absent, so an empty tree produces
-        // no snapshot.
-        var hasRom = Directory.Exists(romDir) && Directory.EnumerateFiles(romDir, "*", SearchOption.AllDirectories).Any();
-        var hasConfigSettings = Directory.Exists(configDir)
-            && Directory.EnumerateFiles(configDir, "settings*.json", SearchOption.TopDirectoryOnly).Any();
-        var hasLegacy = File.Exists(legacyRootSettings);
-
-        if (!hasRom && !hasConfigSettings && !hasLegacy)
-        {
-            return null;
-        }
-
-        // A new GUID per run gives each snapshot its own folder, and "N" drops the hyphens.
-        // Cleanup of this folder is left to the snapshot's disposal.
-        var temp = Path.Combine(Path.GetTempPath(), "mgr_preserve_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(temp);
-
-        var romFiles = hasRom ? CopyDirectoryFiles(romDir, Path.Combine(temp, "rom")) : 0;
-        var settingFiles = 0;
-        // When config/settings*.json exists, the root settings.json is not captured, so the config
-        // copy takes precedence.
-        if (hasConfigSettings)
-        {
-            var tempConfig = Path.Combine(temp, "config");
-            Directory.CreateDirectory(tempConfig);
-            foreach (var src in Directory.EnumerateFiles(configDir, "settings*.json", SearchOption.TopDirectoryOnly))
-            {
-                File.Copy(src, Path.Combine(tempConfig, Path.GetFileName(src)), overwrite: true);
-                settingFiles++;
-            }
-        }
-        else if (hasLegacy)
-        {
-            File.Copy(legacyRootSettings, Path.Combine(temp, "settings.json"), overwrite: true);
-            settingFiles++;
-        }
-
-        ctx.WriteLog("PRESERVE", $"Captured pre-upgrade snapshot (romFiles={romFiles}, settingsFiles={settingFiles}) from '{fullData}'.");
-        return new PreUpgradePreservationSnapshot(fullData, temp, romFiles, settingFiles);
+        return RunMain(args ?? Array.Empty<string>());
     }
 
-    /// <summary>
-    /// Restores missing files from the snapshot, seeds default settings, and then writes the module
-    /// id, install profile and suite paths into the core settings. A dry run or a blank data dir
-    /// returns before anything on disk is touched.
-    /// </summary>
-    internal static void RestoreAndPersistAfterInstall(
-        PreUpgradePreservationSnapshot? snapshot,
-        string effectiveDataDir,
-        string installDir,
-        string profileId,
-        string? suiteInstallDir,
-        string? reEngineInstallDir,
-        InstallerRuntimeContext ctx)
+    internal static int RunMain(string[] args)
     {
-        ArgumentNullException.ThrowIfNull(ctx);
-        if (ctx.DryRun || string.IsNullOrWhiteSpace(effectiveDataDir))
+        args ??= Array.Empty<string>();
+        if (InstallerArgsAndContainment.HasAutomationPortFlag(args))
         {
-            return;
+            InstallerArgsAndContainment.AttachParentConsoleIfInteractive(args);
+            Console.Error.WriteLine(
+                "Automation loopback (--automation-port) is disabled in Release installer builds (ExitCode = 2).");
+            // Exit code 2 is shared with argument errors; 3 is reserved for sandbox containment
+            // violations.
+            return 2;
         }
 
-        var fullData = Path.GetFullPath(effectiveDataDir);
-        var romDir = Path.Combine(fullData, "rom");
-        var configDir = Path.Combine(fullData, "config");
-        // Both folders are created first, so restore, the .keep marker and seeding can rely on
-        // them even on a fresh install.
-        Directory.CreateDirectory(romDir);
-        Directory.CreateDirectory(configDir);
-
-        var restoredRom = 0;
-        var restoredSettings = 0;
-
-        // Restore fills gaps and never overwrites: anything the new install wrote under rom or
-        // config wins over the snapshot copy. A null snapshot, or a temp root that is gone, skips
-        // straight to seeding.
-        if (snapshot is not null && Directory.Exists(snapshot.TempRoot))
-        {
-            var tempRom = Path.Combine(snapshot.TempRoot, "rom");
-            if (Directory.Exists(tempRom))
-            {
-                restoredRom = RestoreMissingFiles(tempRom, romDir);
-            }
-
-            var tempConfig = Path.Combine(snapshot.TempRoot, "config");
-            if (Directory.Exists(tempConfig))
-            {
-                restoredSettings = RestoreMissingFiles(tempConfig, configDir);
-            }
-
-            // Legacy top-level settings.json (defensive: only when canonical config is absent).
-            var tempLegacy = Path.Combine(snapshot.TempRoot, "settings.json");
-            var configCanonical = Path.Combine(configDir, "settings.json");
-            if (File.Exists(tempLegacy) && !File.Exists(configCanonical))
-            {
-                File.Copy(tempLegacy, configCanonical, overwrite: false);
-                restoredSettings++;
-            }
-        }
-
-        // Runs after the restore so the marker is written only when no cartridge image came back.
-        // A data dir that still holds any file under rom gets no marker.
-        EnsurePreloadRomKeepMarker(romDir);
-        // Seeding follows the restore, so a restored config/settings.json is kept and the example
-        // file is only a last resort.
-        SeedDefaultSettingsIfMissing(fullData, configDir, installDir);
-
-        // The store loads after seeding, so it finds the seeded or restored file when one exists.
-        var store = new SettingsDomainStore(fullData);
-        var bundle = store.LoadOrMigrate();
-        var core = bundle.Core;
-
-        // Extension keys match without regard to case, so "ModuleId" and "moduleId" name one
-        // entry. A dictionary that already exists keeps its own comparer.
-        core.ExtensionData ??= new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
-        var normalized = InstallerArgsAndContainment.NormalizeProfileId(profileId);
-        bundle.Core.ExtensionData["moduleId"] = JsonSerializer.SerializeToElement("selvonia-outerfortress-cart-01");
-        bundle.Core.ExtensionData["installProfile"] = JsonSerializer.SerializeToElement(normalized);
-        bundle.Core.ExtensionData["umbrellaSubpath"] = JsonSerializer.SerializeToElement("IxriDor\\reEngine\\games\\SelvoNia-OuterFortress-Cart-01");
-        // Blank suite or reEngine paths leave any value saved earlier in place rather than
-        // clearing it.
-        if (!string.IsNullOrWhiteSpace(suiteInstallDir))
-        {
-            bundle.Core.ExtensionData["suiteInstallDir"] = JsonSerializer.SerializeToElement(InstallerArgsAndContainment.NormalizeSuiteRoot(suiteInstallDir));
-        }
-
-        if (!string.IsNullOrWhiteSpace(reEngineInstallDir))
-        {
-            bundle.Core.ExtensionData["reEngineInstallDir"] = JsonSerializer.SerializeToElement(InstallerArgsAndContainment.SafeFullTrim(reEngineInstallDir));
-        }
-
-        store.SaveCore(bundle.Core);
-        ctx.WriteLog("CONFIG", $"Preserved data/rom (restored={restoredRom}) & settings (restored={restoredSettings}); persisted installProfile='{normalized}' via SettingsDomainStore.");
-    }
-
-    /// <summary>
-    /// Uses the first source that exists: an existing config/settings.json, then the root
-    /// settings.json, then settings.example.json from the install dir, then from the app base dir.
-    /// With none found, nothing is written.
-    /// </summary>
-    private static void SeedDefaultSettingsIfMissing(string fullData, string configDir, string installDir)
-    {
-        var canonical = Path.Combine(configDir, "settings.json");
-        var legacyRoot = Path.Combine(fullData, "settings.json");
-        if (File.Exists(canonical))
-        {
-            return;
-        }
-
-        if (File.Exists(legacyRoot))
-        {
-            File.Copy(legacyRoot, canonical, overwrite: false);
-            return;
-        }
-
-        var exampleCandidates = new[]
-        {
-            Path.Combine(installDir, "settings.example.json"),
-            Path.Combine(AppContext.BaseDirectory, "settings.example.json"),
-        };
-
-        foreach (var candidate in exampleCandidates)
-        {
-            if (File.Exists(candidate))
-            {
-                File.Copy(candidate, canonical, overwrite: false);
-                return;
-            }
-        }
-    }
-
-    /// <summary>
-    /// Places a .keep hint only when the rom tree has no file at all. An existing marker is left
-    /// alone.
-    /// </summary>
-    private static void EnsurePreloadRomKeepMarker(string romDir)
-    {
-        var hasAny = Directory.Exists(romDir)
-            && Directory.EnumerateFiles(romDir, "*", SearchOption.AllDirectories).Any();
-        if (hasAny)
-        {
-            return;
-        }
-
-        var marker = Path.Combine(romDir, ".keep");
-        if (!File.Exists(marker))
-        {
-            // Written without a BOM so that tools reading the text see no leading bytes.
-            File.WriteAllText(
-                marker,
-                "# Place legally obtained NES-ME-USA cartridge image (.nes or .prg) here.\n",
-                Utf8NoBom);
-        }
-    }
-
-    /// <summary>
-    /// Mirrors every file under srcDir into dstDir, keeping the relative layout. Returns the number
-    /// of files copied.
-    /// </summary>
-    private static int CopyDirectoryFiles(string srcDir, string dstDir)
-    {
-        Directory.CreateDirectory(dstDir);
-        var count = 0;
-        foreach (var file in Directory.EnumerateFiles(srcDir, "*", SearchOption.AllDirectories))
-        {
-            var rel = Path.GetRelativePath(srcDir, file);
-            var target = Path.Combine(dstDir, rel);
-            var targetParent = Path.GetDirectoryName(target);
-            if (!string.IsNullOrEmpty(targetParent))
-            {
-                Directory.CreateDirectory(targetParent);
-            }
-
-            File.Copy(file, target, overwrite: true);
-            count++;
-        }
-
-        return count;
-    }
-
-    /// <summary>
-    /// Copies only files missing at the target, so existing files are never replaced. The count
-    /// covers just the files copied.
-    /// </summary>
-    private static int RestoreMissingFiles(string srcDir, string dstDir)
-    {
-        var count = 0;
-        foreach (var file in Directory.EnumerateFiles(srcDir, "*", SearchOption.AllDirectories))
-        {
-            var rel = Path.GetRelativePath(srcDir, file);
-            var target = Path.Combine(dstDir, rel);
-            var targetParent = Path.GetDirectoryName(target);
-            if (!string.IsNullOrEmpty(targetParent))
-            {
-                Directory.CreateDirectory(targetParent);
-            }
-
-            if (!File.Exists(target))
-            {
-                File.Copy(file, target, overwrite: false);
-                count++;
-            }
-        }
-
-        return count;
-    }
-
-    /// <summary>
-    /// Reads <c>installProfile</c> (only lightweight or full), <c>suiteInstallDir</c> and
-    /// <c>reEngineInstallDir</c> from <c>data\config\settings.json</c>, else <c>data\settings.json</c>.
-    /// </summary>
-    internal static bool TryReadSavedInstallSettings(string? dataDir, out string? profileId, out string? suiteDir, out string? reEngineDir)
-    {
-        profileId = suiteDir = reEngineDir = null;
-        if (string.IsNullOrWhiteSpace(dataDir)) return false;
-        var full = Path.GetFullPath(dataDir);
-        var path = Path.Combine(full, "config", "settings.json");
-        if (!File.Exists(path)) path = Path.Combine(full, "settings.json");
-        if (!File.Exists(path)) return false;
+        HostCliOptions hostCli;
         try
         {
-            using var doc = JsonDocument.Parse(File.ReadAllText(path));
-            if (doc.RootElement.ValueKind != JsonValueKind.Object) return false;
-            string? Read(string key) => doc.RootElement.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(v.GetString()) ? v.GetString()!.Trim() : null;
-            var profile = Read("installProfile")?.ToLowerInvariant();
-            profileId = profile is "lightweight" or "full" ? profile : null;
-            suiteDir = Read("suiteInstallDir") is { } s ? Path.GetFullPath(s) : null;
-            reEngineDir = Read("reEngineInstallDir") is { } r ? Path.GetFullPath(r) : null;
+            hostCli = InstallerArgsAndContainment.ExtractHostArgs(args);
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        catch (ArgumentException ex)
         {
-            return false;
+            Console.Error.WriteLine("Setup argument error: " + ex.Message);
+            return 2;
         }
 
-        return profileId is not null || suiteDir is not null || reEngineDir is not null;
+        var descriptor = CreateDescriptor();
+        // Help and version exit before any context, path resolution or sandbox check is built.
+        if (hostCli.ShowVersion || hostCli.ShowHelp)
+            return StandardInstallerHost.Run(descriptor, hostCli.ForwardedArgs, typeof(Program).Assembly);
+
+        try
+        {
+            // The forwarded arguments are parsed once here only to get data, config, log and
+            // install dirs; the standard host parses them again when it runs.
+            var firstPassCli = InstallerEngine.ParseCliArgs(hostCli.ForwardedArgs, descriptor);
+            var ctx = new InstallerRuntimeContext(
+                firstPassCli.DataDir,
+                firstPassCli.ConfigPath,
+                firstPassCli.LogDir,
+                firstPassCli.DryRun,
+                descriptor.EnvPrefix);
+            // Containment is checked before any path is resolved or any file is touched.
+            InstallerArgsAndContainment.ValidateContainment(ctx, hostCli);
+            var paths = InstallerArgsAndContainment.ResolveInitialPaths(hostCli, ctx, descriptor, firstPassCli.InstallDir);
+            var effectiveDataDir = InstallerArgsAndContainment.ResolveEffectiveDataDir(hostCli, ctx, paths.GameInstallDir);
+            var profileId = ResolveEffectiveProfile(hostCli, effectiveDataDir);
+            // An --offline-bundle understood by the forwarded parser takes precedence over the
+            // host-level one.
+            var effectiveOffline = firstPassCli.OfflineBundlePath ?? hostCli.OfflineBundlePath;
+            var autoPortable = TryResolveAdjacentVerifiedPortableZip(descriptor, effectiveOffline);
+            var useOffline = effectiveOffline ?? autoPortable;
+            if (autoPortable != null)
+                ctx.WriteLog("INFO", "Auto-detected verified adjacent portable bundle '" + autoPortable + "'.");
+
+            // The wizard opens only for an unattended-free interactive Windows run with no install
+            // dir given; any of these conditions sends the run to the command-line flow.
+            var wantsInteractiveWizard = !hostCli.Silent
+                                         && !hostCli.DryRun
+                                         && !hostCli.VerifyOnly
+                                         && !ctx.IsIsolatedTestProcess
+                                         && string.IsNullOrWhiteSpace(firstPassCli.InstallDir)
+                                         && OperatingSystem.IsWindows();
+            if (wantsInteractiveWizard)
+            {
+                return InstallerWizardHost.RunInteractiveWizard(
+                    descriptor,
+                    ctx,
+                    hostCli,
+                    firstPassCli,
+                    paths,
+                    profileId,
+                    useOffline);
+            }
+
+            return RunCliFlow(descriptor, ctx, hostCli, firstPassCli, paths, effectiveDataDir, profileId, useOffline);
+        }
+        catch (ArgumentException ex)
+        {
+            Console.Error.WriteLine("Setup argument error: " + ex.Message);
+            return 2;
+        }
+        catch (Exception ex) when (SandboxEnvironmentSeam.IsContainmentViolation(ex))
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 3;
+        }
     }
-}
 
-// ---------------------------------------------------------------------
-// Host wizard integration (brand + icon packaging)
-// ---------------------------------------------------------------------
-
-internal static class InstallerWizardHost
-{
-    internal static InstallerThemeOptions CreateThemeOptions(InstallerAppDescriptor desc, InstallerRuntimeContext ctx, string? secondarySuiteDir, string? secondaryFlag)
+    internal static InstallerAppDescriptor CreateDescriptor()
     {
-        // Sandbox paths apply only while the sandbox is active. Otherwise the resolvers get null
-        // and use the real locations.
-        var sandbox = ctx.IsSandboxActive ? ctx.Sandbox : null;
-        var defaultGamePath = desc.ResolveCanonicalDefaultInstallDir(sandbox);
-        // A caller's suite dir takes precedence over the derived default.
-        var derivedSuiteRoot = secondarySuiteDir ?? InstallerPathResolver.DeriveCanonicalSuiteRoot(sandbox);
+        if (DescriptorFactoryForTests is not null)
+            return DescriptorFactoryForTests();
 
-        var profiles = new[]
+        var informationalVersion = ResolveAssemblyVersion();
+        // Hard-coded values apply only when no manifest is found; a manifest overrides them, but
+        // auto-start, legacy migration, suite name and payload resource are always pinned
+        // afterwards.
+        var compiled = new InstallerAppDescriptor(
+            ProductName: "SelvoNia-OuterFortress-Cart-01",
+            DisplayName: "SelvoNia OuterFortress (Cart) 01",
+            Publisher: "IxriDor",
+            Version: informationalVersion,
+            MainExecutableRelativePath: "SelvoNia-OuterFortress-Cart-01.exe",
+            Subtitle: "Clean-Room Static Recompilation Module (Cart 01) for reCart & reEngine",
+            EmbeddedPayloadResourceName: PayloadResourceName,
+            BrandAccentHex: "#F59E0B",
+            StudioName: "IxriDor",
+            SuiteName: "reEngine",
+            UmbrellaSubpath: "IxriDor\\reEngine\\games\\SelvoNia-OuterFortress-Cart-01",
+            DefaultProfile: "lightweight") with {
+                IconPath = IconResourceName,
+                LogoPath = LogoResourceName,
+                SurfaceBackdropHex = "#0E0E10",
+                SurfaceCardHex = "#18181B",
+                TextPrimaryHex = "#ECEFF4",
+                BorderHex = "#3F3F46"
+            };
+        if (InstallerManifestStore.TryLoadFromDirectoryOrAssembly(AppContext.BaseDirectory, typeof(Program).Assembly, "installer.manifest.json") is { } embedded)
         {
-            new InstallerProfileOption("lightweight", InstallerProfileKind.Lightweight, "Lightweight", "Clean-room .recomp module and clean-root launcher.", IsDefault: true),
-            new InstallerProfileOption("full", InstallerProfileKind.Full, "Full (reEngine + reCart)", "Discovers or installs companion reEngine + reCart suite.", IsDefault: false),
-        };
-
-        var secondaryPicker = new SecondaryPathPickerOptions(
-            FlagName: secondaryFlag ?? "--suite-dir",
-            Label: string.Equals(secondaryFlag, "--reengine-dir", StringComparison.OrdinalIgnoreCase) ? "reEngine Directory:" : "reEngine Suite Root:",
-            DefaultPath: derivedSuiteRoot,
-            Placeholder: "%LOCALAPPDATA%\\Programs\\IxriDor\\reEngine",
-            Tooltip: "Parent IxriDor\\reEngine directory containing reEngine and side-by-side engines.");
-
-        // With a manifest, the manifest supplies the brand values, but the fields below are still
-        // forced so that profiles, executable and suite behave the same whichever branch runs.
-        var manifest = InstallerManifestStore.TryLoadFromDirectoryOrAssembly(AppContext.BaseDirectory, typeof(Program).Assembly, "installer.manifest.json");
-        if (manifest is not null)
-        {
-            return InstallerManifestStore.ToThemeOptions(manifest, defaultGamePath, desc.Version) with
+            return InstallerManifestStore.ApplyToDescriptor(compiled, embedded) with
             {
                 AllowAutoStart = false,
-                BootstrapSharedSuiteDaemon = false,
                 AllowLegacyMigration = false,
                 SuiteName = "reEngine",
-                ExecutableFileName = "SelvoNia-OuterFortress-Cart-01.exe",
-                WindowIconResource = "TaldaTec.Installer.Assets.icon.ico",
-                HeaderLogoResource = "TaldaTec.Installer.Assets.logo.png",
-                AvailableProfiles = profiles,
-                SecondaryPathPicker = secondaryPicker
+                EmbeddedPayloadResourceName = PayloadResourceName,
+                IconPath = embedded.IconPath ?? IconResourceName,
+                LogoPath = embedded.LogoPath ?? LogoResourceName
             };
         }
 
-        return new InstallerThemeOptions
-        {
-            AppId = "selvonia-outerfortress-cart-01",
-            DisplayName = desc.DisplayName,
-            Version = desc.Version,
-            Subtitle = desc.EffectiveSubtitle,
-            BrandAccentHex = desc.BrandAccentHex ?? "#F59E0B",
-            SurfaceBackdropHex = desc.SurfaceBackdropHex ?? "#0E0E10",
-            SurfaceCardHex = desc.SurfaceCardHex ?? "#18181B",
-            TextPrimaryHex = desc.TextPrimaryHex ?? "#ECEFF4",
-            BorderHex = desc.BorderHex ?? "#3F3F46",
-            WindowIconResource = "TaldaTec.Installer.Assets.icon.ico",
-            HeaderLogoResource = "TaldaTec.Installer.Assets.logo.png",
-            DefaultInstallDir = defaultGamePath,
-            ExecutableFileName = "SelvoNia-OuterFortress-Cart-01.exe",
-            AllowAutoStart = false,
-            BootstrapSharedSuiteDaemon = false,
-            AllowLegacyMigration = false,
-            StudioName = "IxriDor",
-            SuiteName = "reEngine",
-            UmbrellaSubpath = "IxriDor\\reEngine\\games\\SelvoNia-OuterFortress-Cart-01",
-            AvailableProfiles = profiles,
-            DefaultProfileId = "lightweight",
-            SecondaryPathPicker = secondaryPicker,
-            InstallerDeliveryKind = desc.InstallerDeliveryKind,
-            PayloadDownloadUrl = desc.PayloadDownloadUrl,
-            PayloadAssets = desc.PayloadAssets
-        };
+        return compiled;
     }
 
-    internal static int RunInteractiveWizard(InstallerAppDescriptor descriptor, InstallerRuntimeContext ctx, HostCliOptions host, InstallerCliOptions cli, ResolvedInstallPaths initialPaths, string selectedProfile, string? effectiveOfflineBundle)
+    internal static InstallerThemeOptions CreateThemeOptions(
+        InstallerAppDescriptor desc,
+        InstallerRuntimeContext ctx,
+        string? secondarySuiteDir,
+        string? secondaryFlag)
     {
-        InstallerWizardForm? wizardRef = null;
+        return InstallerWizardHost.CreateThemeOptions(desc, ctx, secondarySuiteDir, secondaryFlag);
+    }
 
-        // Reads the wizard controls when Install runs, not when the form is built. wizardRef is
-        // set below, before Application.Run, so the null-forgiving access holds.
-        Task<FoundationInstallResult> performInstallAsync(CancellationToken ct, Action<int, string> reportProgress)
+    /// <summary>
+    /// When an installer's online manifest contains one verified portable payload, prefer an adjacent ZIP
+    /// only if it already matches that exact manifest size and SHA-256. This keeps no-network sideloading
+    /// offline without introducing caller-supplied digests or a separate cache contract.
+    /// </summary>
+    internal static string? TryResolveAdjacentVerifiedPortableZip(
+        InstallerAppDescriptor descriptor,
+        string? explicitOfflineBundle,
+        string? searchDirOverride = null)
+    {
+        // Only online setups without an explicit bundle look for an adjacent ZIP; an explicit
+        // bundle is never second-guessed.
+        if (!descriptor.IsOnlineSetup || !string.IsNullOrWhiteSpace(explicitOfflineBundle))
+            return null;
+        // Production executable directory is the only ambient location. Tests may provide an explicit
+        // sibling acquisition directory; never fall back to the machine working directory.
+        if (searchDirOverride == null)
         {
-            var targetDir = string.IsNullOrWhiteSpace(wizardRef!.InstallDirTextBox.Text)
-                ? initialPaths.GameInstallDir
-                : InstallerArgsAndContainment.NormalizeWizardGameInstallDir(wizardRef.InstallDirTextBox.Text);
-
-            var chosenProfile = wizardRef.SelectedProfileId;
-            var chosenSuite = string.IsNullOrWhiteSpace(wizardRef.SecondaryInstallDir)
-                ? initialPaths.SuiteRootDir
-                : InstallerArgsAndContainment.NormalizeSuiteRoot(wizardRef.SecondaryInstallDir);
-            var createShortcuts = wizardRef.ShortcutsCheckBox.Checked;
-
-            // Messages from the install engine are reported at a fixed 72 percent.
-            var msgProg = new Progress<string>(msg => reportProgress(72, msg));
-
-            return Task.Run(async () =>
-            {
-                // The chosen suite path is passed for both suite-related slots.
-                var resolvedWizardPaths = new ResolvedInstallPaths(targetDir, chosenSuite, chosenSuite);
-
-                var boot = await InstallerBootstrapHelper.EnsureFullProfileBootstrappedAsync(host, ctx, resolvedWizardPaths, chosenProfile, chosenSuite, (pct, m) => reportProgress(pct, m), ct).ConfigureAwait(false);
-                if (!boot.Success)
-                {
-                    return new FoundationInstallResult(false, targetDir, string.Empty, 0, boot.Message);
-                }
-
-                var dataDir = InstallerArgsAndContainment.ResolveEffectiveDataDir(host, ctx, targetDir);
-                // The snapshot is taken before the engine installs, so the user's files are copied
-                // out before any overwrite. Disposing it at the end of this block happens after
-                // the restore below.
-                using var snapshot = InstallerSettingsAndRomPreserver.CapturePreUpgradeSnapshot(dataDir, ctx);
-
-                reportProgress(55, $"Installing {descriptor.DisplayName} v{descriptor.Version}...");
-                var engine = Program.CreateInstallerEngine(descriptor, ctx, typeof(Program).Assembly);
-                var result = await engine.InstallAsync(
-                    new InstallerInstallOptions(targetDir, createShortcuts, false, cli.PayloadPath, chosenProfile, boot.ReEngineInstallDir, "--reengine-dir", false)
-                    {
-                        OfflineBundlePath = effectiveOfflineBundle
-                    },
-                    ct,
-                    msgProg).ConfigureAwait(false);
-
-                if (!result.Success)
-                {
-                    return new FoundationInstallResult(false, result.InstallDirectory, result.PayloadSha256, result.FileCount, result.Message);
-                }
-
-                InstallerPathResolver.TryRepairLastInstallBaseDir(
-                    ctx.Registry,
-                    result.InstallDirectory,
-                    ctx.IsSandboxActive ? ctx.Sandbox : SandboxResolution.Inactive,
-                    ctx.ShouldSuppressHostMutations);
-
-                // With no data dir from the host or the context, data goes under the actual
-                // install directory, which may differ from targetDir.
-                var effectiveDataAfter = string.IsNullOrWhiteSpace(host.DataDir) && string.IsNullOrWhiteSpace(ctx.DataDirectory)
-                    ? Path.Combine(result.InstallDirectory, "data")
-                    : dataDir;
-
-                InstallerSettingsAndRomPreserver.RestoreAndPersistAfterInstall(
-                    snapshot,
-                    effectiveDataAfter,
-                    result.InstallDirectory,
-                    chosenProfile,
-                    boot.SuiteRootDir,
-                    boot.ReEngineInstallDir,
-                    ctx);
-
-                // The ready marker is written only after settings are saved, so it appears only
-                // once an install has fully finished.
-                Program.WriteReadyMarker(result.InstallDirectory, descriptor);
-                reportProgress(100, result.Message);
-
-                return new FoundationInstallResult(true, result.InstallDirectory, result.PayloadSha256, result.FileCount, result.Message);
-            }, ct);
+            // In test modes the executable directory is never searched unless a directory is
+            // passed in.
+            if (AllowLoopbackHttpForTesting || DescriptorFactoryForTests != null)
+                return null;
         }
 
-        InitializeWinForms();
+        // Detection requires exactly one advertised payload with a known positive size and a
+        // digest; otherwise the choice would be ambiguous or unverifiable.
+        if (descriptor.PayloadAssets is not { Count: 1 })
+            return null;
 
-        // The uninstall path builds its own wizard and never uses performInstallAsync.
+        var expected = descriptor.PayloadAssets[0];
+        if (expected.ExpectedSizeBytes <= 0 || string.IsNullOrWhiteSpace(expected.ExpectedSha256))
+            return null;
+
+        var searchDir = !string.IsNullOrWhiteSpace(searchDirOverride)
+            ? searchDirOverride!
+            : !string.IsNullOrWhiteSpace(Environment.ProcessPath)
+                ? Path.GetDirectoryName(Environment.ProcessPath)!
+                : AppContext.BaseDirectory;
+        if (string.IsNullOrWhiteSpace(searchDir) || !Directory.Exists(searchDir))
+            return null;
+
+        // GetFileName drops any directory part from the manifest file name, so the lookup cannot
+        // leave the search directory.
+        var zipPath = Path.Combine(searchDir, Path.GetFileName(expected.FileName));
+        if (!File.Exists(zipPath))
+            return null;
+
+        var info = new FileInfo(zipPath);
+        // The cheap size check runs first so a mismatched file is rejected without hashing it.
+        if (info.Length != expected.ExpectedSizeBytes)
+            return null;
+
+        using var fs = File.OpenRead(zipPath);
+        var hex = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(fs)).ToLowerInvariant();
+        // The manifest digest is trimmed and compared ignoring case, so upper-case hex in the
+        // manifest still matches.
+        return string.Equals(hex, expected.ExpectedSha256.Trim(), StringComparison.OrdinalIgnoreCase)
+            ? Path.GetFullPath(zipPath)
+            : null;
+    }
+
+    internal static InstallerEngine CreateInstallerEngine(
+        InstallerAppDescriptor descriptor,
+        InstallerRuntimeContext ctx,
+        Assembly payloadAssembly)
+    {
+        var engine = InstallerEngineFactoryForTests?.Invoke(descriptor, ctx, payloadAssembly)
+                     ?? new InstallerEngine(descriptor, ctx, payloadAssembly);
+        if (AllowLoopbackHttpForTesting)
+            engine.AllowLoopbackHttpForTesting = true;
+
+        return engine;
+    }
+
+    private static int RunCliFlow(
+        InstallerAppDescriptor descriptor,
+        InstallerRuntimeContext ctx,
+        HostCliOptions host,
+        InstallerCliOptions cli,
+        ResolvedInstallPaths paths,
+        string effectiveDataDir,
+        string profileId,
+        string? effectiveOfflineBundle)
+    {
+        if (host.VerifyOnly)
+        {
+            // Any test seam makes verification run in-process so its result and message can be
+            // observed directly.
+            if (AllowLoopbackHttpForTesting
+                || InstallerEngineFactoryForTests is not null
+                || DescriptorFactoryForTests is not null)
+            {
+                var engine = CreateInstallerEngine(descriptor, ctx, typeof(Program).Assembly);
+                var v = engine.VerifyPayloadAsync(
+                        cli.PayloadPath,
+                        effectiveOfflineBundle,
+                        profileId,
+                        CancellationToken.None)
+                    .GetAwaiter()
+                    .GetResult();
+                Console.WriteLine(v.Message);
+                return v.Valid ? 0 : 1;
+            }
+
+            // The resolved offline bundle, including an auto-detected one, is passed on unless the
+            // arguments already name one.
+            var verifyForwarded = AppendFlagIfMissing(host.ForwardedArgs, "--offline-bundle", effectiveOfflineBundle);
+            return StandardInstallerHost.Run(descriptor, verifyForwarded, typeof(Program).Assembly);
+        }
+
         if (cli.Uninstall)
         {
-            using var wizard = new InstallerWizardForm(
-                Program.CreateInstallerEngine(descriptor, ctx, typeof(Program).Assembly),
-                ctx,
-                initialPaths.GameInstallDir,
-                cli.PayloadPath,
-                true,
-                false,
-                false,
-                false,
-                cli.PurgeData,
-                selectedProfile,
-                initialPaths.SuiteRootDir,
-                "--suite-dir",
-                false,
-                false,
-                typeof(Program).Assembly,
-                effectiveOfflineBundle);
+            var updatedUninstallArgs = InstallerArgsAndContainment.ReplaceInstallDirArg(
+                host.ForwardedArgs,
+                paths.GameInstallDir);
+            var uninstallCode = StandardInstallerHost.Run(descriptor, updatedUninstallArgs, typeof(Program).Assembly);
+            // The ready marker is removed only after a successful, non-dry-run uninstall.
+            if (uninstallCode == 0 && !host.DryRun)
+                RemoveReadyMarkerIfPresent(paths.GameInstallDir);
+            return uninstallCode;
+        }
 
-            using var uninstallAutomation = InstallerArgsAndContainment.TryAttachWizardAutomation(wizard, host.AutomationPort, host.AutomationToken, ctx);
-            Application.Run(wizard);
-            // The ready marker is removed only when the uninstall wizard exits with 0.
-            if (wizard.ExitCode == 0)
+        var suiteRootDir = paths.SuiteRootDir;
+        var reEngineInstallDir = paths.ReEngineInstallDir;
+        // A full profile installs the suite and engine first; their actual locations replace the
+        // resolved ones for the rest of the install.
+        if (!host.DryRun && string.Equals(profileId, "full", StringComparison.OrdinalIgnoreCase))
+        {
+            var bootstrap = InstallerBootstrapHelper
+                .EnsureFullProfileBootstrappedAsync(host, ctx, paths, profileId, host.ReEngineDir ?? host.SuiteDir, null, CancellationToken.None)
+                .GetAwaiter()
+                .GetResult();
+            if (!bootstrap.Success)
             {
-                Program.RemoveReadyMarkerIfPresent(wizard.InstallDirTextBox.Text);
+                ctx.WriteLog("ERROR", bootstrap.Message);
+                Console.Error.WriteLine(bootstrap.Message);
+                return 1;
             }
 
-            return wizard.ExitCode;
+            suiteRootDir = bootstrap.SuiteRootDir;
+            reEngineInstallDir = bootstrap.ReEngineInstallDir;
         }
 
-        // "--reengine-dir" is used only when a reEngine dir was given and no suite dir was.
-        var secondaryFlag = !string.IsNullOrWhiteSpace(host.ReEngineDir) && string.IsNullOrWhiteSpace(host.SuiteDir) ? "--reengine-dir" : "--suite-dir";
-        var theme = CreateThemeOptions(descriptor, ctx, initialPaths.SuiteRootDir, secondaryFlag);
-
-        var engineCliArgs = new List<string>();
-        if (ctx.DryRun)
-        {
-            engineCliArgs.Add("--dry-run");
-        }
-
-        if (!string.IsNullOrWhiteSpace(ctx.DataDirectory))
-        {
-            engineCliArgs.Add("--data-dir");
-            engineCliArgs.Add(ctx.DataDirectory!);
-        }
-
-        if (!string.IsNullOrWhiteSpace(ctx.ConfigFilePath))
-        {
-            engineCliArgs.Add("--config");
-            engineCliArgs.Add(ctx.ConfigFilePath!);
-        }
-
-        var wizardAppEnv = new AppEnvironment(
-            "selvonia-outerfortress-cart-01",
-            engineCliArgs,
-            null,
-            null,
-            ctx.IsSandboxActive ? ctx.Sandbox : null);
-        var wizardEngine = new InstallerEngineCore(theme, wizardAppEnv, ctx.Registry);
-
-        wizardRef = new InstallerWizardForm(
-            wizardEngine,
-            false,
-            initialPaths.GameInstallDir,
-            performInstallAsync,
-            selectedProfile,
-            initialPaths.SuiteRootDir,
-            false,
-            false,
-            typeof(Program).Assembly);
-
-        wizardRef.ShortcutsCheckBox.Checked = !cli.NoShortcuts;
-        wizardRef.LaunchAfterCheckBox.Checked = !cli.NoLaunch;
-        // Layout and branding are applied after the checkbox values are set and before the form
-        // runs.
-        InstallerArgsAndContainment.WireWizardAutoSortHandlers(wizardRef);
-        ApplyBrandAssets(wizardRef);
-
-        using var automationBinding = InstallerArgsAndContainment.TryAttachWizardAutomation(wizardRef, host.AutomationPort, host.AutomationToken, ctx);
-        Application.Run(wizardRef);
-        return wizardRef.ExitCode;
-    }
-
-    private static void ApplyBrandAssets(InstallerWizardForm wizard)
-    {
-        var asm = typeof(Program).Assembly;
+        // Settings and ROMs are captured before the payload overwrites the install so they can be
+        // restored afterwards; the snapshot is disposed on every exit path.
+        var preSnap = InstallerSettingsAndRomPreserver.CapturePreUpgradeSnapshot(effectiveDataDir, ctx);
         try
         {
-            using var icoStream = asm.GetManifestResourceStream("TaldaTec.Installer.Assets.icon.ico");
-            if (icoStream is not null)
+            var useEngineDirectly = AllowLoopbackHttpForTesting
+                || InstallerEngineFactoryForTests is not null
+                || DescriptorFactoryForTests is not null;
+
+            int code;
+            var relaunchRunning = false;
+            var actualInstallDir = paths.GameInstallDir;
+            if (useEngineDirectly)
             {
-                wizard.Icon = new System.Drawing.Icon(icoStream);
+                var engine = CreateInstallerEngine(descriptor, ctx, typeof(Program).Assembly);
+                var opts = new InstallerInstallOptions(
+                    ExplicitInstallDir: paths.GameInstallDir,
+                    CreateShortcuts: !cli.NoShortcuts,
+                    RegisterAutoStart: false,
+                    ExternalPayloadPath: cli.PayloadPath,
+                    InstallProfile: profileId,
+                    SecondaryInstallDir: reEngineInstallDir,
+                    SecondaryFlagName: "--reengine-dir",
+                    MigrateLegacy: false) with { OfflineBundlePath = effectiveOfflineBundle };
+                var r = engine.InstallAsync(opts, CancellationToken.None, progress: null).GetAwaiter().GetResult();
+                Console.WriteLine(r.Message);
+                code = r.Success ? 0 : 1;
+                relaunchRunning = r.WasRunningBeforeInstall;
+                if (!string.IsNullOrWhiteSpace(r.InstallDirectory)) actualInstallDir = r.InstallDirectory!;
+            }
+            else
+            {
+                var updatedInstallArgs = InstallerArgsAndContainment.ReplaceInstallDirArg(host.ForwardedArgs, paths.GameInstallDir);
+                updatedInstallArgs = AppendFlagIfMissing(updatedInstallArgs, "--offline-bundle", effectiveOfflineBundle);
+                updatedInstallArgs = AppendFlagIfMissing(updatedInstallArgs, "--profile", profileId);
+                if (!HasAnyFlag(updatedInstallArgs, "--reengine-dir", "--suite-dir"))
+                    updatedInstallArgs = AppendFlagIfMissing(updatedInstallArgs, "--reengine-dir", reEngineInstallDir);
+                // The install itself never launches; launching happens below, only after settings
+                // are restored and the marker is written.
+                if (!updatedInstallArgs.Any(a => a.Equals("--no-launch", StringComparison.OrdinalIgnoreCase)))
+                    updatedInstallArgs = updatedInstallArgs.Append("--no-launch").ToArray();
+
+                var hostRun = StandardInstallerHost.RunWithResult(descriptor, updatedInstallArgs, typeof(Program).Assembly);
+                code = hostRun.ExitCode;
+                relaunchRunning = hostRun.OperationResult?.WasRunningBeforeInstall ?? false;
+                if (!string.IsNullOrWhiteSpace(hostRun.OperationResult?.InstallDirectory))
+                    actualInstallDir = hostRun.OperationResult!.InstallDirectory!;
             }
 
-            using var logoStream = asm.GetManifestResourceStream("TaldaTec.Installer.Assets.logo.png");
-            if (logoStream is not null)
+            if (code == 0 && !host.DryRun)
             {
-                var headerPicture = wizard.HeaderPanel.Controls.OfType<PictureBox>().FirstOrDefault();
-                if (headerPicture is not null)
-                {
-                    // Copied into a new Bitmap, so the image outlives the resource stream.
-                    using var logo = System.Drawing.Image.FromStream(logoStream);
-                    headerPicture.Image = new System.Drawing.Bitmap(logo);
-                    headerPicture.Visible = true;
-                }
+                // The installer may place files somewhere other than the requested dir, so the
+                // reported directory is used for every later step.
+                InstallerPathResolver.TryRepairLastInstallBaseDir(
+                    ctx.Registry,
+                    actualInstallDir,
+                    ctx.IsSandboxActive ? ctx.Sandbox : SandboxResolution.Inactive,
+                    ctx.ShouldSuppressHostMutations);
+                // When neither --data-dir nor the context gave a data dir, data follows the actual
+                // install dir rather than the earlier guess.
+                var dataDirForRestore = (string.IsNullOrWhiteSpace(host.DataDir))
+                                        && string.IsNullOrWhiteSpace(ctx.DataDirectory)
+                    ? Path.Combine(actualInstallDir, "data")
+                    : effectiveDataDir;
+                InstallerSettingsAndRomPreserver.RestoreAndPersistAfterInstall(
+                    preSnap,
+                    dataDirForRestore,
+                    actualInstallDir,
+                    profileId,
+                    suiteRootDir,
+                    reEngineInstallDir,
+                    ctx);
+                // The marker is written last among install steps, so its presence means restore
+                // and persistence also finished.
+                WriteReadyMarker(actualInstallDir, descriptor);
+
+                // A module that was running before the upgrade is relaunched even without a launch
+                // request, unless --no-launch or suppressed host mutations forbid it.
+                if ((cli.LaunchAfter || relaunchRunning)
+                    && !cli.NoLaunch
+                    && !ctx.ShouldSuppressHostMutations)
+                    TryLaunchInstalledApp(actualInstallDir, ctx);
             }
+
+            return code;
         }
-        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidOperationException)
+        finally
         {
-            // Optional embedded brand art; install should continue without it.
+            preSnap?.Dispose();
         }
-
-        wizard.LightweightProfileRadioButton.Text = "Lightweight (Module Only)";
-        wizard.FullProfileRadioButton.Text = "Full (Bundle reEngine + reCart)";
-
-        wizard.OptionsPanel.PerformLayout();
-        // Layout runs first so Right reflects the new label width. The full option then sits 16
-        // pixels to its right.
-        wizard.FullProfileRadioButton.Left = wizard.LightweightProfileRadioButton.Right + 16;
-
-        wizard.UpdateLayoutBounds();
     }
 
-    private static void InitializeWinForms()
+    /// <summary>Atomic temp + move so a partial <c>.ready</c> never confuses health checks.</summary>
+    internal static void WriteReadyMarker(string installDir, InstallerAppDescriptor descriptor)
     {
+        if (string.IsNullOrWhiteSpace(installDir))
+            return;
+        var root = Path.GetFullPath(installDir);
+        Directory.CreateDirectory(root);
+        var path = Path.Combine(root, ".ready");
+        var tmp = path + ".tmp";
+        var dto = new
+        {
+            schemaVersion = "selvonia-outerfortress-cart-01",
+            module = "selvonia-outerfortress-cart-01",
+            displayName = descriptor.DisplayName,
+            version = descriptor.Version,
+            completedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)
+        };
+        var json = System.Text.Json.JsonSerializer.Serialize(
+            dto,
+            new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+        // UTF-8 without a byte-order mark keeps the marker readable by strict JSON readers.
+        File.WriteAllText(tmp, json + Environment.NewLine, new UTF8Encoding(false));
+        File.Move(tmp, path, overwrite: true);
+    }
+
+    /// <summary>Removes outerfortress-cart-01 <c>.ready</c> on uninstall.</summary>
+    internal static void RemoveReadyMarkerIfPresent(string installDir)
+    {
+        if (string.IsNullOrWhiteSpace(installDir))
+            return;
+        var root = Path.GetFullPath(installDir);
+        var path = Path.Combine(root, ".ready");
         try
         {
-            // These calls have to come before any form is created, so they run ahead of both
-            // wizard paths.
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            if (File.Exists(path))
+                File.Delete(path);
+
+            // The install folder is removed only when empty, and never recursively, so leftover
+            // user files stay.
+            if (Directory.Exists(root) && !Directory.EnumerateFileSystemEntries(root).Any())
+                Directory.Delete(root, recursive: false);
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // WinForms style configuration is best effort for headless and test hosts.
+            // Ignore: folder may be partially filled or elevated; uninstall already removed our tree when possible.
         }
     }
+
+    private static string ResolveEffectiveProfile(HostCliOptions host, string effectiveDataDir)
+    {
+        if (host.HasExplicitProfile)
+            return host.ProfileId;
+
+        return InstallerSettingsAndRomPreserver.TryReadSavedInstallSettings(effectiveDataDir, out var savedProfile, out _, out _)
+               && savedProfile != null
+            ? savedProfile
+            : host.ProfileId;
+    }
+
+    private static string ResolveAssemblyVersion()
+    {
+        var informational = typeof(Program).Assembly
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        if (!string.IsNullOrWhiteSpace(informational))
+            return informational.Split('+')[0].Trim();
+
+        var version = typeof(Program).Assembly.GetName().Version;
+        // Falls back to "0.1.0" only when the assembly has no version at all.
+        return version is null ? "0.1.0" : $"{version.Major}.{version.Minor}.{version.Build}";
+    }
+
+    private static void TryLaunchInstalledApp(string installDir, InstallerRuntimeContext ctx)
+    {
+        var exePath = Path.Combine(installDir, "SelvoNia-OuterFortress-Cart-01.exe");
+        if (!File.Exists(exePath))
+            return;
+        // Under a sandbox the launch target is rechecked so nothing outside the sandbox root is
+        // started.
+        if (ctx.IsSandboxActive)
+            exePath = SandboxEnvironmentSeam.AssertSandboxPathIfActive(exePath, ctx.Sandbox);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        {
+            FileName = exePath,
+            WorkingDirectory = installDir,
+            UseShellExecute = true
+        });
+    }
+
+    private static string[] AppendFlagIfMissing(string[] args, string flag, string? value)
+    {
+        // An existing flag is left untouched even with a different value; a missing or blank value
+        // adds nothing.
+        if (string.IsNullOrWhiteSpace(value) || HasAnyFlag(args, flag))
+            return args;
+
+        return [.. args, flag, value];
+    }
+
+    /// <summary>
+    /// Only exact flag tokens match; "--flag=value" forms are not detected.
+    /// </summary>
+    private static bool HasAnyFlag(IReadOnlyList<string> args, params string[] flags)
+        => args.Any(a => flags.Any(f => a.Equals(f, StringComparison.OrdinalIgnoreCase)));
 }
