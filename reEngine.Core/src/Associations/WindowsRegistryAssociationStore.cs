@@ -129,15 +129,13 @@ public sealed class WindowsRegistryAssociationStore : IFileAssociationStore
             }
         }
 
-        var record = new FileAssociationRecord(
+        return new FileAssociationRecord(
             SchemaVersion: 1,
             Extension: extension,
             ProgId: progId,
             CommandTemplate: command,
             IconPath: normalizedIcon,
             InstalledAt: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
-
-        return record;
     }
 
     private static FileAssociationRecord? ReadExtension(string extension)

@@ -133,7 +133,7 @@ public static class EngineCompatibilityEvaluator
         }
 
         int diff = candidate.CompareTo(bound);
-        bool result = op switch
+        return op switch
         {
             ">=" => diff >= 0,
             "<=" => diff <= 0,
@@ -141,8 +141,6 @@ public static class EngineCompatibilityEvaluator
             "<" => diff < 0,
             _ => false
         };
-
-        return result;
     }
 
     private static bool TryMatchPattern(SemVer candidate, string pattern, out bool matched)
