@@ -99,12 +99,12 @@ public static class EngineCompatibilityEvaluator
     {
         string op = string.Empty;
         string value = clause;
-        foreach (string candidateOpChars in Operators)
+        foreach (string candidateOperator in Operators)
         {
-            if (clause.StartsWith(candidateOpChars, StringComparison.Ordinal))
+            if (clause.StartsWith(candidateOperator, StringComparison.Ordinal))
             {
-                op = candidateOpChars;
-                value = clause[candidateOpChars.Length..].Trim();
+                op = candidateOperator;
+                value = clause[candidateOperator.Length..].Trim();
                 break;
             }
         }
@@ -123,7 +123,7 @@ public static class EngineCompatibilityEvaluator
         if (op == "!=")
         {
             // If the pattern cannot be parsed, "!=" yields false, not true.
-            return TryMatchPattern(candidate, value, out bool notEqual) && !notEqual;
+            return TryMatchPattern(candidate, value, out bool isEqual) && !isEqual;
         }
 
         // Range bounds accept "1.2" as 1.2.0 but no wildcards.
