@@ -298,7 +298,7 @@ public sealed class UpdateCoordinator
         }
 
         string? staged = null;
-        var stagedFlag = false;
+        var isStaged = false;
         // Only the newest compatible patch is downloaded; a breaking update is reported but never
         // staged.
         if (bestPatch is not null && settings.ShouldAutoStagePatches)
@@ -306,19 +306,19 @@ public sealed class UpdateCoordinator
             staged = await StageCompatiblePatchAsync(settings, bestPatch, bestPatchVer, customHandler, ct).ConfigureAwait(false);
             // Set only after a successful stage; a failure throws before this point and the caller
             // turns it into an error outcome.
-            stagedFlag = true;
+            isStaged = true;
         }
 
         var breakingVer = bestBreaking is not null ? bestBreakingVer.ToString() : null;
         return new UpdateCheckOutcome(
             Checked: true,
             CompatiblePatchAvailable: bestPatch is not null,
-            CompatiblePatchStaged: stagedFlag,
+            CompatiblePatchStaged: isStaged,
             StagedPatchPath: staged,
             BreakingUpdateAvailable: bestBreaking is not null,
             BreakingVersion: breakingVer,
             StatusMessage: BuildStatusMessage(
-                bestPatch is not null, stagedFlag, bestPatchVer,
+                bestPatch is not null, isStaged, bestPatchVer,
                 bestBreaking is not null, breakingVer, compatibleEngineTrack),
             NetworkUnavailable: false);
     }

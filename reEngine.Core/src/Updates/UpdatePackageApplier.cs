@@ -396,9 +396,9 @@ public sealed class UpdatePackageApplier
                 AutomaticDecompression = DecompressionMethods.All,
                 AllowAutoRedirect = false
             };
-            var client0 = new HttpClient(new GuardedRedirectHandler(handler, allowLoopback), disposeHandler: true);
-            client0.Timeout = timeout;
-            return client0;
+            var client = new HttpClient(new GuardedRedirectHandler(handler, allowLoopback), disposeHandler: true);
+            client.Timeout = timeout;
+            return client;
         }
         // A caller's handler is not disposed here, so it can be reused across downloads.
         return new HttpClient(customHandler, disposeHandler: false) { Timeout = timeout };
