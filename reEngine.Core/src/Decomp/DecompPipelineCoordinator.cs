@@ -249,13 +249,13 @@ namespace reEngine.Core.Decomp
             {
                 string overrideDir = Path.GetFullPath(engineDirOverride.Trim());
                 if (!Directory.Exists(overrideDir)) return null;
-                SemVer.TryParse(manifest.EngineVersion, out SemVer ov);
+                SemVer.TryParse(manifest.EngineVersion, out SemVer overrideVersion);
                 string candidateExe = Path.Combine(overrideDir, manifest.EngineId + ".exe");
                 if (!File.Exists(candidateExe))
                     candidateExe = Path.Combine(overrideDir, "app", manifest.EngineId + ".exe");
                 // The override directory's own name is passed as the third argument, and the
                 // version comes from the manifest, not from the installed files.
-                return new InstalledEngineCandidate(manifest.EngineId, ov, Path.GetFileName(overrideDir), overrideDir, candidateExe);
+                return new InstalledEngineCandidate(manifest.EngineId, overrideVersion, Path.GetFileName(overrideDir), overrideDir, candidateExe);
             }
 
             IReadOnlyList<InstalledEngineCandidate> candidates = _resolver.DiscoverInstalledEngines(enginesRootDir, manifest.EngineId);
