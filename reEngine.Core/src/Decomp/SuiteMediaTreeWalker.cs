@@ -112,10 +112,10 @@ public static partial class SuiteMediaTreeWalker
         {
             // Tries the parent of the engines directory first. A parent that is a volume root
             // yields null, so a drive root is never returned as the suite root.
-            var enginesRoot = GetNonVolumeParent(enginesRootDir);
-            if (enginesRoot != null)
+            var enginesParent = GetNonVolumeParent(enginesRootDir);
+            if (enginesParent != null)
             {
-                var contained = TryContain(enginesRoot, boundary);
+                var contained = TryContain(enginesParent, boundary);
                 if (contained != null)
                     return contained;
             }
@@ -190,8 +190,8 @@ public static partial class SuiteMediaTreeWalker
                 if (Path.IsPathRooted(trimmed))
                     throw new InvalidOperationException(
                         $"Fail-Closed Containment Violation: preloadRomDir '{trimmed}' must be relative.");
-                var absolutePreloadRoom = Path.Combine(moduleFull!, trimmed.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
-                var preloadFull = Contain(absolutePreloadRoom, moduleFull);
+                var absolutePreloadRom = Path.Combine(moduleFull!, trimmed.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
+                var preloadFull = Contain(absolutePreloadRom, moduleFull);
                 ScanRoot(preloadFull, moduleFull!, moduleFull!, isLocal: true,
                     defaultSlug: true, groupBySubdir: false, state);
             }
