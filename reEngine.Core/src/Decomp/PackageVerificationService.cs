@@ -50,7 +50,7 @@ public sealed class PackageVerificationService
             if (!File.Exists(fullPkg) && !Directory.Exists(fullPkg))
             {
                 violations.Add($"Package path not found: '{fullPkg}'.");
-                return Fail(2, violations: violations, warnings: warnings, sw: sw, kindEff: kind, fpkg: fullPkg);
+                return BuildReport(2, violations: violations, warnings: warnings, sw: sw, packageKind: kind, packagePath: fullPkg);
             }
 
             // kind is passed by ref so a directory or archive can override the guess taken from
@@ -59,7 +59,7 @@ public sealed class PackageVerificationService
             if (!TryResolveTarget(fullPkg, ref kind, out string manifestPath, out string moduleRootDir, out string? err))
             {
                 violations.Add(err ?? $"Unrecognized package target '{fullPkg}'.");
-                return Fail(2, violations: violations, warnings: warnings, sw: sw, kindEff: kind, fpkg: fullPkg);
+                return BuildReport(2, violations: violations, warnings: warnings, sw: sw, packageKind: kind, packagePath: fullPkg);
             }
 
             // Load and clean-room failures return exit code 2 straight away, so no engine or media
@@ -67,14 +67,14 @@ public sealed class PackageVerificationService
             LoadedPackage loaded = LoadAndCleanRoomCheck(fullPkg, manifestPath, moduleRootDir, kind, dataDirectory, violations);
             if (violations.Count > 0)
             {
-                return Fail(2, loaded.ModuleId, loaded.EngineId, null, false, null, violations, warnings, sw, kind, fullPkg);
+                return BuildReport(2, loaded.ModuleId, loaded.EngineId, null, false, null, violations, warnings, sw, kind, fullPkg);
             }
 
             InstalledEngineCandidate? engine = ResolveCompatibleEngine(fullEngines, kind, loaded, settings, violations);
             // A suite root given explicitly is used as is. Otherwise it is derived from the
             // engines folder, the data directory and the containment root.
-            string sr = string.IsNullOrWhiteSpace(suiteRootDir) ? SuiteMediaTreeWalker.DeriveSuiteRootDirectory(fullEngines, dataDirectory, containmentRoot) : suiteRootDir;
-            SuiteMediaDiscoveryResult media = SuiteMediaTreeWalker.Discover(moduleRootDir, sr, loaded.ModuleId, loaded.ExpectedSha, loaded.PreloadRomDir, containmentRoot);
+            string suiteRoot = string.IsNullOrWhiteSpace(suiteRootDir) ? SuiteMediaTreeWalker.DeriveSuiteRootDirectory(fullEngines, dataDirectory, containmentRoot) : suiteRootDir;
+            SuiteMediaDiscoveryResult media = SuiteMediaTreeWalker.Discover(moduleRootDir, suiteRoot, loaded.ModuleId, loaded.ExpectedSha, loaded.PreloadRomDir, containmentRoot);
             bool mediaOk = media.Found && !string.IsNullOrWhiteSpace(media.PrimaryMediaPath);
             if (!mediaOk)
             {
@@ -99,14 +99,14 @@ public sealed class PackageVerificationService
                 ? (kind == "decomp" ? 3 : 1)
                 : 0;
 
-            // Fail is also used for the success path. It sets Success only when the code is 0, so
+            // BuildReport is also used for the success path. It sets Success only when the code is 0, so
             // a run with no violations reports success even when it has warnings.
-            return Fail(exit, loaded.ModuleId, loaded.EngineId, engine, mediaOk, media.PrimaryMediaPath, violations, warnings, sw, kind, fullPkg);
+            return BuildReport(exit, loaded.ModuleId, loaded.EngineId, engine, mediaOk, media.PrimaryMediaPath, violations, warnings, sw, kind, fullPkg);
         }
         catch (Exception ex) when (ex is InvalidDataException or System.Text.Json.JsonException or InvalidOperationException or ArgumentException)
         {
             violations.Add(ex.Message);
-            return Fail(2, violations: violations, warnings: warnings, sw: sw, kindEff: kind, fpkg: fullPkg);
+            return BuildReport(2, violations: violations, warnings: warnings, sw: sw, packageKind: kind, packagePath: fullPkg);
         }
     }
 
@@ -246,9 +246,9 @@ public sealed class PackageVerificationService
             _ = AppEnvironment.AssertPathContained(joined, full);
             return null;
         }
-        catch (InvalidOperationException i)
+        catch (InvalidOperationException ex)
         {
-            return i.Message;
+            return ex.Message;
         }
     }
 
@@ -290,7 +290,7 @@ public sealed class PackageVerificationService
         {
             // A temporary recomp manifest is built so the decomp package can reuse the recomp
             // track resolver. The first track is used as the compatible track.
-            RecompPackageManifest rm = new()
+            RecompPackageManifest recompManifest = new()
             {
                 ModuleId = decomp.ModuleId,
                 EngineId = decomp.EngineId,
@@ -298,7 +298,7 @@ public sealed class PackageVerificationService
                 CompatibleEngineTrack = tracks[0],
                 SupportedEngineTracks = tracks.ToList()
             };
-            EngineResolutionResult r = _resolver.ResolveForManifest(enginesRootDir, rm, settings);
+            EngineResolutionResult r = _resolver.ResolveForManifest(enginesRootDir, recompManifest, settings);
             if (r.Found && r.SelectedEngine is not null)
             {
                 return r.SelectedEngine;
@@ -502,29 +502,29 @@ public sealed class PackageVerificationService
         RecompPackageManifest? Recomp,
         DecompPackageManifest? Decomp);
 
-    private static PackageVerificationReport Fail(
+    private static PackageVerificationReport BuildReport(
         int code,
         string? moduleId = null,
         string? engineId = null,
-        InstalledEngineCandidate? eng = null,
+        InstalledEngineCandidate? engine = null,
         bool mediaReady = false,
         string? mediaPath = null,
         List<string>? violations = null,
         List<string>? warnings = null,
         Stopwatch? sw = null,
-        string? kindEff = null,
-        string? fpkg = null)
+        string? packageKind = null,
+        string? packagePath = null)
     {
         return new(
             IsPassed: code == 0,
             GeneratedAtUtc: DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
             DurationMs: Math.Max(0, sw?.ElapsedMilliseconds ?? 0),
             ExitCode: code,
-            PackageKind: kindEff,
-            PackagePath: fpkg,
+            PackageKind: packageKind,
+            PackagePath: packagePath,
             ModuleId: moduleId,
             EngineId: engineId,
-            ResolvedEngine: eng,
+            ResolvedEngine: engine,
             HasMediaReady: mediaReady,
             PrimaryMediaPath: mediaPath,
             Warnings: warnings is null ? Array.Empty<string>() : warnings.ToList(),
