@@ -7,7 +7,7 @@ using reEngine.Core.Associations;
 namespace reEngine.Core.Aot;
 
 /// <summary>
-/// Owns DB-1 persistence for generated AOT assemblies under retro/cache.
+/// Owns persistence for generated AOT assemblies under retro/cache.
 /// </summary>
 public sealed class AotCacheManager : IAotCacheManager
 {

@@ -1,7 +1,7 @@
 namespace reEngine.Core.Aot;
 
 /// <summary>
-/// DB-1 AOT cache lifecycle for recompiled module assemblies under retro/cache.
+/// AOT cache lifecycle for recompiled module assemblies under retro/cache.
 /// </summary>
 public interface IAotCacheManager
 {

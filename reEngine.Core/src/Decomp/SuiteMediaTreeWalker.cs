@@ -344,7 +344,7 @@ public static partial class SuiteMediaTreeWalker
         return new StagedMediaResult(primaryDest, staged);
     }
 
-    // ---- Ranking (contract's Fuzzy Matching Chain) ----
+    // ---- Ranking (Fuzzy Matching Chain) ----
 
     private static SuiteMediaDiscoveryResult RankCandidates(List<SuiteMediaCandidate> raw, string? moduleId)
     {
