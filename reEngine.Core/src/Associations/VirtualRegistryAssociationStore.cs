@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using reEngine.Core.Bootstrap;
 
 namespace reEngine.Core.Associations;
 
@@ -39,7 +40,7 @@ public sealed class VirtualRegistryAssociationStore : IFileAssociationStore
         string normalizedData = Foundation.Core.AppEnvironment.AssertPathContained(dataDir, effectiveRoot);
         Directory.CreateDirectory(normalizedData);
 
-        string path = Path.Combine(normalizedData, "virtual_registry.json");
+        string path = Path.Combine(normalizedData, ReEnginePackagingConstants.VirtualRegistryFileName);
         // The file path is checked again after joining so the final file also stays under the
         // allowed root.
         _registryFilePath = Foundation.Core.AppEnvironment.AssertPathContained(path, effectiveRoot);
