@@ -421,7 +421,7 @@ internal static class Program
         try
         {
             var descriptor = CreateDescriptor();
-            var args2 = InstallerCliAndAutomation.SanitizeArgs(args);
+            var sanitizedArgs = InstallerCliAndAutomation.SanitizeArgs(args);
 
             int? automationPort;
             string? automationToken;
@@ -439,7 +439,7 @@ internal static class Program
             // stage is reported as exit code 2 instead of reaching the engine parser.
             try
             {
-                afterAutomation = InstallerCliAndAutomation.ExtractAutomationArgs(args2, out automationPort, out automationToken);
+                afterAutomation = InstallerCliAndAutomation.ExtractAutomationArgs(sanitizedArgs, out automationPort, out automationToken);
                 args = InstallerCliAndAutomation.ExtractHostArgs(
                     afterAutomation,
                     out profileId,
