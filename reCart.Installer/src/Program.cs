@@ -389,9 +389,9 @@ internal static class Program
                 return null;
             }
 
-            using GZipStream deflateStream = new(resourceStream, CompressionMode.Decompress);
+            using GZipStream gzipStream = new(resourceStream, CompressionMode.Decompress);
             using MemoryStream memoryStream = new();
-            deflateStream.CopyTo(memoryStream);
+            gzipStream.CopyTo(memoryStream);
             // GetOrAdd keeps whichever assembly won a concurrent resolve, so every caller of the
             // same simple name gets one shared Assembly instance even if two threads decompressed
             // it at once.
