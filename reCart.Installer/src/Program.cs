@@ -641,7 +641,7 @@ internal static class Program
         var suggestedChild = ReCartSuitePlacementHelper.BuildSideBySideInstallDir(initialBasePath);
 
         var manifest = InstallerManifestStore.TryLoadFromDirectoryOrAssembly(AppContext.BaseDirectory, typeof(Program).Assembly, "installer.manifest.json");
-        IReadOnlyList<InstallerProfileOption> profileOption =
+        IReadOnlyList<InstallerProfileOption> profileOptions =
         [
             new InstallerProfileOption(
                 "lightweight",
@@ -674,7 +674,7 @@ internal static class Program
                 AllowLegacyMigration = false,
                 SuiteName = "reEngine",
                 ExecutableFileName = "reCart.exe",
-                AvailableProfiles = profileOption,
+                AvailableProfiles = profileOptions,
                 SecondaryPathPicker = secondaryPathPicker
             };
         }
@@ -694,7 +694,7 @@ internal static class Program
             StudioName = "IxriDor",
             SuiteName = "reEngine",
             UmbrellaSubpath = $"IxriDor\\reEngine\\engines\\reCart\\v0.1.3",
-            AvailableProfiles = profileOption,
+            AvailableProfiles = profileOptions,
             DefaultProfileId = "lightweight",
             SecondaryPathPicker = secondaryPathPicker
         };
