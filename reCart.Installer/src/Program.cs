@@ -551,7 +551,7 @@ internal static class Program
             initialSecondaryDir: placement.SuiteRootDir,
             secondaryFlagName: "--suite-dir",
             initialMigrateLegacy: false,
-            false,
+            showLegacyMigration: false,
             payloadAssembly: typeof(Program).Assembly);
 
         ReCartSuitePlacementHelper.WireWizardAutoSortHandlers(wizard);
