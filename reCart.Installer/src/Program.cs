@@ -693,7 +693,7 @@ internal static class Program
             AllowLegacyMigration = false,
             StudioName = "IxriDor",
             SuiteName = "reEngine",
-            UmbrellaSubpath = $"IxriDor\\reEngine\\engines\\reCart\\v0.1.3",
+            UmbrellaSubpath = "IxriDor\\reEngine\\engines\\reCart\\v0.1.3",
             AvailableProfiles = profileOptions,
             DefaultProfileId = "lightweight",
             SecondaryPathPicker = secondaryPathPicker
