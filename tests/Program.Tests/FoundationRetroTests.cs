@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests;
 
-/// <summary>Foundation.Retro (007) jobs, and the Foundation.Core containment and tool lookup they rest on.</summary>
+/// <summary>Foundation.Retro jobs, and the Foundation.Core containment and tool lookup they rest on.</summary>
 public sealed class FoundationRetroTests : IDisposable
 {
     private readonly TempDir _t = new();

@@ -5,7 +5,7 @@ using InstallerProgram = TaldaTec.Installer.Program;
 
 namespace Program.Tests;
 
-/// <summary>The game's setup (001) through <c>Program.RunMain</c>, in temp folders.</summary>
+/// <summary>The game's setup (TaldaTec.Installer) through <c>Program.RunMain</c>, in temp folders.</summary>
 [Collection(ProcessStateCollection.Name)]
 public sealed class GameInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST")
 {

@@ -6,7 +6,7 @@ using LauncherProgram = TaldaTec.Launcher.Program;
 
 namespace Program.Tests;
 
-/// <summary>The game launcher (004) through Program.Run, against a suite holding the stand-in reCart player.</summary>
+/// <summary>The game launcher (TaldaTec.Launcher) through Program.Run, against a suite holding the stand-in reCart player.</summary>
 [Collection(ProcessStateCollection.Name)]
 public sealed class LauncherTests() : ProgramRunTests("APP_ISOLATED_TEST", "SELVONIA_OUTERFORTRESS_CART_01_DATA_DIR", "DATA_DIR", "APP_HOME")
 {

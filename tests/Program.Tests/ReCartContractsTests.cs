@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Program.Tests;
 
-/// <summary>reCart.Contracts (005): cartridge headers, package manifest, AOT recipe, timing and id codecs.</summary>
+/// <summary>reCart.Contracts: cartridge headers, package manifest, AOT recipe, timing and id codecs.</summary>
 public sealed class ReCartContractsTests
 {
     private static byte[] Header(params byte[] tail) => [0x4E, 0x45, 0x53, 0x1A, .. tail, .. new byte[12 - tail.Length]];

@@ -8,7 +8,7 @@ using ReCartSetup = reCart.Installer.Program;
 
 namespace Program.Tests;
 
-/// <summary>The cartridge runtime's setup (002) through Program.RunMain, installing its embedded payload (the stand-in player) side by side in a suite in temp folders.</summary>
+/// <summary>The cartridge runtime's setup (reCart.Installer) through Program.RunMain, installing its embedded payload (the stand-in player) side by side in a suite in temp folders.</summary>
 [Collection(ProcessStateCollection.Name)]
 public sealed class ReCartInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST", "RECART_INSTALL_DIR")
 {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Program.Tests;
 
-/// <summary>reEngine.Core (part 003): one test per job of the library, then the rules they rest on.</summary>
+/// <summary>reEngine.Core: one test per job of the library, then the rules they rest on.</summary>
 public sealed class ReEngineCoreTests
 {
     private static void Zip(string zipPath, params (string Name, string Text)[] entries)

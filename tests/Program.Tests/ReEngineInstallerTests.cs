@@ -4,7 +4,7 @@ using ReEngineSetup = reEngine.Installer.Program;
 
 namespace Program.Tests;
 
-/// <summary>The engine's setup (006) through Program.RunMain, installing its embedded payload (the stand-in engine) into temp folders.</summary>
+/// <summary>The engine's setup (reEngine.Installer) through Program.RunMain, installing its embedded payload (the stand-in engine) into temp folders.</summary>
 [Collection(ProcessStateCollection.Name)]
 public sealed class ReEngineInstallerTests() : ProgramRunTests("APP_ISOLATED_TEST", "REENGINE_LEGACY_DIR", "REENGINE_INSTALL_DIR")
 {
