@@ -1,7 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using System.Windows.Forms;
-using Foundation.Core;
 using Foundation.Installer;
 using reEngine.Core.Updates;
 

@@ -1,9 +1,6 @@
-using System.Text;
-using System.Text.Json;
 using System.Windows.Forms;
 using Foundation.Core;
 using Foundation.Installer;
-using reEngine.Core.Updates;
 
 namespace TaldaTec.Installer;
 
